@@ -1,0 +1,181 @@
+using Microsoft.AspNetCore.Http;
+using Newtonsoft.Json.Linq;
+using Nop.Core;
+using Nop.Core.Domain.Orders;
+using Nop.Core.Http.Extensions;
+using MelveVo.Plugin.Payments.WorldlinePayment.Domain;
+using MelveVo.Plugin.Payments.WorldlinePayment.Domain.Api;
+using Nop.Services.Localization;
+using Nop.Services.Orders;
+using Nop.Services.Payments;
+
+namespace MelveVo.Plugin.Payments.WorldlinePayment.Services;
+
+public partial class WorldlinePaymentManager : IWorldlinePaymentManager
+{
+    public async Task<WorldlinePaymentStart> StartIframePaymentAsync(WorldlineOrder order, WorldlinePaymentSettings settings,
+        string returnUrl, string locale, bool recurring,
+        WorldlineMethodSelection selection, IList<WorldlinePaymentProduct> products)
+    {
+        var isAuthorize = settings.TransactMode == TransactMode.Authorize;
+        var hostedCheckout = new WorldlineCreateHostedCheckoutRequest
+        {
+            Order = order,
+            Feedbacks = BuildFeedbacks(settings),
+            HostedCheckoutSpecificInput = new WorldlineHostedCheckoutSpecificInput
+            {
+                ReturnUrl = returnUrl,
+                Locale = locale,
+                Variant = VariantName(settings.Variant),
+                ShowResultPage = false,
+                IsRecurring = recurring ? true : null,
+                PaymentProductFilters = BuildPaymentProductFilters(settings, selection, products)
+            },
+            CardPaymentMethodSpecificInput = new WorldlineCardPaymentMethodSpecificInput
+            {
+                AuthorizationMode = AuthorizationMode(settings),
+                Recurring = recurring
+                    ? new WorldlineCardRecurrenceDetails { RecurringPaymentSequenceIndicator = "first" }
+                    : null
+            },
+            MobilePaymentMethodSpecificInput = new WorldlineMobilePaymentMethodSpecificInput
+            {
+                AuthorizationMode = AuthorizationMode(settings)
+            },
+            RedirectPaymentMethodSpecificInput = new WorldlineRedirectPaymentMethodSpecificInput
+            {
+                RequiresApproval = isAuthorize
+            }
+        };
+
+        var productId = settings.PaymentFlow != Domain.PaymentFlow.HostedCheckout
+            ? null
+            : selection?.ProductId;
+
+        var product = productId.HasValue
+            ? products?.FirstOrDefault(p => p?.Id == productId.Value)
+            : null;
+        if (product is not null)
+        {
+            if (product.IsCard)
+            {
+                hostedCheckout.CardPaymentMethodSpecificInput.PaymentProductId = productId;
+            }
+            else if (product.IsMobile)
+            {
+                hostedCheckout.MobilePaymentMethodSpecificInput.PaymentProductId = productId;
+            }
+            else if (string.Equals(product.PaymentMethod, "redirect", StringComparison.OrdinalIgnoreCase))
+            {
+                hostedCheckout.RedirectPaymentMethodSpecificInput.PaymentProductId = productId;
+            }
+        }
+
+        var response = await CreateHostedCheckoutAsync(hostedCheckout, GetCredentials(settings));
+
+        if (string.IsNullOrWhiteSpace(response?.HostedCheckoutId) || string.IsNullOrWhiteSpace(response.CheckoutUrl))
+        {
+            throw new WorldlineException(0, "Worldline did not return a checkout URL.");
+        }
+
+        return new WorldlinePaymentStart
+        {
+            Reference = WorldlinePaymentReference.HostedCheckout(response.HostedCheckoutId, response.ReturnMac),
+            RedirectUrl = response.CheckoutUrl,
+            MerchantReference = order.References?.MerchantReference,
+            Amount = order.AmountOfMoney
+        };
+    }
+
+    public async Task<WorldlinePaymentStart> StartHostedTokenizationPaymentAsync(WorldlinePaymentSettings settings,
+        WorldlineOrder order, WorldlineMethodSelection selection, string returnUrl, bool recurring)
+    {
+        order.Customer ??= new WorldlineCustomer();
+        order.Customer.Device = MaskBrowserData(selection.BrowserData);
+
+        var request = new WorldlineCreatePaymentRequest
+        {
+            HostedTokenizationId = selection.HostedTokenizationId.Trim(),
+            Order = order,
+            Feedbacks = BuildFeedbacks(settings),
+            CardPaymentMethodSpecificInput = new WorldlineCardPaymentMethodSpecificInput
+            {
+                AuthorizationMode = AuthorizationMode(settings),
+                ReturnUrl = returnUrl,
+                ThreeDSecure = new WorldlineThreeDSecure
+                {
+                    RedirectionData = new WorldlineRedirectionData
+                    {
+                        ReturnUrl = returnUrl
+                    }
+                }
+            }
+        };
+
+        if (recurring)
+        {
+            request.CardPaymentMethodSpecificInput.IsRecurring = true;
+            request.CardPaymentMethodSpecificInput.Tokenize = true;
+            request.CardPaymentMethodSpecificInput.Recurring = new WorldlineCardRecurrenceDetails
+            {
+                RecurringPaymentSequenceIndicator = "first"
+            };
+        }
+
+        var response = await CreatePaymentAsync(request, GetCredentials(settings), null);
+
+        if (string.IsNullOrWhiteSpace(response?.Payment?.Id))
+        {
+            throw new WorldlineException(0, "Worldline did not return a payment id.");
+        }
+
+        return new WorldlinePaymentStart
+        {
+            Reference = WorldlinePaymentReference.Payment(response.Payment.Id,
+                response.MerchantAction?.RedirectData?.ReturnMac),
+            RedirectUrl = response.RedirectUrl,
+            Payment = response.Payment,
+            MerchantReference = order.References?.MerchantReference,
+            Amount = order.AmountOfMoney
+        };
+    }
+
+    public async Task SavePaymentMethodAsync(Order order, string method)
+    {
+        if (string.IsNullOrWhiteSpace(method))
+        {
+            return;
+        }
+
+        var customValues = new CustomValues();
+        customValues.FillByXml(order.CustomValuesXml, false);
+        var keyLocaleResource = await _localizationService.GetResourceAsync("Nop.Plugin.Payments.Worldline.Order.PaymentMethod.Description");
+        var customname = keyLocaleResource;
+        if (string.IsNullOrWhiteSpace(customname))
+        {
+            customname = "Worldline Description";
+        }
+
+        if (!customValues.Any(c => c.Key.Equals(customname)))
+        {
+            customValues[customname] = method;
+            order = await _orderService.GetOrderByIdAsync(order.Id);
+            order.CustomValuesXml = customValues.SerializeToXml();
+            await _orderService.UpdateOrderAsync(order);
+        }
+    }
+
+    public async Task SaveTransactionNoteAsync(Order order, WorldlinePaymentResponse payment, string paymentId)
+    {
+        var marker = "[Worldline " + paymentId;
+        var notes = await _orderService.GetOrderNotesByOrderIdAsync(order.Id);
+        if (notes.Any(note => note.Note?.Contains(marker, StringComparison.Ordinal) == true))
+        {
+            return;
+        }
+
+        await SaveOrderNoteAsync(order,
+            $"{marker} amount={payment.Amount} status={payment.Status} reference={order.AuthorizationTransactionId}",
+            true, false);
+    }
+}

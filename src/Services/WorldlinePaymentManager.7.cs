@@ -1,0 +1,110 @@
+using System.Text.Json;
+using Microsoft.Extensions.Caching.Memory;
+using Microsoft.Extensions.Logging;
+using Nop.Core.Domain.Common;
+using Nop.Core.Domain.Customers;
+using Nop.Core.Domain.Directory;
+using Nop.Core.Domain.Localization;
+using Nop.Core.Domain.Orders;
+using Nop.Services.Catalog;
+using Nop.Services.Common;
+using Nop.Services.Customers;
+using Nop.Services.Directory;
+using Nop.Services.Localization;
+using Nop.Services.Logging;
+using Nop.Services.Messages;
+using Nop.Services.Orders;
+using Nop.Services.Payments;
+using MelveVo.Plugin.Payments.WorldlinePayment.Domain.Api;
+
+namespace MelveVo.Plugin.Payments.WorldlinePayment.Services;
+
+public partial class WorldlinePaymentManager : IWorldlinePaymentManager
+{
+    private async Task<OrderCart> BuildOrderCartAsync(
+            IList<ShoppingCartItem> cart,
+            decimal amount,
+            Currency currency,
+            Customer customer)
+    {
+        async Task<decimal> MoneyScalingAsync(decimal value) =>
+            await _currencyService.ConvertFromPrimaryStoreCurrencyAsync(value, currency);
+
+        var orderCart = new OrderCart();
+        string currencyCode = currency.CurrencyCode;
+        Language? language = await _workContext.GetWorkingLanguageAsync();
+        decimal totalProducts = 0;
+
+        // Carrito — ítems de producto
+        foreach (var item in cart)
+        {
+            var product = await _productService.GetProductByIdAsync(item.ProductId);
+            if (product == null)
+                continue;
+
+            var (subTotal, _, _, _) = await _shoppingCartService.GetSubTotalAsync(item, true);
+            var (price, _) = await _taxService.GetProductPriceAsync(product, subTotal, true, customer);
+            var productName = await _localizationService.GetLocalizedAsync(
+                product,
+                p => p.Name,
+                language?.Id ?? 0);
+
+            AddCartItem(orderCart, productName, item.Quantity, await MoneyScalingAsync(price), currencyCode, product.Sku, true);
+
+            totalProducts += price;
+        }
+
+        var (subTotalDiscount, _, _, subTotalWithoutDiscount, _, _, _, _) =
+            await _orderTotalCalculationService.GetShoppingCartSubTotalsAsync(cart);
+        var difference = subTotalWithoutDiscount - totalProducts;
+        if (difference > 0.005m)
+        {
+            AddCartItem(orderCart, "Adjustment", 1, await MoneyScalingAsync(difference), currencyCode, null, false);
+        }
+
+        if (subTotalDiscount > decimal.Zero)
+        {
+            AddCartItem(orderCart, "Subtotal discount", 1, -await MoneyScalingAsync(subTotalDiscount), currencyCode, null, false);
+        }
+
+        // Envío
+        var (shippingTotal, _, _, _) = await _orderTotalCalculationService.
+            GetShoppingCartShippingTotalsAsync(cart);
+        if (shippingTotal is > decimal.Zero)
+        {
+            orderCart.ShippingAmount = WorldlineAmountOfMoney.ToMinorUnits(await MoneyScalingAsync(shippingTotal.Value), currencyCode);
+        }
+
+        // Additional Gateway Fee
+        var fee = await _paymentService.GetAdditionalHandlingFeeAsync(cart, PluginLog.SystemName);
+        if (fee > decimal.Zero)
+        {
+            var (feeAmount, _) = await _taxService.GetPaymentMethodAdditionalFeeAsync(
+                fee, true, customer);
+            AddCartItem(orderCart, "Payment fee", 1, await MoneyScalingAsync(feeAmount), currencyCode, null, false);
+        }
+
+        var (_, orderDiscount, _, appliedGiftCards, _, redeemedRewardPointsAmount) =
+            await _orderTotalCalculationService.GetShoppingCartTotalAsync(cart, null, true);
+        if (orderDiscount > decimal.Zero)
+        {
+            AddCartItem(orderCart, "Order discount", 1, -await MoneyScalingAsync(orderDiscount), currencyCode, null, false);
+        }
+
+        // Gift Cards (usados en la orden)
+        foreach (var gc in appliedGiftCards ?? new List<AppliedGiftCard>())
+        {
+            if (gc.AmountCanBeUsed <= 0)
+                continue;
+            AddCartItem(orderCart, "Gift Card", 1, -await MoneyScalingAsync(gc.AmountCanBeUsed), currencyCode, null, false);
+        }
+
+        if (redeemedRewardPointsAmount > decimal.Zero)
+        {
+            AddCartItem(orderCart, "Reward points", 1, -await MoneyScalingAsync(redeemedRewardPointsAmount), currencyCode, null, false);
+        }
+
+        ReconcileTotal(orderCart, amount, currencyCode);
+        return orderCart;
+    }
+}
