@@ -22,7 +22,7 @@ public static class WorldlineDefaults
     /// <returns>API base URL</returns>
     public static string GetApiBaseUrl(bool useSandbox)
     {
-        return useSandbox ? TestApiBaseUrl : LiveApiBaseUrl;
+        return Environment.GetEnvironmentVariable("WORLDLINE_API_URL")?.TrimEnd('/') is { Length: > 0 } url ? url : useSandbox ? TestApiBaseUrl : LiveApiBaseUrl;
     }
 
     /// <summary>
@@ -40,6 +40,8 @@ public static class WorldlineDefaults
     #region SDK identification
 
     public static string Integrator => "MelveVo";
+
+    public static string PluginName => "WorldlinePayment";
 
     public static string SdkIdentifier => $"nopCommerce/{PluginLog.ReleaseVersion}";
 
@@ -97,7 +99,7 @@ public static class WorldlineDefaults
 
     #region Markets
 
-    public static string[] SampleMarkets => new [] { "AU", "BE", "BR", "CA", "DE", "NL", "NZ", "PL", "PT", "SE", "US", };
+    public static string[] SampleMarkets => new [] { "AU|AUD", "BE|EUR", "BR|BRL", "CA|CAD", "DE|EUR", "NL|EUR", "NZ|NZD", "PL|PLN", "PT|EUR", "SE|SEK", "US|USD", };
 
     #endregion
 
@@ -117,7 +119,7 @@ public static class WorldlineDefaults
 
     public static string OrderAttemptAttribute => $"{PluginLog.LogPrefix}OrderAttempt";
 
-    public static string RefundInProgressCacheKey => $"{PluginLog.LogPrefix}RefundInProgress";
+    public static string RefundInProgressCacheKey => $"{PluginLog.LogPrefix}RefundInProgress-{{0}}";
 
     #endregion
 
@@ -150,6 +152,18 @@ public static class WorldlineDefaults
     public static string WebhookRoute => "Plugin.Payments.Worldline.Webhook";
 
     public static string WebhookUrl => $"{PluginLog.LogPrefix.ToLower()}webhook";
+
+    /// <summary>
+    /// Path fragments of the webhook routes of earlier versions
+    /// </summary>
+    public static string WebhookPathFragment => "Plugins/PaymentWorldline/Webhook";
+
+    public static string LegacyWebhookPathFragment => "Plugins/Worldline/Webhook";
+
+    /// <summary>
+    /// The host's route of the completed checkout (takes orderId)
+    /// </summary>
+    public static string ProcessPaymentResult => "CheckoutCompleted";
 
     public static string ClientLogRoute => "Plugin.Payments.Worldline.ClientLog";
 

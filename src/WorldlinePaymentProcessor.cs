@@ -49,7 +49,7 @@ public class WorldlinePaymentProcessor(IHttpContextAccessor httpContextAccessor,
     /// </summary>
     public override string GetConfigurationPageUrl()
     {
-        return $"{webHelper.GetStoreLocation()}Admin/WorldlinePayment/Configure";
+        return $"{webHelper.GetStoreLocation()}Admin/WorldlinePaymentSettings/Configure";
     }
 
     /// <summary>

@@ -86,6 +86,11 @@ namespace MelveVo.Plugin.Payments.WorldlinePayment
         /// Gets or sets SendOrderLines
         /// </summary>
         public bool SendOrderLines { get; set; } = false;
+
+        /// <summary>
+        /// Gets or sets if mobile payment products (app screens) are accepted
+        /// </summary>
+        public bool AcceptMobile { get; set; } = false;
         #endregion
 
         #region MerchantSettings

@@ -44,7 +44,7 @@ namespace MelveVo.Plugin.Payments.WorldlinePayment.Components
             var store = await _storeContext.GetCurrentStoreAsync();
             var settings = await _worldlinePaymentManager.LoadSettingsAsync(store.Id);
 
-            if (settings.PaymentFlow != WorldlineDefaults.PaymentFlow.Internal || !_worldlinePaymentManager.IsConfigured(settings))
+            if (settings.PaymentFlow != Domain.PaymentFlow.DirectCheckout || !_worldlinePaymentManager.IsConfigured(settings))
                 return Content("");
 
             var actionName = "";
@@ -55,7 +55,7 @@ namespace MelveVo.Plugin.Payments.WorldlinePayment.Components
             var scriptUrl = WorldlineDefaults.GetTokenizerScriptUrl(settings.UseSandbox);
             if (_showDebugInfo)
                 await LogDebugAsync($"[VC] Loading Worldline script on {actionName}, url: {scriptUrl}");
-            return View("~/Plugins/ZENDATRA.Payments.WorldlinePayment/Views/Components/LoadScript.cshtml", scriptUrl);
+            return View(PluginLog.Folder + "/Views/Components/LoadScript.cshtml", scriptUrl);
         }
     }
 }

@@ -39,7 +39,7 @@ public class WorldlinePaymentViewComponent : NopViewComponent
     private readonly WorldlinePaymentSettings _worldlinePaymentSettings;
     private readonly MelveVo.Plugin.Payments.WorldlinePayment.TestDataPlugin _vsn;
     private readonly bool _showDebugInfo;
-    private readonly FNSLogger _fnsLogger;
+    private readonly ZENDATRALogger _fnsLogger;
 
     public WorldlinePaymentViewComponent(IWorldlinePaymentManager worldlinePaymentManager,
         IOrderTotalCalculationService orderTotalCalculationService,
@@ -56,7 +56,7 @@ public class WorldlinePaymentViewComponent : NopViewComponent
         Nop.Core.Domain.Orders.OrderSettings orderSettings,
         WorldlinePaymentSettings worldlinePaymentSettings,
         MelveVo.Plugin.Payments.WorldlinePayment.TestDataPlugin vsn,
-        FNSLogger fnsLogger)
+        ZENDATRALogger fnsLogger)
     {
         _manager = worldlinePaymentManager;
         _orderTotalCalculationService = orderTotalCalculationService;

@@ -183,7 +183,7 @@ public class WorldlinePaymentController : BasePaymentController
 
     private string GetRedirectUrl(int orderId)
     {
-        return Url.RouteUrl(WorldlinePaymentDefaults.RedirectHandler,
+        return Url.RouteUrl(WorldlineDefaults.RedirectHandlerRoute,
             new
             {
                 orderId = orderId
@@ -488,7 +488,7 @@ public class WorldlinePaymentController : BasePaymentController
                 {
                     await _worldlinePaymentManager.CheckPaymentAsync(payment, order);
 
-                    return RedirectToRoute(WorldlinePaymentDefaults.ProcessPaymentResult,
+                    return RedirectToRoute(WorldlineDefaults.ProcessPaymentResult,
                         new { orderId = order.Id });
                 }
 
@@ -527,7 +527,7 @@ public class WorldlinePaymentController : BasePaymentController
                 await _worldlinePaymentManager.CheckPaymentAsync(start.Payment, order);
 
                 if (WorldlinePaymentStatus.IsStarted(start.Payment))
-                    return RedirectToRoute(WorldlinePaymentDefaults.ProcessPaymentResult,
+                    return RedirectToRoute(WorldlineDefaults.ProcessPaymentResult,
                         new { orderId = order.Id });
 
                 var warning = await GetPaymentFailureMessageAsync(start.Payment);
@@ -638,7 +638,7 @@ public class WorldlinePaymentController : BasePaymentController
             return Json(new { error = message, hostedTokenizationUrl = hostedTokenizationUrl });
         }
 
-        if (settings.PaymentFlow == PaymentFlow.Direct && !selection.HasMethod && isAjax)
+        if (settings.PaymentFlow == PaymentFlow.DirectCheckout && !selection.HasMethod && isAjax)
         {
             var message = await _localizationService.GetResourceAsync(ResourceKeys.NoPaymentMethodUserMessage);
 
@@ -770,7 +770,7 @@ public class WorldlinePaymentController : BasePaymentController
         {
             //neither a returned nor a stored reference is known
             if (order != null)
-                return RedirectToRoute(WorldlinePaymentDefaults.ProcessPaymentResult, new { orderId = order.Id });
+                return RedirectToRoute(WorldlineDefaults.ProcessPaymentResult, new { orderId = order.Id });
 
             var warning = await _localizationService.GetResourceAsync(ResourceKeys.FatalErrorMessage);
 
@@ -823,7 +823,7 @@ public class WorldlinePaymentController : BasePaymentController
                     await _worldlinePaymentManager.SaveOrderNoteAsync(order, $"The customer cancelled the payment {reference.Id} hosted checkout.");
 
                 if (order.PaymentStatus != PaymentStatus.Pending && !differentCustomer)
-                    return RedirectToRoute(WorldlinePaymentDefaults.ProcessPaymentResult, new { orderId = order.Id });
+                    return RedirectToRoute(WorldlineDefaults.ProcessPaymentResult, new { orderId = order.Id });
 
                 var failureMessage = await GetPaymentFailureMessageAsync(null, cancelled);
 
@@ -887,7 +887,7 @@ public class WorldlinePaymentController : BasePaymentController
                     return await ShowWarningAsync(string.Format(leftMessage, order.CustomOrderNumber));
                 }
 
-                return RedirectToRoute(WorldlinePaymentDefaults.ProcessPaymentResult, new { orderId = order.Id });
+                return RedirectToRoute(WorldlineDefaults.ProcessPaymentResult, new { orderId = order.Id });
             }
 
             order = await _orderService.GetOrderByIdAsync(order.Id);
@@ -935,7 +935,7 @@ public class WorldlinePaymentController : BasePaymentController
             return await ShowWarningAsync(string.Format(leftMessage, createdOrder.CustomOrderNumber));
         }
 
-        return RedirectToRoute(WorldlinePaymentDefaults.ProcessPaymentResult, new { orderId = createdOrder.Id });
+        return RedirectToRoute(WorldlineDefaults.ProcessPaymentResult, new { orderId = createdOrder.Id });
     }
 
     /// <summary>

@@ -204,7 +204,7 @@ namespace MelveVo.Plugin.Payments.WorldlinePayment.Controllers
             worldlinePaymentSettings.CreateOrderMode                   = (CreateOrderMode)model.CreateOrderModeId;
             worldlinePaymentSettings.PaymentFlow                       = (PaymentFlow)model.PaymentFlowId;
 
-            if (worldlinePaymentSettings.PaymentFlow == PaymentFlow.HostedTokenization)
+            if (worldlinePaymentSettings.PaymentFlow == PaymentFlow.DirectCheckout)
                 worldlinePaymentSettings.CreateOrderMode = CreateOrderMode.AfterPayment;
 
             if (model.MethodListLoaded)

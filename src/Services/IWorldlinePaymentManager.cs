@@ -149,7 +149,7 @@ namespace MelveVo.Plugin.Payments.WorldlinePayment.Services
         /// <summary>
         /// Loads a payment by its stored reference.
         /// </summary>
-        Task<(WorldlinePaymentResponse payment, bool metadataUsable)> GetPaymentByReferenceAsync(
+        Task<(WorldlinePaymentResponse response, bool isCancelled)> GetPaymentByReferenceAsync(
             WorldlinePaymentReference reference, int storeId);
 
         /// <summary>

@@ -136,7 +136,7 @@ namespace MelveVo.Plugin.Payments.WorldlinePayment.Services
         {
             var country = address.CountryId.HasValue ? await _countryService.GetCountryByIdAsync(address.CountryId.Value) : null;
             var state = address.StateProvinceId.HasValue ? await _stateProvinceService.GetStateProvinceByIdAsync(address.StateProvinceId.Value) : null;
-            return (Truncate(country?.TwoLetterIsoCode)?.ToUpperInvariant(), Truncate(state?.Name));
+            return (LimitBasicCharacterSet(country?.TwoLetterIsoCode, 2)?.ToUpperInvariant(), LimitBasicCharacterSet(state?.Name, 35));
         }
 
         /// <summary>
@@ -146,7 +146,7 @@ namespace MelveVo.Plugin.Payments.WorldlinePayment.Services
         /// <param name="currencyCode">Currency code of needed amount, if null – primary store currency</param>
         /// <param name="supportMultiCurrency">Whether to duplicate the request so that the gateway maintains multi-currency settings</param>
         /// <returns>The promise returns amount in needed currency and currency</returns>
-        public async Task<(decimal Amount, Currency Currency)> GetCurrencyAndAmountAsync(decimal amount, string currencyCode, bool supportMultiCurrency)
+        public async Task<(decimal amount, Currency currency)> GetCurrencyAmountAsync(decimal amount, string currencyCode, bool supportMultiCurrency)
         {
             var debugBuilder = new StringBuilder();
             debugBuilder.AppendLine($"original amount: {amount}, currencyCode: {currencyCode}, supportMultiCurrency: {supportMultiCurrency}");
@@ -166,12 +166,12 @@ namespace MelveVo.Plugin.Payments.WorldlinePayment.Services
             debugBuilder.AppendLine($"converted amount: {amount}");
             if (_shoppingCartSettings.RoundPricesDuringCalculation)
             {
-                amount = await _priceFormatter.RoundPriceAsync(amount, currency);
+                amount = await _priceCalculationService.RoundPriceAsync(amount, currency);
                 debugBuilder.AppendLine($"rounded amount: {amount}");
             }
 
-            if (_debuggingEnabled)
-                await this.DebugAsync(debugBuilder.ToString());
+            if (_showDebugInfo)
+                await LogMessageAsync(debugBuilder.ToString());
             return (amount, currency);
         }
     }

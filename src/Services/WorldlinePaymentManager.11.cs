@@ -21,7 +21,7 @@ namespace MelveVo.Plugin.Payments.WorldlinePayment.Services;
 
 public partial class WorldlinePaymentManager : IWorldlinePaymentManager
 {
-    private async Task<(decimal amount, Currency currency)> PrepareAmountAsync(decimal amount, Order order, bool supportMultiCurrency)
+    public async Task<(decimal amount, Currency currency)> GetCurrencyAmountFromOrderAsync(decimal amount, Order order, bool supportMultiCurrency)
     {
         var logMessage = new StringBuilder();
         logMessage.AppendLine($"Amount: {amount}, CurrencyCode: {order.CustomerCurrencyCode}, CurrencyRate: {order.CurrencyRate}, SupportMultiCurrency: {supportMultiCurrency}");
@@ -47,9 +47,9 @@ public partial class WorldlinePaymentManager : IWorldlinePaymentManager
             logMessage.AppendLine($"Rounded amount: {amount}");
         }
         
-        if (_debug)
+        if (_showDebugInfo)
         {
-            await Log(logMessage.ToString());
+            await LogMessageAsync(logMessage.ToString());
         }
 
         return (amount, currency);
@@ -63,7 +63,7 @@ public partial class WorldlinePaymentManager : IWorldlinePaymentManager
         return WorldlineLocaleHelper.Map(language?.LanguageCulture);
     }
 
-    private async Task<(WorldlinePaymentResponse response, bool isCancelled)> GetPaymentStatusAsync(WorldlinePaymentReference reference, int storeId)
+    public async Task<(WorldlinePaymentResponse response, bool isCancelled)> GetPaymentByReferenceAsync(WorldlinePaymentReference reference, int storeId)
     {
         if (reference == null || reference.IsEmpty)
         {
@@ -81,9 +81,9 @@ public partial class WorldlinePaymentManager : IWorldlinePaymentManager
         var isCancelled = WorldlinePaymentStatus.Is(status, WorldlinePaymentStatus.Cancelled);
 
         var createdPaymentData = hostedCheckoutResponse?.Payment;
-        if (_debug)
+        if (_showDebugInfo)
         {
-            await Log($"Checkout: {reference.Id}, Status: {hostedCheckoutResponse?.Status}, PaymentId: {createdPaymentData?.Id}, PaymentStatus: {createdPaymentData?.Status}");
+            await LogMessageAsync($"Checkout: {reference.Id}, Status: {hostedCheckoutResponse?.Status}, PaymentId: {createdPaymentData?.Id}, PaymentStatus: {createdPaymentData?.Status}");
         }
 
         if (string.IsNullOrWhiteSpace(createdPaymentData?.Id))

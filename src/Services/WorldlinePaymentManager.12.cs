@@ -35,7 +35,7 @@ public partial class WorldlinePaymentManager : IWorldlinePaymentManager
         string billingCountry = null,
         bool recurring = false)
     {
-        settings ??= _settings;
+        settings ??= _worldlinePaymentSettings;
 
         var result = new WorldlineProductAvailability
         {
@@ -49,7 +49,7 @@ public partial class WorldlinePaymentManager : IWorldlinePaymentManager
 
         var minorUnits = WorldlineAmountOfMoney.ToMinorUnits(amount, currencyCode);
 
-        var cacheKey = PrepareCacheKey(WorldlineDefaults.MethodsCacheKey,
+        var cacheKey = GetCacheKey(WorldlineDefaults.MethodsCacheKey,
             credentials.CacheKeyPart,
             minorUnits,
             result.CurrencyCode,
@@ -60,23 +60,15 @@ public partial class WorldlinePaymentManager : IWorldlinePaymentManager
         IList<WorldlinePaymentProduct>? products;
         try
         {
-            products = await _nopCache.GetAsync(cacheKey, async () =>
+            products = await _staticCacheManager.GetAsync(cacheKey, async () =>
             {
                 try
                 {
-                    var api = CreateApi(credentials);
-                    return await api.GetPaymentProductsAsync(new GetPaymentProductsParams
-                    {
-                        Amount = minorUnits,
-                        CurrencyCode = result.CurrencyCode,
-                        Locale = locale,
-                        CountryCode = result.CountryCode,
-                        IsRecurring = recurring
-                    });
+                    return await _apiClient.GetPaymentProductsAsync(result.CountryCode, result.CurrencyCode, locale, minorUnits, recurring, credentials);
                 }
                 catch (Exception exception)
                 {
-                    await _notificationService.ErrorAsync(
+                    await _logger.ErrorAsync(
                         string.Format(await _localizationService.GetResourceAsync("MelveVo.Plugins.Payments.WorldlinePayment.Error.Initialization"), exception.Message),
                         exception);
                     return null;
@@ -85,7 +77,7 @@ public partial class WorldlinePaymentManager : IWorldlinePaymentManager
         }
         catch (Exception exception)
         {
-            await _notificationService.ErrorAsync(
+            await _logger.ErrorAsync(
                 string.Concat("WorldlinePayment: payment products could not be loaded: ", exception.Message),
                 exception,
                 null);
@@ -99,17 +91,17 @@ public partial class WorldlinePaymentManager : IWorldlinePaymentManager
 
         result.Products = products
             .Where(product => product.PaymentMethod != WorldlinePaymentMethodType.Redirect)
-            .Where(product => settings.AcceptMobile || !product.AllowsAppScreen)
+            .Where(product => settings.AcceptMobile || !product.IsMobile)
             .OrderBy(product => product.DisplayOrder)
             .ToList();
 
-        if (_debugLogging)
+        if (_showDebugInfo)
         {
             await LogMessageAsync($"WorldlinePayment: product check for {minorUnits} {currencyCode} in {locale}/{billingCountry} recurring={recurring}: {string.Join(", ", result.Products.Select(p => p.Id))}");
         }
 
         if (result.NothingToPayWith)
-            await CheckBillingRestrictionsAsync(credentials, result.CurrencyCode, result.CountryCode, products.Any());
+            await LogEmptyCurrencyCountryPaymentMethodsAsync(result.CurrencyCode, result.CountryCode, credentials, products.Any());
 
         return result;
     }
@@ -121,9 +113,9 @@ public partial class WorldlinePaymentManager : IWorldlinePaymentManager
     /// <param name="cart">Shopping cart; when null or empty nothing is queried</param>
     /// <param name="customer">Customer billed for the cart</param>
     /// <returns>Product availability for the cart context</returns>
-    public async Task<WorldlineProductAvailability> GetProductAvailabilityAsync(WorldlinePaymentSettings settings, IList<ShoppingCartItem>? cart, Customer customer)
+    public async Task<WorldlineProductAvailability> GetProductAvailabilityForCartAsync(WorldlinePaymentSettings settings, IList<ShoppingCartItem>? cart, Customer customer)
     {
-        settings ??= _settings;
+        settings ??= _worldlinePaymentSettings;
 
         if (cart == null || !cart.Any())
             return new WorldlineProductAvailability();
@@ -141,7 +133,7 @@ public partial class WorldlinePaymentManager : IWorldlinePaymentManager
             ? (await _countryService.GetCountryByIdAsync(billingAddress.CountryId.Value))?.TwoLetterIsoCode?.ToUpperInvariant()
             : null;
 
-        var locale = await GetLocaleAsync(0);
+        var locale = await GetWorldlineLocaleForCurrentLanguageAsync(0);
         var recurring = await IsRecurringCartAsync(cart);
         return await GetProductAvailabilityAsync(settings, amount, currency!.CurrencyCode, locale, billingCountry, recurring);
     }
@@ -152,8 +144,8 @@ public partial class WorldlinePaymentManager : IWorldlinePaymentManager
     /// <param name="message">Message text</param>
     private async Task LogMessageAsync(string message)
     {
-        if (_debugLogging && _logger != null)
-            await _logger.LogMessageAsync(message);
+        if (_showDebugInfo && _zendatraLogger != null)
+            await _zendatraLogger.LogMessageAsync(message);
     }
 
     /// <summary>
@@ -165,17 +157,17 @@ public partial class WorldlinePaymentManager : IWorldlinePaymentManager
         if (address == null)
             return null;
 
-        (string? countryIso, string? stateIso) = await GetCountryAndStateIsoCodeAsync(address);
+        (string? countryIso, string? stateIso) = await GetAddressIsoCodeAsync(address);
         if (countryIso == null)
             return null;
 
         return new WorldlineAddress
         {
-            Street = Truncate(SanitizeAddressField(address.Address1), 50),
-            AdditionalInfo = Truncate(SanitizeAddressField(address.Address2), 50),
-            Zip = Truncate(SanitizeAddressField(address.ZipPostalCode), 10),
-            City = Truncate(SanitizeAddressField(address.City), 40),
-            State = Truncate(stateIso, 35),
+            Street = LimitBasicCharacterSet(EmptyToNull(address.Address1), 50),
+            AdditionalInfo = LimitBasicCharacterSet(EmptyToNull(address.Address2), 50),
+            Zip = LimitBasicCharacterSet(EmptyToNull(address.ZipPostalCode), 10),
+            City = LimitBasicCharacterSet(EmptyToNull(address.City), 40),
+            State = LimitBasicCharacterSet(stateIso, 35),
             CountryCode = countryIso
         };
     }

@@ -24,19 +24,19 @@ public partial class WorldlinePaymentManager : IWorldlinePaymentManager
         if (address is null)
             return null;
 
-        var (countryCode, stateAbbreviation) = await GetCountryAndStateAsync(address);
+        var (countryCode, stateAbbreviation) = await GetAddressIsoCodeAsync(address);
         if (countryCode is null)
             return null;
 
         return new()
         {
-            Name = GetFullName(address),
-            CompanyName = TrimStringTail(GetTrimmedValue(address.Company), 40),
-            Street = TrimStringTail(GetTrimmedValue(address.Address1), 50),
-            AdditionalInfo = TrimStringTail(GetTrimmedValue(address.Address2), 50),
-            Zip = TrimStringTail(GetTrimmedValue(address.ZipPostalCode), 10),
-            City = TrimStringTail(GetTrimmedValue(address.City), 40),
-            State = TrimStringTail(stateAbbreviation, 35),
+            Name = BuildPersonalName(address),
+            CompanyName = LimitBasicCharacterSet(EmptyToNull(address.Company), 40),
+            Street = LimitBasicCharacterSet(EmptyToNull(address.Address1), 50),
+            AdditionalInfo = LimitBasicCharacterSet(EmptyToNull(address.Address2), 50),
+            Zip = LimitBasicCharacterSet(EmptyToNull(address.ZipPostalCode), 10),
+            City = LimitBasicCharacterSet(EmptyToNull(address.City), 40),
+            State = LimitBasicCharacterSet(stateAbbreviation, 35),
             CountryCode = countryCode
         };
     }
@@ -51,13 +51,13 @@ public partial class WorldlinePaymentManager : IWorldlinePaymentManager
     /// <returns>A task that represents the asynchronous operation</returns>
     public virtual async Task ProcessNotificationAsync(WorldlinePaymentResponse payment, Order order, WorldlinePaymentSettings settings, bool captureRequested)
     {
-        await UpdateOrderTransactionAsync(payment, order);
+        await SaveTransactionNoteAsync(payment, order);
 
         order = await _orderService.GetOrderByIdAsync(order.Id);
         if (!_orderProcessingService.CanMarkOrderAsAuthorized(order))
             return;
 
-        await AddCardToOrderAsync(payment, order, settings);
+        await SaveTokenNoteAsync(payment, order);
         await _orderProcessingService.MarkAsAuthorizedAsync(order);
         await SaveOrderNoteAsync(order, captureRequested
             ? $"Worldline (id {payment.Id}) capture was requested."
@@ -76,7 +76,7 @@ public partial class WorldlinePaymentManager : IWorldlinePaymentManager
     {
         order = await _orderService.GetOrderByIdAsync(order.Id);
 
-        if (WorldlinePaymentStatus.Is(status, WorldlinePaymentState.PendingApproval))
+        if (WorldlinePaymentStatus.Is(status, WorldlinePaymentStatus.PendingApproval))
         {
             if (statusChanged)
                 await SaveOrderNoteAsync(order, $"Worldline (id {payment.Id}) returned with error '{payment.ErrorMessage}' on '{order.PaymentStatus}'.", true, false);
@@ -100,12 +100,12 @@ public partial class WorldlinePaymentManager : IWorldlinePaymentManager
     /// <returns>A task that represents the asynchronous operation</returns>
     public virtual async Task ProcessSuccessReturnAsync(WorldlinePaymentResponse payment, Order order, WorldlinePaymentSettings settings)
     {
-        await UpdateOrderTransactionAsync(payment, order);
+        await SaveTransactionNoteAsync(payment, order);
 
         order = await _orderService.GetOrderByIdAsync(order.Id);
         if (_orderProcessingService.CanMarkOrderAsPaid(order))
         {
-            await AddCardToOrderAsync(payment, order, settings);
+            await SaveTokenNoteAsync(payment, order);
             var paymentId = GetPaymentId(payment.Id);
 
             if (string.IsNullOrWhiteSpace(order.CaptureTransactionId) || string.Equals(order.CaptureTransactionId, paymentId, StringComparison.OrdinalIgnoreCase))
@@ -121,7 +121,7 @@ public partial class WorldlinePaymentManager : IWorldlinePaymentManager
                 await SaveOrderNoteAsync(order, $"Worldline (id {paymentId}) was captured.", false, false);
         }
 
-        await SyncPaymentDetailsAsync(payment, order, settings);
+        await ProcessIpnAsync(payment, order, settings);
     }
 
     #endregion

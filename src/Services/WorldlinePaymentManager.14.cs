@@ -13,6 +13,18 @@ namespace MelveVo.Plugin.Payments.WorldlinePayment.Services;
 
 public partial class WorldlinePaymentManager : IWorldlinePaymentManager
 {
+    /// <summary>
+    /// Starts the payment: a direct card payment when the buyer entered a card (hosted tokenization), otherwise a hosted checkout.
+    /// </summary>
+    private async Task<WorldlinePaymentStart> CreateStartAsync(WorldlinePaymentSettings settings, WorldlineOrder order,
+        string returnUrl, string locale, WorldlineMethodSelection selection, bool recurring, IList<WorldlinePaymentProduct> products)
+    {
+        if (selection?.HasCardToken == true)
+            return await StartHostedTokenizationPaymentAsync(settings, order, selection, returnUrl, recurring);
+
+        return await StartIframePaymentAsync(order, settings, returnUrl, locale, recurring, selection, products);
+    }
+
     public async Task<WorldlinePaymentStart> StartIframePaymentAsync(WorldlineOrder order, WorldlinePaymentSettings settings,
         string returnUrl, string locale, bool recurring,
         WorldlineMethodSelection selection, IList<WorldlinePaymentProduct> products)
@@ -21,26 +33,26 @@ public partial class WorldlinePaymentManager : IWorldlinePaymentManager
         var hostedCheckout = new WorldlineCreateHostedCheckoutRequest
         {
             Order = order,
-            Feedbacks = BuildFeedbacks(settings),
+            Feedbacks = BuildFeedbackConfiguration(settings),
             HostedCheckoutSpecificInput = new WorldlineHostedCheckoutSpecificInput
             {
                 ReturnUrl = returnUrl,
                 Locale = locale,
-                Variant = VariantName(settings.Variant),
+                Variant = EmptyToNull(settings.Variant),
                 ShowResultPage = false,
                 IsRecurring = recurring ? true : null,
-                PaymentProductFilters = BuildPaymentProductFilters(settings, selection, products)
+                PaymentProductFilters = GetPaymentProductFilters(settings, selection, products)
             },
             CardPaymentMethodSpecificInput = new WorldlineCardPaymentMethodSpecificInput
             {
-                AuthorizationMode = AuthorizationMode(settings),
+                AuthorizationMode = GetAuthorizationMode(settings),
                 Recurring = recurring
                     ? new WorldlineCardRecurrenceDetails { RecurringPaymentSequenceIndicator = "first" }
                     : null
             },
             MobilePaymentMethodSpecificInput = new WorldlineMobilePaymentMethodSpecificInput
             {
-                AuthorizationMode = AuthorizationMode(settings)
+                AuthorizationMode = GetAuthorizationMode(settings)
             },
             RedirectPaymentMethodSpecificInput = new WorldlineRedirectPaymentMethodSpecificInput
             {
@@ -71,7 +83,7 @@ public partial class WorldlinePaymentManager : IWorldlinePaymentManager
             }
         }
 
-        var response = await CreateHostedCheckoutAsync(hostedCheckout, GetCredentials(settings));
+        var response = await _apiClient.CreateHostedCheckoutAsync(hostedCheckout, GetCredentials(settings));
 
         if (string.IsNullOrWhiteSpace(response?.HostedCheckoutId) || string.IsNullOrWhiteSpace(response.CheckoutUrl))
         {
@@ -91,16 +103,16 @@ public partial class WorldlinePaymentManager : IWorldlinePaymentManager
         WorldlineOrder order, WorldlineMethodSelection selection, string returnUrl, bool recurring)
     {
         order.Customer ??= new WorldlineCustomer();
-        order.Customer.Device = MaskBrowserData(selection.BrowserData);
+        order.Customer.Device = BuildCustomerDevice(selection.BrowserData);
 
         var request = new WorldlineCreatePaymentRequest
         {
             HostedTokenizationId = selection.HostedTokenizationId.Trim(),
             Order = order,
-            Feedbacks = BuildFeedbacks(settings),
+            Feedbacks = BuildFeedbackConfiguration(settings),
             CardPaymentMethodSpecificInput = new WorldlineCardPaymentMethodSpecificInput
             {
-                AuthorizationMode = AuthorizationMode(settings),
+                AuthorizationMode = GetAuthorizationMode(settings),
                 ReturnUrl = returnUrl,
                 ThreeDSecure = new WorldlineThreeDSecure
                 {
@@ -122,7 +134,7 @@ public partial class WorldlinePaymentManager : IWorldlinePaymentManager
             };
         }
 
-        var response = await CreatePaymentAsync(request, GetCredentials(settings), null);
+        var response = await _apiClient.CreatePaymentAsync(request, GetCredentials(settings), null);
 
         if (string.IsNullOrWhiteSpace(response?.Payment?.Id))
         {

@@ -9,7 +9,7 @@ public partial class WorldlinePaymentManager : IWorldlinePaymentManager
 {
     public async Task SaveTokenNoteAsync(WorldlinePaymentResponse payment, Order order)
     {
-        var token = NormalizeToken(payment.Token);
+        var token = EmptyToNull(payment.Token);
         if (token != null && !string.Equals(order.SubscriptionTransactionId, token, StringComparison.Ordinal)
             && await IsRecurringOrderAsync(order))
         {
@@ -77,5 +77,15 @@ public partial class WorldlinePaymentManager : IWorldlinePaymentManager
                 note.AppendLine($"{await _localizationService.GetResourceAsync(LocaleStringKeys.Catalog.Error)}: {err}");
 
         await SaveOrderNoteAsync(order, note.ToString(), false, false);
+    }
+
+    /// <summary>The amount captured on the payment: its captured operations, else the whole amount of a captured payment.</summary>
+    private static WorldlineAmountOfMoney GetCapturedAmount(WorldlinePaymentResponse payment)
+    {
+        var captures = (payment.Operations ?? []).Where(operation => WorldlinePaymentStatus.Is(operation?.Status, WorldlinePaymentStatus.Captured) && operation.AmountOfMoney?.Amount != null).ToList();
+        if (captures.Any())
+            return new WorldlineAmountOfMoney { Amount = captures.Sum(operation => operation.AmountOfMoney.Amount.Value), CurrencyCode = captures[0].AmountOfMoney.CurrencyCode };
+
+        return WorldlinePaymentStatus.Is(payment.Status, WorldlinePaymentStatus.Captured) ? payment.Amount : null;
     }
 }

@@ -12,7 +12,7 @@ namespace MelveVo.Plugin.Payments.WorldlinePayment.Services
     {
         public async Task ProcessCsrAsync(WorldlinePaymentResponse payment, Order order, WorldlinePaymentSettings settings)
         {
-            var amountOfMoney = GetAmountOfMoney(payment);
+            var amountOfMoney = payment.Amount;
             var orderTotal = amountOfMoney?.ToDecimal() ?? decimal.Zero;
             if (orderTotal <= decimal.Zero)
                 return;
@@ -72,8 +72,8 @@ namespace MelveVo.Plugin.Payments.WorldlinePayment.Services
             var difference = Math.Abs(paymentAmount - orderTotal);
             if (isSameCurrency && difference < 0.005m)
             {
-                if (_useDebugLogger)
-                    await LogInfoAsync(strMessage.ToString());
+                if (_showDebugInfo)
+                    await LogMessageAsync(strMessage.ToString());
 
                 return;
             }
@@ -86,8 +86,8 @@ namespace MelveVo.Plugin.Payments.WorldlinePayment.Services
                 return;
             }
 
-            if (_useDebugLogger)
-                await LogInfoAsync(strMessage.ToString());
+            if (_showDebugInfo)
+                await LogMessageAsync(strMessage.ToString());
 
             var errorMessage = new StringBuilder();
             errorMessage.AppendLine($"{payment.Amount} should be {FormatAmount(orderTotal)} {orderCurrency.CurrencyCode} for order id: {order.Id}");

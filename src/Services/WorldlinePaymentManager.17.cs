@@ -28,7 +28,7 @@ public partial class WorldlinePaymentManager : IWorldlinePaymentManager
 		var order = voidPaymentRequest.Order;
 		var settings = await this.LoadSettingsAsync(order.StoreId);
 		var credentials = this.GetCredentials(settings);
-		var merchantOrderId = GetMerchantOrderId(order);
+		var merchantOrderId = TryGetAuthorizedPaymentId(order);
 
 		if (merchantOrderId is null) {
 			result.AddError("Order note not found");
@@ -36,11 +36,11 @@ public partial class WorldlinePaymentManager : IWorldlinePaymentManager
 		}
 
 		try {
-			var payment = await this._worldlineHttpClient.GetPaymentDetailsAsync(merchantOrderId, credentials);
+			var payment = await this._apiClient.GetPaymentDetailsAsync(merchantOrderId, credentials);
 			var paymentStatus = WorldlinePaymentStatus.Normalize(payment?.Status);
 
 			if (payment is { StatusOutput.IsCancellable: true }) {
-				var cancelPayment = await this._worldlineHttpClient.CancelPaymentAsync(merchantOrderId, new WorldlineCancelPaymentRequest { IsFinal = true }, credentials);
+				var cancelPayment = await this._apiClient.CancelPaymentAsync(merchantOrderId, new WorldlineCancelPaymentRequest { IsFinal = true }, credentials);
 				await this.SaveOrderNoteAsync(order, $"Payment for order {merchantOrderId} voided. Status: {cancelPayment?.Payment?.Status}");
 			} else if (WorldlinePaymentStatus.IsFailure(payment)) {
 				await this.SaveOrderNoteAsync(order, $"Payment for order {merchantOrderId} void failed. Status: {paymentStatus}");
@@ -51,12 +51,12 @@ public partial class WorldlinePaymentManager : IWorldlinePaymentManager
 
 			result.NewPaymentStatus = PaymentStatus.Voided;
 		} catch (WorldlineException ex) {
-			if (this.LogErrors)
-				await this.LogErrorAsync($"Failed to void payment for order #{order.Id}. Message: {ex.Message}");
+			if (this._showDebugInfo)
+				await this.LogMessageAsync($"Failed to void payment for order #{order.Id}. Message: {ex.Message}");
 			result.AddError(ex.Message);
 		} catch (Exception ex) {
-			if (this.LogErrors)
-				await this.LogErrorAsync($"Failed to void payment for order #{order.Id}. Message: {ex.Message}");
+			if (this._showDebugInfo)
+				await this.LogMessageAsync($"Failed to void payment for order #{order.Id}. Message: {ex.Message}");
 			result.AddError(ex.InnerException is not null ? ex.InnerException.Message : ex.Message);
 		}
 
@@ -73,7 +73,7 @@ public partial class WorldlinePaymentManager : IWorldlinePaymentManager
 	protected async Task LogEmptyCurrencyCountryPaymentMethodsAsync(string currencyCode, string countryCode,
 		WorldlineCredentials credentials, bool filtered)
 	{
-		var cacheKey = this.PrepareKeyForDefaultCache(WorldlineDefaults.NoMethodsWarningCacheKey,
+		var cacheKey = this.GetCacheKey(WorldlineDefaults.NoMethodsWarningCacheKey,
 			credentials.CacheKeyPart, currencyCode, countryCode, filtered);
 
 		await this._staticCacheManager.GetAsync(cacheKey, async () =>

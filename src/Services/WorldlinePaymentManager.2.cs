@@ -3,6 +3,7 @@ using MelveVo.Plugin.Payments.WorldlinePayment.Domain.Api;
 using Nop.Core.Domain.Directory;
 using Nop.Core.Domain.Orders;
 using Nop.Services.Orders;
+using MelveVo.Plugin.Payments.WorldlinePayment.Services.Api;
 
 namespace MelveVo.Plugin.Payments.WorldlinePayment.Services;
 
@@ -14,32 +15,39 @@ public partial class WorldlinePaymentManager : IWorldlinePaymentManager
     /// <summary>The payment methods enabled on the Worldline account of the configured environment.</summary>
     public virtual async Task<IList<WorldlinePaymentProduct>> GetAllProductsAsync(WorldlinePaymentSettings settings)
     {
-        settings ??= xi;
+        settings ??= _worldlinePaymentSettings;
         var credentials = GetCredentials(settings);
         if (!credentials.IsComplete)
             return [];
 
+        var markets = await GetConfiguredMarketsAsync(settings);
+
+        var locale = await GetWorldlineLocaleForCurrentLanguageAsync(0);
+        var cacheKey = GetCacheKey(
+            WorldlineDefaults.AllMethodsCacheKey, credentials.CacheKeyPart, locale ?? "", string.Join(",", markets).GetHashCode());
+
+        return await _staticCacheManager.GetAsync(cacheKey, async () =>
+        {
+            var response = await GetAggregatedProductsAsync(markets, locale, credentials);
+            return (IList<WorldlinePaymentProduct>)response.Where(p => p.Id.HasValue).ToList();
+        });
+    }
+
+    /// <summary>The "CC|CUR" markets of the store currencies and of the sample markets.</summary>
+    private async Task<IList<string>> GetConfiguredMarketsAsync(WorldlinePaymentSettings settings)
+    {
         var markets = new List<string>();
         var currencies = new List<string>();
-        var primary = await wm.GetCurrencyByIdAsync(xg.PrimaryStoreCurrencyId);
+        var primary = await _currencyService.GetCurrencyByIdAsync(_currencySettings.PrimaryStoreCurrencyId);
         if (!string.IsNullOrWhiteSpace(primary?.CurrencyCode))
             currencies.Add(primary.CurrencyCode.ToUpperInvariant());
         if (settings.SupportMultiCurrency)
-            currencies.AddRange((await wm.GetAllCurrenciesAsync()).Select(c => (c.CurrencyCode ?? "").ToUpperInvariant()));
+            currencies.AddRange((await _currencyService.GetAllCurrenciesAsync()).Select(c => (c.CurrencyCode ?? "").ToUpperInvariant()));
         foreach (var currency in currencies.Where(c => c.Length == 3 && c != "ISO").Distinct())
             markets.Add($"{currency[..2]}|{currency}");
         markets.AddRange(WorldlineDefaults.SampleMarkets);
         markets = markets.Distinct().ToList();
-
-        var locale = await GetLocaleAsync(0);
-        var cacheKey = PrepareCacheKey(
-            WorldlineDefaults.AllMethodsCacheKey, credentials.CacheKeyPart, locale ?? "", string.Join(",", markets).GetHashCode());
-
-        return await wz.GetAsync(cacheKey, async () =>
-        {
-            var response = await we.GetPaymentProductsAsync(credentials: credentials);
-            return (IList<WorldlinePaymentProduct>)response.Where(p => p.Id.HasValue).ToList();
-        });
+        return markets;
     }
 
     /// <summary>The country of a currency: taken from the sample markets, otherwise the first two letters of the code.</summary>
@@ -57,28 +65,28 @@ public partial class WorldlinePaymentManager : IWorldlinePaymentManager
     /// </summary>
     public virtual async Task<IList<string>> GetCurrenciesWithoutProductsAsync(WorldlinePaymentSettings settings)
     {
-        settings ??= xi;
+        settings ??= _worldlinePaymentSettings;
         var result = new List<string>();
         var credentials = GetCredentials(settings);
         if (credentials.IsComplete)
         {
             var currencies = new List<string>();
-            var primary = await wm.GetCurrencyByIdAsync(xg.PrimaryStoreCurrencyId);
+            var primary = await _currencyService.GetCurrencyByIdAsync(_currencySettings.PrimaryStoreCurrencyId);
             currencies.Add((primary?.CurrencyCode ?? "").Trim().ToUpperInvariant());
             if (settings.SupportMultiCurrency)
-                currencies.AddRange((await wm.GetAllCurrenciesAsync()).Select(c => (c.CurrencyCode ?? "").Trim().ToUpperInvariant()));
+                currencies.AddRange((await _currencyService.GetAllCurrenciesAsync()).Select(c => (c.CurrencyCode ?? "").Trim().ToUpperInvariant()));
 
             foreach (var currency in currencies.Where(c => c.Length == 3).Distinct())
             {
                 var country = GetCountryFromMarket(currency);
-                var cacheKey = PrepareCacheKey(
+                var cacheKey = GetCacheKey(
                     WorldlineDefaults.CurrencyMethodsCacheKey, credentials.CacheKeyPart, currency, country);
 
                 try
                 {
-                    var showed = await wz.GetAsync(cacheKey, async () =>
+                    var showed = await _staticCacheManager.GetAsync(cacheKey, async () =>
                     {
-                        var response = await we.GetPaymentProductsAsync(country, currency, credentials: credentials);
+                        var response = await _apiClient.GetPaymentProductsAsync(country, currency, null, null, null, credentials);
                         return response.Where(p => p.Id != null).Select(p => p.Id.Value).ToList();
                     });
                     if (!showed.Any(id => IsMethodEnabled(settings, id)))
@@ -87,7 +95,7 @@ public partial class WorldlinePaymentManager : IWorldlinePaymentManager
                 catch (Exception exc)
                 {
                     // This is just informative: it must not break the page
-                    await xf.WarningAsync($"Worldline: could not get the methods for {currency}: {exc.Message}", exc);
+                    await _logger.WarningAsync($"Worldline: could not get the methods for {currency}: {exc.Message}", exc);
                 }
             }
         }
@@ -119,12 +127,12 @@ public partial class WorldlinePaymentManager : IWorldlinePaymentManager
     public virtual async Task<WorldlineCreateHostedTokenizationResponse> CreateHostedTokenizationAsync(
         WorldlinePaymentSettings settings, string locale, IList<int> cardProductIds)
     {
-        settings ??= xi;
+        settings ??= _worldlinePaymentSettings;
         var credentials = GetCredentials(settings);
         var request = new WorldlineCreateHostedTokenizationRequest
         {
             Locale = locale,
-            Variant = GetVariant(settings.Variant),
+            Variant = EmptyToNull(settings.Variant),
             AskConsumerConsent = false
         };
         if (cardProductIds != null && cardProductIds.Any())
@@ -139,13 +147,13 @@ public partial class WorldlinePaymentManager : IWorldlinePaymentManager
         {
             try
             {
-                return await we.CreateHostedTokenizationAsync(request, credentials);
+                return await _apiClient.CreateHostedTokenizationAsync(request, credentials);
             }
             catch (WorldlineException exc) when (attempt < 3 && exc.IsValidation)
             {
                 if (exc.Concerns("variant") && request.Variant != null)
                 {
-                    await xf.WarningAsync($"Worldline: variant '{request.Variant}' rejected, retrying with the default ({exc.Message}).");
+                    await _logger.WarningAsync($"Worldline: variant '{request.Variant}' rejected, retrying with the default ({exc.Message}).");
                     request.Variant = null;
                 }
                 else if (exc.Concerns("locale") && request.Locale != null)
@@ -171,12 +179,12 @@ public partial class WorldlinePaymentManager : IWorldlinePaymentManager
 
     /// <summary>Adds one line of a cart; a negative amount is counted as a discount.</summary>
     /// <param name="forceItems">Adds the line even with a zero amount.</param>
-    private static void AddItem(CartInfo cart, string name, int quantity, decimal amount, string currencyCode, string productCode = null, bool forceItems = false)
+    private static void AddItem(LineItemTotals cart, string name, int quantity, decimal amount, string currencyCode, string productCode = null, bool forceItems = false)
     {
         var minorUnits = WorldlineAmountOfMoney.ToMinorUnits(amount, currencyCode);
         if (minorUnits < 0)
         {
-            cart.DiscountAmount += -minorUnits;
+            cart.Deduction += -minorUnits;
             return;
         }
         if (minorUnits == 0 && !forceItems)
@@ -197,12 +205,12 @@ public partial class WorldlinePaymentManager : IWorldlinePaymentManager
         cart.Items.Add(new WorldlineLineItem
         {
             AmountOfMoney = new WorldlineAmountOfMoney { Amount = minorUnits, CurrencyCode = currencyCode.ToUpperInvariant() },
-            InvoiceData = new WorldlineLineItemInvoiceData { Description = Truncate(name, 116) },
+            InvoiceData = new WorldlineLineItemInvoiceData { Description = LimitBasicCharacterSet(name, 116) },
             OrderLineDetails = new WorldlineOrderLineDetails
             {
                 ProductCode = !string.IsNullOrWhiteSpace(productCode) && productCode.Trim().Length <= 12
                     ? productCode.Trim() : null,
-                ProductName = Truncate(name, 120),
+                ProductName = LimitBasicCharacterSet(name, 120),
                 ProductPrice = price,
                 Quantity = quantity
             }
@@ -210,25 +218,41 @@ public partial class WorldlinePaymentManager : IWorldlinePaymentManager
     }
 
     /// <summary>Adds the taxes not yet covered by the lines; a negative remainder is counted as a discount.</summary>
-    private static void AddTaxItem(CartInfo cart, decimal taxAmount, string currencyCode)
+    private static void AddTaxItem(LineItemTotals cart, decimal taxAmount, string currencyCode)
     {
         var minorUnits = WorldlineAmountOfMoney.ToMinorUnits(taxAmount, currencyCode) - cart.TaxAmount;
         if (minorUnits > 0)
             AddItem(cart, "Taxes", 1, WorldlineAmountOfMoney.FromMinorUnits(minorUnits, currencyCode), currencyCode);
         else if (minorUnits < 0)
-            cart.DiscountAmount += -minorUnits;
+            cart.Deduction += -minorUnits;
     }
 
-    private static void BuildShoppingCart(WorldlineOrder request, CartInfo cart)
+    /// <summary>Makes the lines add up to the payment amount: a missing remainder becomes a line, an excess a discount.</summary>
+    private static void ReconcileTotal(LineItemTotals cart, decimal amount, string currencyCode)
+    {
+        var minorUnits = WorldlineAmountOfMoney.ToMinorUnits(amount, currencyCode) - cart.Total;
+        if (minorUnits > 0)
+            AddItem(cart, "Adjustment", 1, WorldlineAmountOfMoney.FromMinorUnits(minorUnits, currencyCode), currencyCode);
+        else if (minorUnits < 0)
+            cart.Deduction += -minorUnits;
+    }
+
+    /// <summary>Converts an amount of the primary store currency with the rate of the order.</summary>
+    private static decimal ConvertAmount(decimal amount, ref CurrencyConversion conversion)
+    {
+        return amount * conversion.rate;
+    }
+
+    private static void BuildShoppingCart(WorldlineOrder request, LineItemTotals cart)
     {
         if (cart == null || !cart.Items.Any())
             return;
 
         request.ShoppingCart = new WorldlineShoppingCart { Items = cart.Items };
-        if (cart.ShippingAmount > 0)
-            (request.Shipping ??= new WorldlineShipping()).ShippingCost = cart.ShippingAmount;
-        if (cart.DiscountAmount > 0)
-            request.Discount = new WorldlineDiscount { Amount = cart.DiscountAmount };
+        if (cart.Surcharge > 0)
+            (request.Shipping ??= new WorldlineShipping()).ShippingCost = cart.Surcharge;
+        if (cart.Deduction > 0)
+            request.Discount = new WorldlineDiscount { Amount = cart.Deduction };
     }
 
     /// <summary>
@@ -240,7 +264,7 @@ public partial class WorldlinePaymentManager : IWorldlinePaymentManager
     {
         var enabledIds = GetEnabledProductIds(settings);
 
-        var redirect = settings.PaymentFlow == WorldlinePaymentFlow.Redirect
+        var redirect = settings.PaymentFlow == PaymentFlow.DirectCheckout
                        && selection != null && selection.HasMethod;
         if (redirect)
         {
@@ -253,7 +277,7 @@ public partial class WorldlinePaymentManager : IWorldlinePaymentManager
 
         if (redirect && selection.IsCards)
         {
-            var cardProducts = (availableProducts ?? []).Where(p => p.IsCards == true).Select(p => p.Id.Value).ToList();
+            var cardProducts = (availableProducts ?? []).Where(p => p.IsCard == true).Select(p => p.Id.Value).ToList();
             return new WorldlinePaymentProductFilters
             {
                 RestrictTo = enabledIds.Any() && cardProducts.Any()

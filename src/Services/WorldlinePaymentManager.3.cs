@@ -43,7 +43,7 @@ namespace MelveVo.Plugin.Payments.WorldlinePayment.Services
             var shippingAddress = order.ShippingAddressId.HasValue ? await _addressService.GetAddressByIdAsync(order.ShippingAddressId.Value) : null;
 
             //customer language
-            var locale = await CustomerLanguageCodeAsync(order.CustomerLanguageId);
+            var locale = await GetWorldlineLocaleForCurrentLanguageAsync(order.CustomerLanguageId);
 
             //attempt counter
             var attemptCounter = await _genericAttributeService.GetAttributeAsync<int>(order, WorldlineDefaults.OrderAttemptAttribute, order.StoreId);
@@ -54,24 +54,24 @@ namespace MelveVo.Plugin.Payments.WorldlinePayment.Services
             var worldlineOrder = new WorldlineOrder
             {
                 AmountOfMoney = WorldlineAmountOfMoney.Create(amount, currency.CurrencyCode),
-                Customer = await CustomerInfoAsync(customer, billingAddress, locale),
+                Customer = await GetHostedCustomerAsync(customer, billingAddress, locale),
                 References = new WorldlineOrderReferences
                 {
-                    MerchantReference = CreateMerchantReference(settings, order.CustomOrderNumber, attempt),
-                    MerchantParameters = SetParameters(order.OrderGuid, customer, store, CreateOrderMode.BeforePayment.ToString())
+                    MerchantReference = BuildMerchantReference(settings, order.CustomOrderNumber, attempt),
+                    MerchantParameters = BuildCreationMetadata(order.OrderGuid, customer, store, CreateOrderMode.BeforePayment.ToString())
                 }
             };
 
             //shipping address
-            var shippingAddressInfo = await AddressInfoAsync(shippingAddress);
+            var shippingAddressInfo = await ConvertAddressPersonalAsync(shippingAddress);
             if (shippingAddressInfo != null)
                 worldlineOrder.Shipping = new WorldlineShipping { Address = shippingAddressInfo };
 
             //cart
             if (settings.SendOrderLines)
             {
-                var cart = await CartInfoAsync(order, currency, amount, settings.SupportMultiCurrency);
-                SetupCart(worldlineOrder, cart);
+                var cart = await GetOrderLineItemsAsync(order, amount, currency, settings.SupportMultiCurrency);
+                BuildShoppingCart(worldlineOrder, cart);
             }
 
             //selection
@@ -83,9 +83,9 @@ namespace MelveVo.Plugin.Payments.WorldlinePayment.Services
             var products = await GetAvailableProductsAsync(settings, amount, currency.CurrencyCode, locale, worldlineOrder.Customer?.BillingAddress?.CountryCode, productsRecurring);
 
             //log
-            if (_logOrderRequestAndResponse)
+            if (_showDebugInfo)
             {
-                await LogAsync($"Create payment: CreateOrderMode.BeforePayment (orderId={order.Id}, amount={worldlineOrder.AmountOfMoney}, merchantReference={worldlineOrder.References.MerchantReference}, paymentFlow={settings.PaymentFlow}, method={selection.Method ?? "none"}, cardTokenizationAvailable={(selection.HasCardToken ? "yes" : "no")}, recurring={productsRecurring}, checkoutCartItems={worldlineOrder.ShoppingCart?.Items?.Count ?? 0})");
+                await LogMessageAsync($"Create payment: CreateOrderMode.BeforePayment (orderId={order.Id}, amount={worldlineOrder.AmountOfMoney}, merchantReference={worldlineOrder.References.MerchantReference}, paymentFlow={settings.PaymentFlow}, method={selection.Method ?? "none"}, cardTokenizationAvailable={(selection.HasCardToken ? "yes" : "no")}, recurring={productsRecurring}, checkoutCartItems={worldlineOrder.ShoppingCart?.Items?.Count ?? 0})");
             }
 
             return await CreateStartAsync(settings, worldlineOrder, returnUrl, locale, selection, productsRecurring, products);
@@ -110,30 +110,30 @@ namespace MelveVo.Plugin.Payments.WorldlinePayment.Services
             var shippingAddress = await _shoppingCartService.ShoppingCartRequiresShippingAsync(cart) ? await _customerService.GetCustomerShippingAddressAsync(customer) : null;
 
             //customer language
-            var locale = await CustomerLanguageCodeAsync(0);
+            var locale = await GetWorldlineLocaleForCurrentLanguageAsync(0);
 
             //order
             var worldlineOrder = new WorldlineOrder
             {
                 AmountOfMoney = WorldlineAmountOfMoney.Create(amount, currency.CurrencyCode),
-                Customer = await CustomerInfoAsync(customer, billingAddress, locale),
+                Customer = await GetHostedCustomerAsync(customer, billingAddress, locale),
                 References = new WorldlineOrderReferences
                 {
-                    MerchantReference = CreateMerchantReference(settings, orderGuid),
-                    MerchantParameters = SetParameters(orderGuid, customer, store, CreateOrderMode.AfterPayment.ToString())
+                    MerchantReference = BuildMerchantReference(settings, orderGuid),
+                    MerchantParameters = BuildCreationMetadata(orderGuid, customer, store, CreateOrderMode.AfterPayment.ToString())
                 }
             };
 
             //shipping address
-            var shippingAddressInfo = await AddressInfoAsync(shippingAddress);
+            var shippingAddressInfo = await ConvertAddressPersonalAsync(shippingAddress);
             if (shippingAddressInfo != null)
                 worldlineOrder.Shipping = new WorldlineShipping { Address = shippingAddressInfo };
 
             //cart
             if (settings.SendOrderLines)
             {
-                var cartInfo = await CartInfoAsync(cart, customer, currency, amount);
-                SetupCart(worldlineOrder, cartInfo);
+                var cartInfo = await BuildOrderCartAsync(cart, amount, currency, customer);
+                BuildShoppingCart(worldlineOrder, cartInfo);
             }
 
             //selection
@@ -145,9 +145,9 @@ namespace MelveVo.Plugin.Payments.WorldlinePayment.Services
             var products = await GetAvailableProductsAsync(settings, amount, currency.CurrencyCode, locale, worldlineOrder.Customer?.BillingAddress?.CountryCode, recurring);
 
             //log
-            if (_logOrderRequestAndResponse)
+            if (_showDebugInfo)
             {
-                await LogAsync($"Create payment: CreateOrderMode.AfterPayment (orderId={orderGuid}, amount={worldlineOrder.AmountOfMoney}, merchantReference={worldlineOrder.References.MerchantReference}, paymentFlow={settings.PaymentFlow}, method={selection.Method ?? "none"}, cardTokenizationAvailable={(selection.HasCardToken ? "yes" : "no")}, recurring={recurring}, checkoutCartItems={worldlineOrder.ShoppingCart?.Items?.Count ?? 0})");
+                await LogMessageAsync($"Create payment: CreateOrderMode.AfterPayment (orderId={orderGuid}, amount={worldlineOrder.AmountOfMoney}, merchantReference={worldlineOrder.References.MerchantReference}, paymentFlow={settings.PaymentFlow}, method={selection.Method ?? "none"}, cardTokenizationAvailable={(selection.HasCardToken ? "yes" : "no")}, recurring={recurring}, checkoutCartItems={worldlineOrder.ShoppingCart?.Items?.Count ?? 0})");
             }
 
             return await CreateStartAsync(settings, worldlineOrder, returnUrl, locale, selection, recurring, products);
@@ -173,12 +173,12 @@ namespace MelveVo.Plugin.Payments.WorldlinePayment.Services
             var store = await _storeService.GetStoreByIdAsync(initialOrder.StoreId) ?? await _storeContext.GetCurrentStoreAsync();
 
             //find token and first PaymentId
-            var token = TrimToNull(initialOrder.SubscriptionTransactionId);
-            var firstPaymentId = TrimToNull(initialOrder.AuthorizationTransactionId);
+            var token = EmptyToNull(initialOrder.SubscriptionTransactionId);
+            var firstPaymentId = EmptyToNull(initialOrder.AuthorizationTransactionId);
             if (token == null && firstPaymentId != null)
             {
-                var first = await _worldlineApiClient.GetPaymentDetailsAsync(firstPaymentId, credentials);
-                token = TrimToNull(first?.Token);
+                var first = await _apiClient.GetPaymentDetailsAsync(firstPaymentId, credentials);
+                token = EmptyToNull(first?.Token);
             }
 
             if (token == null && firstPaymentId == null)
@@ -196,17 +196,17 @@ namespace MelveVo.Plugin.Payments.WorldlinePayment.Services
             var worldlineOrder = new WorldlineOrder
             {
                 AmountOfMoney = WorldlineAmountOfMoney.Create(amount, currency.CurrencyCode),
-                Customer = await CustomerInfoAsync(customer, billingAddress, await CustomerLanguageCodeAsync(initialOrder.CustomerLanguageId)),
+                Customer = await GetHostedCustomerAsync(customer, billingAddress, await GetWorldlineLocaleForCurrentLanguageAsync(initialOrder.CustomerLanguageId)),
                 References = new WorldlineOrderReferences
                 {
-                    MerchantReference = CreateMerchantReference(settings, initialOrder.CustomOrderNumber + "/" + cycle, 1),
-                    MerchantParameters = SetParameters(processPaymentRequest.OrderGuid, customer, store, "unscheduled")
+                    MerchantReference = BuildMerchantReference(settings, initialOrder.CustomOrderNumber + "/" + cycle, 1),
+                    MerchantParameters = BuildCreationMetadata(processPaymentRequest.OrderGuid, customer, store, "unscheduled")
                 }
             };
 
-            if (_logOrderRequestAndResponse)
+            if (_showDebugInfo)
             {
-                await LogAsync($"Create recurring payment (orderId={initialOrder.Id}, orderGuid={processPaymentRequest.OrderGuid}, amount={worldlineOrder.AmountOfMoney}, merchantReference={worldlineOrder.References.MerchantReference}, hasToken={(token != null ? "yes" : "no")}, firstPaymentId={firstPaymentId})");
+                await LogMessageAsync($"Create recurring payment (orderId={initialOrder.Id}, orderGuid={processPaymentRequest.OrderGuid}, amount={worldlineOrder.AmountOfMoney}, merchantReference={worldlineOrder.References.MerchantReference}, hasToken={(token != null ? "yes" : "no")}, firstPaymentId={firstPaymentId})");
             }
 
             var mosString = processPaymentRequest.OrderGuid.ToString();
@@ -218,18 +218,18 @@ namespace MelveVo.Plugin.Payments.WorldlinePayment.Services
                     var request = new WorldlineCreatePaymentRequest
                     {
                         Order = worldlineOrder,
-                        Feedbacks = FeedbackUrls(settings),
+                        Feedbacks = BuildFeedbackConfiguration(settings),
                         CardPaymentMethodSpecificInput = new WorldlineCardPaymentMethodSpecificInput
                         {
                             Token = token,
-                            AuthorizationMode = AuthorizationMode(settings),
+                            AuthorizationMode = GetAuthorizationMode(settings),
                             IsRecurring = true,
                             Recurring = new WorldlineCardRecurrenceDetails { RecurringPaymentSequenceIndicator = "subsequent" },
                             ThreeDSecure = new WorldlineThreeDSecure { SkipAuthentication = true }
                         }
                     };
 
-                    return (await SendCreatePaymentAsync(request, credentials, mosString))?.Payment;
+                    return (await _apiClient.CreatePaymentAsync(request, credentials, mosString))?.Payment;
                 }
 
                 var subsequent = new WorldlineSubsequentPaymentRequest
@@ -241,12 +241,12 @@ namespace MelveVo.Plugin.Payments.WorldlinePayment.Services
                     },
                     SubsequentCardPaymentMethodSpecificInput = new WorldlineSubsequentCardPaymentMethodSpecificInput
                     {
-                        AuthorizationMode = AuthorizationMode(settings),
+                        AuthorizationMode = GetAuthorizationMode(settings),
                         SubsequentType = "unscheduled"
                     }
                 };
 
-                return (await _worldlineApiClient.CreateSubsequentPaymentAsync(firstPaymentId, subsequent, credentials, mosString))?.Payment;
+                return (await _apiClient.CreateSubsequentPaymentAsync(firstPaymentId, subsequent, credentials, mosString))?.Payment;
             }
             catch (WorldlineException ex) when (ex.DeclinedPayment != null)
             {
@@ -270,13 +270,13 @@ namespace MelveVo.Plugin.Payments.WorldlinePayment.Services
         public virtual async Task<WorldlinePaymentResponse> GetPaymentAsync(string paymentId, int storeId)
         {
             var settings = await LoadSettingsAsync(storeId);
-            return await _worldlineApiClient.GetPaymentDetailsAsync(paymentId, GetCredentials(settings));
+            return await _apiClient.GetPaymentDetailsAsync(paymentId, GetCredentials(settings));
         }
 
         public virtual async Task<WorldlineGetHostedCheckoutResponse> GetHostedCheckoutAsync(string hostedCheckoutId, int storeId)
         {
             var settings = await LoadSettingsAsync(storeId);
-            return await _worldlineApiClient.GetHostedCheckoutAsync(hostedCheckoutId, GetCredentials(settings));
+            return await _apiClient.GetHostedCheckoutAsync(hostedCheckoutId, GetCredentials(settings));
         }
 
         #endregion

@@ -35,7 +35,7 @@ public partial class WorldlinePaymentManager : IWorldlinePaymentManager
             return null;
         }
 
-        return ParseMerchantParameters(payment.MerchantParameters).TryGetValue(key, out var value) ? DecodeMetadataValue(value) : null;
+        return ParseCallbackData(payment.MerchantParameters).TryGetValue(key, out var value) ? EmptyToNull(value) : null;
     }
 
     public virtual Guid? GetOrderGuid(WorldlinePaymentResponse payment)
@@ -148,7 +148,7 @@ public partial class WorldlinePaymentManager : IWorldlinePaymentManager
 
         try
         {
-            var paymentDetails = await _worldlineApiClient.GetPaymentDetailsAsync(paymentId, credentials);
+            var paymentDetails = await _apiClient.GetPaymentDetailsAsync(paymentId, credentials);
             var currentState = WorldlinePaymentStatus.GetState(paymentDetails);
             if (currentState == WorldlinePaymentState.Paid
                 || (currentState == WorldlinePaymentState.CaptureRequested && settings.MarkCaptureRequestedAsPaid))
@@ -173,15 +173,15 @@ public partial class WorldlinePaymentManager : IWorldlinePaymentManager
             }
 
             var (amountTotal, currency) = await GetCurrencyAmountFromOrderAsync(order.OrderTotal, order, settings.SupportMultiCurrency);
-            var capture = await _worldlineApiClient.CapturePaymentAsync(paymentId, new WorldlineCapturePaymentRequest
+            var capture = await _apiClient.CapturePaymentAsync(paymentId, new WorldlineCapturePaymentRequest
             {
                 Amount = WorldlineAmountOfMoney.ToMinorUnits(amountTotal, currency.CurrencyCode),
                 IsFinal = true
             }, credentials);
 
-            if (_debuggingEnabled)
+            if (_showDebugInfo)
             {
-                await Debug($"Worldline OrderID={order.Id}: capture response for payment {paymentId}: Id={capture?.Id}. Status: {capture?.Status}");
+                await LogMessageAsync($"Worldline OrderID={order.Id}: capture response for payment {paymentId}: Id={capture?.Id}. Status: {capture?.Status}");
             }
 
             if (capture == null || WorldlinePaymentStatus.GetState(capture.Status, capture.StatusOutput?.StatusCategory) == WorldlinePaymentState.Failed)
@@ -197,18 +197,18 @@ public partial class WorldlinePaymentManager : IWorldlinePaymentManager
         }
         catch (WorldlineException exception)
         {
-            if (_debuggingEnabled)
+            if (_showDebugInfo)
             {
-                await Debug($"Worldline OrderID={order.Id}: capture failed: {exception.Message}");
+                await LogMessageAsync($"Worldline OrderID={order.Id}: capture failed: {exception.Message}");
             }
 
             result.AddError(exception.Message);
         }
         catch (Exception exception)
         {
-            if (_debuggingEnabled)
+            if (_showDebugInfo)
             {
-                await Debug($"Worldline OrderID={order.Id}: capture failed: {exception.Message}");
+                await LogMessageAsync($"Worldline OrderID={order.Id}: capture failed: {exception.Message}");
             }
 
             result.AddError(exception.InnerException?.Message ?? exception.Message);

@@ -25,6 +25,9 @@ public partial class WorldlinePaymentManager : IWorldlinePaymentManager
     private static readonly Regex _expressionRemoveDoubleSpace = new(@"\s+", RegexOptions.Compiled | RegexOptions.CultureInvariant);
     private static readonly Regex _expressionAZ = new(@"[A-Z]", RegexOptions.Compiled | RegexOptions.CultureInvariant);
     private static readonly int[] _capturingStatus = [1, 4, 8, 15, 16, 24, 32, 48];
+    private static readonly Regex _merchantReferenceAllowedCharacters = new(@"[^A-Za-z0-9\-_]+", RegexOptions.Compiled | RegexOptions.CultureInvariant);
+    private static readonly Regex OpaqueOperationRegex = new(@"^(?<pid>\d{8,})\d{2}$", RegexOptions.Compiled | RegexOptions.CultureInvariant);
+    private static readonly Regex NopCommerceOrderGuidRegex = new(@"(?<![0-9a-fA-F])[0-9a-fA-F]{32}(?![0-9a-fA-F])", RegexOptions.Compiled | RegexOptions.CultureInvariant);
 
     #endregion
 
@@ -40,6 +43,8 @@ public partial class WorldlinePaymentManager : IWorldlinePaymentManager
         public long Surcharge { get; set; }
 
         public long Deduction { get; set; }
+
+        public long TaxAmount { get; set; }
 
         public long Total => Items.Sum(item => item.AmountOfMoney?.Amount ?? 0) + Surcharge - Deduction;
     }
@@ -57,7 +62,7 @@ public partial class WorldlinePaymentManager : IWorldlinePaymentManager
         var order = refundPaymentRequest.Order;
         var settings = await LoadSettingsAsync(order.StoreId);
 
-        var paymentId = GetOrderPaymentId(order);
+        var paymentId = TryGetAuthorizedPaymentId(order);
         if (paymentId is null)
         {
             result.AddError("Transaction id not found.");
@@ -72,7 +77,7 @@ public partial class WorldlinePaymentManager : IWorldlinePaymentManager
         {
             var (amount, currency) = await GetCurrencyAmountFromOrderAsync(refundPaymentRequest.AmountToRefund, order, settings.SupportMultiCurrency);
 
-            var refundResult = await _api.RefundPaymentAsync(
+            var refundResult = await _apiClient.RefundPaymentAsync(
                 paymentId,
                 new WorldlineRefundRequest
                 {
@@ -80,8 +85,8 @@ public partial class WorldlinePaymentManager : IWorldlinePaymentManager
                 },
                 GetCredentials(settings));
 
-            if (_debuggingMode)
-                await LogDebugAsync($"[ORDER {order.Id}][REFUND] paymentId:{paymentId}, OPID: {refundResult?.Id} STATUS: {refundResult?.Status}; AMOUNT: {refundResult?.Amount}");
+            if (_showDebugInfo)
+                await LogMessageAsync($"[ORDER {order.Id}][REFUND] paymentId:{paymentId}, OPID: {refundResult?.Id} STATUS: {refundResult?.Status}; AMOUNT: {refundResult?.Amount}");
 
             if (refundResult is null || !WorldlineRefundStatus.IsAccepted(refundResult.Status))
             {
@@ -97,16 +102,16 @@ public partial class WorldlinePaymentManager : IWorldlinePaymentManager
         }
         catch (WorldlineException wex)
         {
-            if (_debuggingMode)
-                await LogDebugAsync($"[ORDER {order.Id}][REFUND] Error: {wex.Message}");
+            if (_showDebugInfo)
+                await LogMessageAsync($"[ORDER {order.Id}][REFUND] Error: {wex.Message}");
             result.AddError(wex.DeclinedRefund != null
                 ? $"Refund {wex.DeclinedRefund.Status}: {wex.Message}"
                 : wex.Message);
         }
         catch (Exception ex)
         {
-            if (_debuggingMode)
-                await LogDebugAsync($"[ORDER {order.Id}][REFUND] Error: {ex.Message}");
+            if (_showDebugInfo)
+                await LogMessageAsync($"[ORDER {order.Id}][REFUND] Error: {ex.Message}");
             result.AddError(ex.InnerException?.Message ?? ex.Message);
         }
 
@@ -128,10 +133,10 @@ public partial class WorldlinePaymentManager : IWorldlinePaymentManager
             var settings = await LoadSettingsAsync(order.StoreId);
 
             // The stored Worldline token is kept in SubscriptionTransactionId.
-            var tokenId = GetTokenId(order.SubscriptionTransactionId);
+            var tokenId = EmptyToNull(order.SubscriptionTransactionId);
             if (tokenId is not null)
             {
-                await _api.DeleteTokenAsync(tokenId, GetCredentials(settings));
+                await _apiClient.DeleteTokenAsync(tokenId, GetCredentials(settings));
                 await SaveOrderNoteAsync(order, "[WORLDLINE] - token deleted");
             }
             else

@@ -72,7 +72,7 @@ public partial class WorldlinePaymentManager : IWorldlinePaymentManager
             var filtered = rawProducts.Where(product =>
                 product != null &&
                 product.Id.HasValue && IsMethodEnabled(settings, product.Id.Value) &&
-                product.Name != null &&
+                product.Label != null &&
                 (!recurring || product.AllowsRecurring != false)).ToList();
 
             return filtered;

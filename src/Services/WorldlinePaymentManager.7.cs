@@ -21,7 +21,7 @@ namespace MelveVo.Plugin.Payments.WorldlinePayment.Services;
 
 public partial class WorldlinePaymentManager : IWorldlinePaymentManager
 {
-    private async Task<OrderCart> BuildOrderCartAsync(
+    private async Task<LineItemTotals> BuildOrderCartAsync(
             IList<ShoppingCartItem> cart,
             decimal amount,
             Currency currency,
@@ -30,7 +30,7 @@ public partial class WorldlinePaymentManager : IWorldlinePaymentManager
         async Task<decimal> MoneyScalingAsync(decimal value) =>
             await _currencyService.ConvertFromPrimaryStoreCurrencyAsync(value, currency);
 
-        var orderCart = new OrderCart();
+        var orderCart = new LineItemTotals();
         string currencyCode = currency.CurrencyCode;
         Language? language = await _workContext.GetWorkingLanguageAsync();
         decimal totalProducts = 0;
@@ -49,7 +49,7 @@ public partial class WorldlinePaymentManager : IWorldlinePaymentManager
                 p => p.Name,
                 language?.Id ?? 0);
 
-            AddCartItem(orderCart, productName, item.Quantity, await MoneyScalingAsync(price), currencyCode, product.Sku, true);
+            AddItem(orderCart, productName, item.Quantity, await MoneyScalingAsync(price), currencyCode, product.Sku, true);
 
             totalProducts += price;
         }
@@ -59,12 +59,12 @@ public partial class WorldlinePaymentManager : IWorldlinePaymentManager
         var difference = subTotalWithoutDiscount - totalProducts;
         if (difference > 0.005m)
         {
-            AddCartItem(orderCart, "Adjustment", 1, await MoneyScalingAsync(difference), currencyCode, null, false);
+            AddItem(orderCart, "Adjustment", 1, await MoneyScalingAsync(difference), currencyCode, null, false);
         }
 
         if (subTotalDiscount > decimal.Zero)
         {
-            AddCartItem(orderCart, "Subtotal discount", 1, -await MoneyScalingAsync(subTotalDiscount), currencyCode, null, false);
+            AddItem(orderCart, "Subtotal discount", 1, -await MoneyScalingAsync(subTotalDiscount), currencyCode, null, false);
         }
 
         // Envío
@@ -72,7 +72,7 @@ public partial class WorldlinePaymentManager : IWorldlinePaymentManager
             GetShoppingCartShippingTotalsAsync(cart);
         if (shippingTotal is > decimal.Zero)
         {
-            orderCart.ShippingAmount = WorldlineAmountOfMoney.ToMinorUnits(await MoneyScalingAsync(shippingTotal.Value), currencyCode);
+            orderCart.Surcharge = WorldlineAmountOfMoney.ToMinorUnits(await MoneyScalingAsync(shippingTotal.Value), currencyCode);
         }
 
         // Additional Gateway Fee
@@ -81,14 +81,14 @@ public partial class WorldlinePaymentManager : IWorldlinePaymentManager
         {
             var (feeAmount, _) = await _taxService.GetPaymentMethodAdditionalFeeAsync(
                 fee, true, customer);
-            AddCartItem(orderCart, "Payment fee", 1, await MoneyScalingAsync(feeAmount), currencyCode, null, false);
+            AddItem(orderCart, "Payment fee", 1, await MoneyScalingAsync(feeAmount), currencyCode, null, false);
         }
 
         var (_, orderDiscount, _, appliedGiftCards, _, redeemedRewardPointsAmount) =
             await _orderTotalCalculationService.GetShoppingCartTotalAsync(cart, null, true);
         if (orderDiscount > decimal.Zero)
         {
-            AddCartItem(orderCart, "Order discount", 1, -await MoneyScalingAsync(orderDiscount), currencyCode, null, false);
+            AddItem(orderCart, "Order discount", 1, -await MoneyScalingAsync(orderDiscount), currencyCode, null, false);
         }
 
         // Gift Cards (usados en la orden)
@@ -96,12 +96,12 @@ public partial class WorldlinePaymentManager : IWorldlinePaymentManager
         {
             if (gc.AmountCanBeUsed <= 0)
                 continue;
-            AddCartItem(orderCart, "Gift Card", 1, -await MoneyScalingAsync(gc.AmountCanBeUsed), currencyCode, null, false);
+            AddItem(orderCart, "Gift Card", 1, -await MoneyScalingAsync(gc.AmountCanBeUsed), currencyCode, null, false);
         }
 
         if (redeemedRewardPointsAmount > decimal.Zero)
         {
-            AddCartItem(orderCart, "Reward points", 1, -await MoneyScalingAsync(redeemedRewardPointsAmount), currencyCode, null, false);
+            AddItem(orderCart, "Reward points", 1, -await MoneyScalingAsync(redeemedRewardPointsAmount), currencyCode, null, false);
         }
 
         ReconcileTotal(orderCart, amount, currencyCode);

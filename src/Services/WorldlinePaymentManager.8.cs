@@ -18,12 +18,12 @@ namespace MelveVo.Plugin.Payments.WorldlinePayment.Services;
 
 public partial class WorldlinePaymentManager : IWorldlinePaymentManager
 {
-    private async Task<OrderLineItems> GetOrderLineItemsAsync(Order order, decimal amount, Currency currency, bool supportMultiCurrency)
+    private async Task<LineItemTotals> GetOrderLineItemsAsync(Order order, decimal amount, Currency currency, bool supportMultiCurrency)
     {
-        var lineItems = new OrderLineItems();
+        var lineItems = new LineItemTotals();
         string currencyCode = currency.CurrencyCode;
         CurrencyConversion conversion = default;
-        conversion.rate = WorldlinePaymentManager.GetCurrencyRate(order, currency, supportMultiCurrency);
+        conversion.rate = WorldlinePaymentManager.GetRateFromOrder(order, currency, supportMultiCurrency);
         decimal itemsTotal = decimal.Zero;
 
         foreach (OrderItem orderItem in await _orderService.GetOrderItemsAsync(order.Id))
@@ -32,40 +32,40 @@ public partial class WorldlinePaymentManager : IWorldlinePaymentManager
             string name = product != null
                 ? await _localizationService.GetLocalizedAsync(product, p => p.Name, order.CustomerLanguageId)
                 : $"Product #{orderItem.ProductId}";
-            WorldlinePaymentManager.AddLineItem(lineItems, name, orderItem.Quantity, WorldlinePaymentManager.ConvertAmount(orderItem.PriceInclTax, ref conversion), currencyCode, product?.Sku, true);
+            WorldlinePaymentManager.AddItem(lineItems, name, orderItem.Quantity, WorldlinePaymentManager.ConvertAmount(orderItem.PriceInclTax, ref conversion), currencyCode, product?.Sku, true);
             itemsTotal += orderItem.PriceInclTax;
         }
 
         decimal subtotalDifference = order.OrderSubtotalInclTax - itemsTotal;
         if (subtotalDifference > 0.005m)
-            WorldlinePaymentManager.AddLineItem(lineItems, "Subtotal adjustment", 1, WorldlinePaymentManager.ConvertAmount(subtotalDifference, ref conversion), currencyCode, null, false);
+            WorldlinePaymentManager.AddItem(lineItems, "Subtotal adjustment", 1, WorldlinePaymentManager.ConvertAmount(subtotalDifference, ref conversion), currencyCode, null, false);
 
         if (order.OrderSubTotalDiscountInclTax > decimal.Zero)
-            WorldlinePaymentManager.AddLineItem(lineItems, "Subtotal discount", 1, -WorldlinePaymentManager.ConvertAmount(order.OrderSubTotalDiscountInclTax, ref conversion), currencyCode, null, false);
+            WorldlinePaymentManager.AddItem(lineItems, "Subtotal discount", 1, -WorldlinePaymentManager.ConvertAmount(order.OrderSubTotalDiscountInclTax, ref conversion), currencyCode, null, false);
 
         if (order.OrderShippingInclTax > decimal.Zero)
-            lineItems.ShippingAmount = WorldlineAmountOfMoney.ToMinorUnits(WorldlinePaymentManager.ConvertAmount(order.OrderShippingInclTax, ref conversion), currencyCode);
+            lineItems.Surcharge = WorldlineAmountOfMoney.ToMinorUnits(WorldlinePaymentManager.ConvertAmount(order.OrderShippingInclTax, ref conversion), currencyCode);
 
         if (order.PaymentMethodAdditionalFeeInclTax > decimal.Zero)
-            WorldlinePaymentManager.AddLineItem(lineItems, "Payment method fee", 1, WorldlinePaymentManager.ConvertAmount(order.PaymentMethodAdditionalFeeInclTax, ref conversion), currencyCode, null, false);
+            WorldlinePaymentManager.AddItem(lineItems, "Payment method fee", 1, WorldlinePaymentManager.ConvertAmount(order.PaymentMethodAdditionalFeeInclTax, ref conversion), currencyCode, null, false);
 
         if (order.OrderDiscount > decimal.Zero)
-            WorldlinePaymentManager.AddLineItem(lineItems, "Order discount", 1, -WorldlinePaymentManager.ConvertAmount(order.OrderDiscount, ref conversion), currencyCode, null, false);
+            WorldlinePaymentManager.AddItem(lineItems, "Order discount", 1, -WorldlinePaymentManager.ConvertAmount(order.OrderDiscount, ref conversion), currencyCode, null, false);
 
         foreach (GiftCardUsageHistory giftCardUsage in await _giftCardService.GetGiftCardUsageHistoryAsync(order))
         {
             if (giftCardUsage.UsedValue > decimal.Zero)
-                WorldlinePaymentManager.AddLineItem(lineItems, "Gift card", 1, -WorldlinePaymentManager.ConvertAmount(giftCardUsage.UsedValue, ref conversion), currencyCode, null, false);
+                WorldlinePaymentManager.AddItem(lineItems, "Gift card", 1, -WorldlinePaymentManager.ConvertAmount(giftCardUsage.UsedValue, ref conversion), currencyCode, null, false);
         }
 
         if (order.RedeemedRewardPointsEntryId.HasValue)
         {
             RewardPointsHistory? rewardPoints = await _rewardPointService.GetRewardPointsHistoryEntryByIdAsync(order.RedeemedRewardPointsEntryId.Value);
             if (rewardPoints != null && rewardPoints.UsedAmount > decimal.Zero)
-                WorldlinePaymentManager.AddLineItem(lineItems, "Reward points", 1, -WorldlinePaymentManager.ConvertAmount(rewardPoints.UsedAmount, ref conversion), currencyCode, null, false);
+                WorldlinePaymentManager.AddItem(lineItems, "Reward points", 1, -WorldlinePaymentManager.ConvertAmount(rewardPoints.UsedAmount, ref conversion), currencyCode, null, false);
         }
 
-        WorldlinePaymentManager.AdjustToAmount(lineItems, amount, currencyCode);
+        WorldlinePaymentManager.ReconcileTotal(lineItems, amount, currencyCode);
         return lineItems;
     }
 
@@ -73,15 +73,15 @@ public partial class WorldlinePaymentManager : IWorldlinePaymentManager
     {
         string? email = (Nop.Core.CommonHelper.IsValidEmail(billingAddress?.Email) ? billingAddress.Email : (Nop.Core.CommonHelper.IsValidEmail(customer?.Email) ? customer.Email : null));
         string? phone = WorldlinePaymentManager.NormalizePhoneNumber(billingAddress?.PhoneNumber);
-        WorldlinePersonalName? personalName = WorldlinePaymentManager.GetPersonalName(billingAddress);
+        WorldlinePersonalName? personalName = WorldlinePaymentManager.BuildPersonalName(billingAddress);
         return new WorldlineCustomer
         {
             MerchantCustomerId = customer?.Id.ToString(CultureInfo.InvariantCulture),
             Locale = locale,
-            BillingAddress = await GetHostedAddressAsync(billingAddress),
+            BillingAddress = await GetWorldlineAddressAsync(billingAddress),
             ContactDetails = ((email != null || phone != null) ? new WorldlineContactDetails
             {
-                EmailAddress = WorldlinePaymentManager.Truncate(email, 70),
+                EmailAddress = WorldlinePaymentManager.LimitBasicCharacterSet(email, 70),
                 PhoneNumber = phone
             } : null),
             PersonalInformation = ((personalName != null) ? new WorldlinePersonalInformation

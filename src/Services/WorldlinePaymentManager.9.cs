@@ -22,7 +22,7 @@ public partial class WorldlinePaymentManager : IWorldlinePaymentManager
     /// <param name="payment">The Worldline payment response.</param>
     /// <param name="order">The order.</param>
     /// <returns>A <see cref="Task"/> representing the asynchronous operation.</returns>
-    public async Task SynchronizeOrderAsync(WorldlinePaymentResponse payment, Order order)
+    public async Task CheckPaymentAsync(WorldlinePaymentResponse payment, Order order)
     {
         if (payment == null || order == null)
             return;
@@ -44,9 +44,9 @@ public partial class WorldlinePaymentManager : IWorldlinePaymentManager
         var paymentId = GetPaymentId(payment.Id);
         var paymentProductName = WorldlineLocaleHelper.GetProductName(payment.PaymentProductId);
 
-        if (_debugEnabled)
+        if (_showDebugInfo)
         {
-            await LogAsync($"Order {order.Id} payment sync. Current payment status: {order.PaymentStatus}. Worldline payment id: {payment.Id}. Worldline status: {paymentStatus}. Worldline state: {paymentState}. Current code: {currentStatus}. Payment product: {paymentProductName}");
+            await LogMessageAsync($"Order {order.Id} payment sync. Current payment status: {order.PaymentStatus}. Worldline payment id: {payment.Id}. Worldline status: {paymentStatus}. Worldline state: {paymentState}. Current code: {currentStatus}. Payment product: {paymentProductName}");
         }
 
         var updateOrder = false;
@@ -57,14 +57,14 @@ public partial class WorldlinePaymentManager : IWorldlinePaymentManager
             if (!string.IsNullOrWhiteSpace(order.AuthorizationTransactionId)
                 && order.PaymentStatus != PaymentStatus.Pending)
             {
-                if (_debugEnabled)
+                if (_showDebugInfo)
                 {
-                    await LogAsync($"Order {order.Id} ignored different Worldline payment {paymentId}. Status: {paymentStatus}. Existing payment: {order.AuthorizationTransactionId}.");
+                    await LogMessageAsync($"Order {order.Id} ignored different Worldline payment {paymentId}. Status: {paymentStatus}. Existing payment: {order.AuthorizationTransactionId}.");
                 }
 
                 if (WorldlinePaymentStatus.IsSuccess(payment))
                 {
-                    await CapturePaymentAsync(payment, paymentId, order);
+                    await SaveTransactionNoteAsync(order, payment, paymentId);
                 }
 
                 return;
@@ -88,7 +88,7 @@ public partial class WorldlinePaymentManager : IWorldlinePaymentManager
 
         if (!string.IsNullOrWhiteSpace(paymentProductName) && string.IsNullOrWhiteSpace(order.AuthorizationTransactionCode))
         {
-            order.AuthorizationTransactionCode = Truncate(paymentProductName, 100);
+            order.AuthorizationTransactionCode = LimitBasicCharacterSet(paymentProductName, 100);
             updateOrder = true;
         }
 
@@ -119,32 +119,32 @@ public partial class WorldlinePaymentManager : IWorldlinePaymentManager
 
             await SaveOrderNoteAsync(order, noteBuilder.ToString());
 
-            await SynchronizeRefundsAsync(payment, order);
-            await SynchronizePaymentProductAsync(paymentProductName, order);
+            await ProcessCsrAsync(payment, order, settings);
+            await SavePaymentMethodAsync(order, paymentProductName);
         }
 
         switch (paymentState)
         {
             case WorldlinePaymentState.Paid:
             case WorldlinePaymentState.Refunded:
-                await CompletePaidOrderAsync(payment, order, settings);
+                await ProcessSuccessReturnAsync(payment, order, settings);
                 break;
             case WorldlinePaymentState.CaptureRequested:
                 if (settings.MarkCaptureRequestedAsPaid)
                 {
-                    await CompletePaidOrderAsync(payment, order, settings);
+                    await ProcessSuccessReturnAsync(payment, order, settings);
                 }
                 else
                 {
-                    await MarkOrderAsPendingAsync(payment, order, settings, true);
+                    await ProcessNotificationAsync(payment, order, settings, true);
                 }
 
                 break;
             case WorldlinePaymentState.Authorized:
-                await MarkOrderAsPendingAsync(payment, order, settings, false);
+                await ProcessNotificationAsync(payment, order, settings, false);
                 break;
             case WorldlinePaymentState.Failed:
-                await MarkOrderAsFailedAsync(payment, order, paymentStatus, statusChanged);
+                await ProcessReturnAsync(payment, order, paymentStatus, statusChanged);
                 break;
             case WorldlinePaymentState.Open:
             case WorldlinePaymentState.Pending:

@@ -445,9 +445,9 @@ namespace MelveVo.Plugin.Payments.WorldlinePayment.Services
                     {
                         // Worldline accepts a fixed ColorDepth list. Round browser-reported depths
                         // down to the nearest supported value and fall back to the first supported value.
-                        browserData.ColorDepth = _deviceColorDepths
+                        browserData.ColorDepth = _capturingStatus
                             .Where(colorDepth => colorDepth <= browserColorDepthInt)
-                            .DefaultIfEmpty(_deviceColorDepths[0])
+                            .DefaultIfEmpty(_capturingStatus[0])
                             .Max();
                     }
 
