@@ -395,7 +395,7 @@ namespace Nop.Web.Infrastructure
         {
             var pattern = GetLanguageRoutePattern();
             endpointRouteBuilder.MapControllerRoute(NopRouteNames.Standard.CheckoutCart, $"{pattern}cart", new { controller = "ShoppingCart", action = "Cart" });
-            endpointRouteBuilder.MapControllerRoute(NopRouteNames.Standard.CheckoutPaymentMethod, $"{pattern}checkout/paymentmethod", new { controller = "Checkout", action = "PaymentMethod" });
+            endpointRouteBuilder.MapControllerRoute(NopRouteNames.Standard.CheckoutPaymentMethod, $"{pattern}checkout/paymentmethod", new { controller = "Checkout", action = "SelectPaymentMethod" });
         }
 
         public int Priority => 0;

@@ -95,7 +95,7 @@ sealed class Operation
 sealed class Payment
 {
     public string Base { get; init; }
-    public string Id => Base + "_0";
+    public string Id => Base + "00";
     public Product Product { get; init; }
     public Card Card { get; init; }
     public long Amount { get; init; }
@@ -338,7 +338,7 @@ sealed class Ledger(Options options, IReadOnlyList<Product> products, Action<str
     {
         id = (id ?? "").Trim();
         var m = Regex.Match(id, @"^(\d{10})");
-        //payment ids are NNNNNNNNNN_0, operation ids NNNNNNNNNN_n: any of them finds the payment
+        //a payment id is NNNNNNNNNN00, its operations NNNNNNNNNN01, 02, ...: any of them finds the payment
         if (m.Success && payments.TryGetValue(m.Groups[1].Value, out var p))
             return p;
         throw new ApiException(404, "UNKNOWN_PAYMENT_ID", $"No payment {id} is known.", "paymentId");
@@ -399,9 +399,11 @@ sealed class Ledger(Options options, IReadOnlyList<Product> products, Action<str
 
     Operation AddOperation(Payment p, string status, long amount, JToken references = null)
     {
+        if (p.LastOperation == 99)
+            throw NotAllowed($"Payment {p.Id} has had its 99 operations.");
         var op = new Operation
         {
-            Id = $"{p.Base}_{++p.LastOperation}",
+            Id = $"{p.Base}{++p.LastOperation:00}",
             Status = status,
             Amount = amount,
             Changed = DateTime.UtcNow,

@@ -11,11 +11,12 @@
 //   --webhook-secret StandInWebhookSecret    signs each webhook body: X-GCS-Signature = base64 HMAC-SHA256(secret, raw body)
 //   --webhook-url (none)                     endpoint webhooks are posted to; none: nothing is posted
 //   --authorization-mode FINAL_AUTHORIZATION used when a request names none: SALE, FINAL_AUTHORIZATION or PRE_AUTHORIZATION
-//   --plugin-prefix (empty)                  the plugin's PluginLog.LogPrefix: when set, the return url also carries
-//                                            {prefix}HOSTEDCHECKOUTID and webhooks also carry {prefix}Signature / {prefix}Key-Id
+//   --plugin-prefix Worldline-               the plugin's PluginLog.LogPrefix: the return url carries {prefix}HOSTEDCHECKOUTID and
+//                                            webhooks {prefix}Signature / {prefix}Key-Id, besides Worldline's own names (empty: only those)
 //   --products products.json                 payment products file (default: the one beside the program)
 //
 // Decline rule: a card number ending in 0002 is declined (payment REJECTED; a payment create answers 402).
+// Ids: a payment is NNNNNNNNNN00, its captures, refunds and cancels NNNNNNNNNN01, 02, ...; any of them finds the payment.
 // API requests are accepted at any path of the form [anything]/v2/{merchantId}/{resource}; doubled slashes are ignored.
 using System.Globalization;
 using System.Net;
@@ -164,7 +165,7 @@ namespace WorldlineServer
         public string WebhookSecret { get; private set; } = "StandInWebhookSecret";
         public string WebhookUrl { get; private set; }
         public string AuthorizationMode { get; private set; } = "FINAL_AUTHORIZATION";
-        public string PluginPrefix { get; private set; } = "";
+        public string PluginPrefix { get; private set; } = "Worldline-";
         public string ProductsFile { get; private set; } = Path.Combine(AppContext.BaseDirectory, "products.json");
 
         public static Options Parse(string[] args)
