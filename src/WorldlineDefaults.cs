@@ -11,7 +11,7 @@ public static class WorldlineDefaults
 
     public static string LiveApiBaseUrl => "https://payment.direct.worldline-solutions.com/bp";
 
-    public static string ApiVersionPath => "/v2/1";
+    public static string ApiVersionPath => "/v2/";
 
     public static string TokenizerScriptPath => "/client/payment/js/hosted-tokenization.min.js";
 
