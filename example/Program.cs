@@ -38,7 +38,7 @@ public static class Program
     /// <summary>Wires the host: stand-in services, the plugin's start, the processor, MVC with the plugin's views and routes.</summary>
     public static WebApplication Build(string[] args)
     {
-        var builder = WebApplication.CreateBuilder(new WebApplicationOptions { Args = args, ContentRootPath = AppContext.BaseDirectory });
+        var builder = WebApplication.CreateBuilder(new WebApplicationOptions { Args = args, ApplicationName = typeof(Program).Assembly.GetName().Name, ContentRootPath = AppContext.BaseDirectory });
         var url = builder.Configuration["urls"] ?? DefaultUrl;
         builder.WebHost.UseUrls(url);
 
@@ -56,7 +56,7 @@ public static class Program
         builder.Services.AddScoped<IWidgetPlugin>(sp => sp.GetRequiredService<WorldlinePaymentProcessor>());
         builder.Services.AddScoped<IConsumer<SystemWarningCreatedEvent>, SystemWarningCreatedEventConsumer>();
         builder.Services.AddSingleton<IActionContextAccessor, ActionContextAccessor>();
-        builder.Services.AddControllersWithViews()
+        builder.Services.AddControllersWithViews(options => options.SuppressImplicitRequiredAttributeForNonNullableReferenceTypes = true)
             .AddApplicationPart(typeof(WorldlinePaymentProcessor).Assembly)
             .AddRazorRuntimeCompilation(options => options.FileProviders.Add(new PhysicalFileProvider(AppContext.BaseDirectory)));
 

@@ -90,7 +90,7 @@ public static class WorldlineLocaleHelper
         var region = parts.Length > 1 ? parts[^1].ToUpperInvariant() : null;
         if (string.IsNullOrEmpty(region) || region.Length != 2)
         {
-            region = NeutralCodeFallbacks.TryGetValue(language, out var fallback) ? fallback : language.ToUpperInvariant();
+            region = NeutralCodeFallbacks.TryGetValue(language, out var fallback) ? fallback[^2..] : language.ToUpperInvariant();
         }
 
         var locale = language + "_" + region;

@@ -78,7 +78,7 @@ public partial class WorldlinePaymentManager : IWorldlinePaymentManager
         var hostedCheckoutResponse = await GetHostedCheckoutAsync(reference.Id, storeId);
         var status = hostedCheckoutResponse?.Status;
 
-        var isCancelled = WorldlinePaymentStatus.Is(status, WorldlinePaymentStatus.Cancelled);
+        var isCancelled = WorldlinePaymentStatus.Is(status, WorldlineHostedCheckoutStatus.CancelledByConsumer);
 
         var createdPaymentData = hostedCheckoutResponse?.Payment;
         if (_showDebugInfo)

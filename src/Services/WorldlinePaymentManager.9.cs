@@ -119,7 +119,8 @@ public partial class WorldlinePaymentManager : IWorldlinePaymentManager
 
             await SaveOrderNoteAsync(order, noteBuilder.ToString());
 
-            await ProcessCsrAsync(payment, order, settings);
+            if (paymentState == WorldlinePaymentState.Refunded)
+                await ProcessCsrAsync(payment, order, settings);
             await SavePaymentMethodAsync(order, paymentProductName);
         }
 

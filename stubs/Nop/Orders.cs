@@ -254,16 +254,22 @@ namespace Nop.Services.Orders
     {
         private readonly NopDataStore _store;
 
+        //orders read in this request (scope): the same instance is handed out again, as the host's short-term cache does
+        private readonly Dictionary<int, Order> _loaded = new();
+
         public OrderService(NopDataStore store) => _store = store;
 
-        public Task<Order> GetOrderByIdAsync(int orderId) => Task.FromResult(_store.GetById<Order>(orderId));
+        private Order Loaded(Order order) => order == null ? null : _loaded.TryGetValue(order.Id, out var loaded) ? loaded : _loaded[order.Id] = order;
+
+        public Task<Order> GetOrderByIdAsync(int orderId) => Task.FromResult(Loaded(_store.GetById<Order>(orderId)));
 
         public Task<Order> GetOrderByGuidAsync(Guid orderGuid)
-            => Task.FromResult(orderGuid == Guid.Empty ? null : _store.GetAll<Order>(o => o.OrderGuid == orderGuid).FirstOrDefault());
+            => Task.FromResult(orderGuid == Guid.Empty ? null : Loaded(_store.GetAll<Order>(o => o.OrderGuid == orderGuid).FirstOrDefault()));
 
         public Task UpdateOrderAsync(Order order)
         {
             _store.Update(order);
+            _loaded[order.Id] = order;
             return Task.CompletedTask;
         }
 
