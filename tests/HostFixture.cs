@@ -120,6 +120,21 @@ public sealed class HostFixture : IAsyncLifetime
 
     public Task<Order> OrderAsync(int orderId) => InScopeAsync(services => services.GetRequiredService<IOrderService>().GetOrderByIdAsync(orderId));
 
+    /// <summary>Waits until the stand-in's webhooks about the order are handled: its status and notes stay the same a while.</summary>
+    public async Task SettleAsync(int orderId)
+    {
+        var last = "";
+        for (var i = 0; i < 40; i++)
+        {
+            await Task.Delay(150);
+            var order = await OrderAsync(orderId);
+            var now = $"{order.PaymentStatus}|{order.AuthorizationTransactionResult}|{(await NotesAsync(orderId)).Count}";
+            if (now == last)
+                return;
+            last = now;
+        }
+    }
+
     public Task<IList<OrderNote>> NotesAsync(int orderId) => InScopeAsync(services => services.GetRequiredService<IOrderService>().GetOrderNotesByOrderIdAsync(orderId));
 }
 

@@ -74,7 +74,9 @@ public class JobTests(HostFixture host)
         host.FillCart(("MUG-1", 2));
         await browser.GetStringAsync("/checkout/paymentmethod");
         var back = await HostedCheckoutAsync(browser, await browser.PostAsync("/Checkout/Confirm", Form()), action);
-        return action == "pay" ? OrderId(back) : host.Db.GetAll<Nop.Core.Domain.Orders.Order>().Max(o => o.Id);
+        var orderId = action == "pay" ? OrderId(back) : host.Db.GetAll<Nop.Core.Domain.Orders.Order>().Max(o => o.Id);
+        await host.SettleAsync(orderId);
+        return orderId;
     }
 
     /// <summary>Places an order in the direct checkout flow (order before payment) paid with a card entered in the card fields.</summary>
@@ -83,8 +85,16 @@ public class JobTests(HostFixture host)
         host.FillCart(cart);
         var page = await browser.GetStringAsync("/checkout/paymentmethod");
         var token = await TokenizeCardAsync(page);
-        return await FollowAsync(browser, await browser.PostAsync("/Checkout/Confirm",
+        var paid = await FollowAsync(browser, await browser.PostAsync("/Checkout/Confirm",
             Form(("Worldline_MethodId", WorldlineDefaults.CardsMethodId), ("Worldline_CardToken", token), ("Worldline_BrowserData", "{\"ColorDepth\":24}"))));
+        await host.SettleAsync(OrderId(paid));
+        return paid;
+    }
+
+    private async Task CaptureAsync(HttpClient browser, int orderId)
+    {
+        await browser.PostAsync($"/HostAdmin/Capture?orderId={orderId}", Form());
+        await host.SettleAsync(orderId);
     }
 
     private Task<T> Settings<T>() where T : class, Nop.Core.Configuration.ISettings, new() =>
@@ -355,7 +365,7 @@ public class JobTests(HostFixture host)
         await host.ConfigureAsync();
         var browser = host.Browser();
         var orderId = await PayPlacedOrderAsync(browser);
-        await browser.PostAsync($"/HostAdmin/Capture?orderId={orderId}", Form());
+        await CaptureAsync(browser, orderId);
         var order = await host.OrderAsync(orderId);
         Assert.Equal(PaymentStatus.Paid, order.PaymentStatus);
         Assert.Matches(@"^\d+01$", order.CaptureTransactionId);
@@ -371,7 +381,7 @@ public class JobTests(HostFixture host)
         await host.ConfigureAsync(s => s.TransactMode = TransactMode.AuthorizeAndCapture);
         var browser = host.Browser();
         var orderId = await PayPlacedOrderAsync(browser);
-        await browser.PostAsync($"/HostAdmin/Capture?orderId={orderId}", Form());
+        await CaptureAsync(browser, orderId);
 
         await browser.PostAsync($"/HostAdmin/PartialRefund?orderId={orderId}", Form(("amount", "5")));
         Assert.Equal(PaymentStatus.PartiallyRefunded, (await host.OrderAsync(orderId)).PaymentStatus);
@@ -395,7 +405,7 @@ public class JobTests(HostFixture host)
 
         //a captured payment is no longer cancellable
         var paidId = await PayPlacedOrderAsync(browser);
-        await browser.PostAsync($"/HostAdmin/Capture?orderId={paidId}", Form());
+        await CaptureAsync(browser, paidId);
         var refused = await browser.PostAsync($"/HostAdmin/Void?orderId={paidId}", Form());
         Assert.Contains("not cancellable", await refused.Content.ReadAsStringAsync());
         Assert.Equal(PaymentStatus.Paid, (await host.OrderAsync(paidId)).PaymentStatus);
