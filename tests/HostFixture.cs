@@ -123,15 +123,13 @@ public sealed class HostFixture : IAsyncLifetime
     /// <summary>Waits until the stand-in's webhooks about the order are handled: its status and notes stay the same a while.</summary>
     public async Task SettleAsync(int orderId)
     {
-        var last = "";
-        for (var i = 0; i < 40; i++)
+        var (last, unchanged) = ("", 0);
+        for (var i = 0; i < 100 && unchanged < 8; i++)
         {
-            await Task.Delay(150);
+            await Task.Delay(200);
             var order = await OrderAsync(orderId);
             var now = $"{order.PaymentStatus}|{order.AuthorizationTransactionResult}|{(await NotesAsync(orderId)).Count}";
-            if (now == last)
-                return;
-            last = now;
+            (last, unchanged) = (now, now == last ? unchanged + 1 : 0);
         }
     }
 

@@ -331,7 +331,9 @@ namespace WorldlineServer
     sealed class Webhooks(Options o)
     {
         static readonly HttpClient Http = new() { Timeout = TimeSpan.FromSeconds(20) };
-        readonly Channel<(string Type, byte[] Body)> queue = Channel.CreateUnbounded<(string, byte[])>();
+        //like Worldline's, a webhook leaves a moment after the change, not before the customer is back in the shop
+        static readonly TimeSpan Delay = TimeSpan.FromSeconds(1);
+        readonly Channel<(string Type, byte[] Body, DateTime Due)> queue = Channel.CreateUnbounded<(string, byte[], DateTime)>();
 
         public void Post(string type, object payment, object refund)
         {
@@ -347,15 +349,17 @@ namespace WorldlineServer
                 refund,
                 type
             }, Ledger.JsonSettings);
-            queue.Writer.TryWrite((type, Encoding.UTF8.GetBytes(body)));
+            queue.Writer.TryWrite((type, Encoding.UTF8.GetBytes(body), DateTime.UtcNow + Delay));
         }
 
         public async Task RunAsync(CancellationToken stopping)
         {
             try
             {
-                await foreach (var (type, body) in queue.Reader.ReadAllAsync(stopping))
+                await foreach (var (type, body, due) in queue.Reader.ReadAllAsync(stopping))
                 {
+                    if (due > DateTime.UtcNow)
+                        await Task.Delay(due - DateTime.UtcNow, stopping);
                     try
                     {
                         using var message = new HttpRequestMessage(HttpMethod.Post, o.WebhookUrl) { Content = new ByteArrayContent(body) };
