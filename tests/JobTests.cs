@@ -61,6 +61,23 @@ public class JobTests(HostFixture host)
         return id;
     }
 
+    /// <summary>The fields a browser posts from the page's form (checked boxes, selected options), some values changed.</summary>
+    private static List<(string, string)> FormOf(string page, params (string name, string value)[] changes)
+    {
+        var fields = new List<(string, string)>();
+        foreach (Match input in Regex.Matches(page, "<input ([^>]*)>"))
+        {
+            string Attribute(string name) => WebUtility.HtmlDecode(Regex.Match(input.Groups[1].Value, $"\\b{name}=\"([^\"]*)\"").Groups[1].Value);
+            if (Attribute("type") != "checkbox" || input.Value.Contains("checked=\"checked\""))
+                fields.Add((Attribute("name"), Attribute("value")));
+        }
+        foreach (Match select in Regex.Matches(page, "<select [^>]*name=\"([^\"]+)\"[^>]*>(.*?)</select>", RegexOptions.Singleline))
+            fields.Add((select.Groups[1].Value, Regex.Match(select.Groups[2].Value, "<option value=\"([^\"]*)\" selected").Groups[1].Value));
+        fields.RemoveAll(field => changes.Any(change => change.name == field.Item1));
+        fields.AddRange(changes.Select(change => (change.name, change.value)));
+        return fields;
+    }
+
     private static int OrderId(HttpResponseMessage page)
     {
         var match = Regex.Match(page.RequestMessage!.RequestUri!.AbsolutePath, @"checkout/completed/(\d+)");
@@ -143,14 +160,10 @@ public class JobTests(HostFixture host)
     {
         await host.ConfigureAsync();
         var browser = host.Browser();
-        var fields = new List<(string, string)>
-        {
-            ("MerchantId", " StandInMerchant "), ("ApiKey", "StandInApiKey"), ("ApiSecret", "StandInApiSecret"), ("WebhookKey", "StandInWebhookKey"),
-            ("WebhookSecret", ""), ("TransactModeId", "0"), ("CreateOrderModeId", "0"), ("PaymentFlowId", "10"), ("AdditionalFee", "1.5"),
+        var fields = FormOf(await browser.GetStringAsync("/Admin/WorldlinePaymentSettings/Configure"),
+            ("MerchantId", " StandInMerchant "), ("WebhookSecret", ""), ("PaymentFlowId", "10"), ("AdditionalFee", "1.5"),
             ("MerchantReference", "<Shop> " + WorldlineDefaults.OrderPlaceholder + " with a very long tail of text"), ("RedirectionTip", "Pay safely"),
-            ("Locales[0].LanguageId", "1"), ("Locales[0].RedirectionTip", "Pay safely (en)"), ("SerialNumber", "ABC-123"),
-            ("MethodListLoaded", "true"), ("DisplayedMethodIds", "1"), ("DisplayedMethodIds", "3"), ("SelectedMethodIds", "1"), ("save", "save")
-        };
+            ("Locales[0].RedirectionTip", "Pay safely (en)"), ("SerialNumber", "ABC-123"), ("SelectedMethodIds", "1"), ("save", "save"));
         var saved = await FollowAsync(browser, await browser.PostAsync("/Admin/WorldlinePaymentSettings/Configure", Form(fields.ToArray())));
         var page = await saved.Content.ReadAsStringAsync();
 
@@ -172,8 +185,7 @@ public class JobTests(HostFixture host)
             .SaveAttributeAsync(host.Db.GetById<Nop.Core.Domain.Customers.Customer>(1), "AdminAreaStoreScopeConfiguration", store.Id).ContinueWith(_ => true));
         try
         {
-            fields.AddRange([("ActiveStoreScopeConfiguration", store.Id.ToString()), ("ApiKey_OverrideForStore", "true"), ("ApiKey", "StoreKey")]);
-            fields.Remove(("ApiKey", "StandInApiKey"));
+            fields = FormOf(await browser.GetStringAsync("/Admin/WorldlinePaymentSettings/Configure"), ("ApiKey_OverrideForStore", "true"), ("ApiKey", "StoreKey"), ("save", "save"));
             await browser.PostAsync("/Admin/WorldlinePaymentSettings/Configure", Form(fields.ToArray()));
             Assert.Equal("StoreKey", (await host.InScopeAsync(s => s.GetRequiredService<ISettingService>().LoadSettingAsync<WorldlinePaymentSettings>(store.Id))).ApiKey);
             Assert.Equal("StandInApiKey", (await Settings<WorldlinePaymentSettings>()).ApiKey);
