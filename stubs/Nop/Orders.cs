@@ -323,7 +323,6 @@ namespace Nop.Services.Orders
     public interface IOrderProcessingService
     {
         Task<PlaceOrderResult> PlaceOrderAsync(ProcessPaymentRequest processPaymentRequest);
-        Task<ProcessPaymentRequest> GetProcessPaymentRequestAsync();
         Task SetProcessPaymentRequestAsync(ProcessPaymentRequest processPaymentRequest, bool useNewOrderGuid = false);
 
         bool CanMarkOrderAsAuthorized(Order order);
@@ -473,9 +472,6 @@ namespace Nop.Services.Orders
 
         private ISession Session
             => _httpContextAccessor.HttpContext?.Features.Get<Microsoft.AspNetCore.Http.Features.ISessionFeature>()?.Session;
-
-        public async Task<ProcessPaymentRequest> GetProcessPaymentRequestAsync()
-            => Session is { } session ? await session.GetAsync<ProcessPaymentRequest>(ProcessPaymentRequestSessionKey) : null;
 
         public async Task SetProcessPaymentRequestAsync(ProcessPaymentRequest processPaymentRequest, bool useNewOrderGuid = false)
         {

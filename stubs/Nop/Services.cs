@@ -649,16 +649,6 @@ namespace Nop.Services.Discounts
 {
     public interface IDiscountService
     {
-        Task<IList<Discount>> GetAllDiscountsAsync();
-    }
-
-    public class DiscountService : IDiscountService
-    {
-        private readonly NopDataStore _store;
-
-        public DiscountService(NopDataStore store) => _store = store;
-
-        public Task<IList<Discount>> GetAllDiscountsAsync() => Task.FromResult(_store.Query<Discount>());
     }
 }
 
@@ -666,13 +656,6 @@ namespace Nop.Services.Helpers
 {
     public interface IDateTimeHelper
     {
-        Task<DateTime> ConvertToUserTimeAsync(DateTime dateTime, DateTimeKind sourceDateTimeKind);
-    }
-
-    public class DateTimeHelper : IDateTimeHelper
-    {
-        public Task<DateTime> ConvertToUserTimeAsync(DateTime dateTime, DateTimeKind sourceDateTimeKind)
-            => Task.FromResult(DateTime.SpecifyKind(dateTime, sourceDateTimeKind).ToLocalTime());
     }
 }
 
@@ -680,7 +663,6 @@ namespace Nop.Services.Logging
 {
     public interface ILogger
     {
-        Task InformationAsync(string message, Exception exception = null, Customer customer = null);
         Task WarningAsync(string message, Exception exception = null, Customer customer = null);
         Task ErrorAsync(string message, Exception exception = null, Customer customer = null);
     }
@@ -704,9 +686,6 @@ namespace Nop.Services.Logging
             });
             return Task.CompletedTask;
         }
-
-        public Task InformationAsync(string message, Exception exception = null, Customer customer = null)
-            => InsertAsync(LogLevel.Information, message, exception, customer);
 
         public Task WarningAsync(string message, Exception exception = null, Customer customer = null)
             => InsertAsync(LogLevel.Warning, message, exception, customer);
@@ -745,21 +724,16 @@ namespace Nop.Services.Messages
         void ErrorNotification(string message, bool encode = true);
     }
 
-    /// <summary>Keeps notifications in the request's TempData (so they survive a redirect) and in <see cref="Notifications"/>.</summary>
+    /// <summary>Keeps notifications in the request's TempData (so they survive a redirect).</summary>
     public class NotificationService : INotificationService
     {
         private readonly IHttpContextAccessor _httpContextAccessor;
-        private readonly List<NotifyData> _notifications = new();
 
         public NotificationService(IHttpContextAccessor httpContextAccessor) => _httpContextAccessor = httpContextAccessor;
-
-        /// <summary>The notifications added through this service (this scope).</summary>
-        public IReadOnlyList<NotifyData> Notifications => _notifications;
 
         private void Notify(NotifyType type, string message, bool encode)
         {
             var data = new NotifyData { Type = type, Message = encode ? WebUtility.HtmlEncode(message) : message, Encode = encode };
-            _notifications.Add(data);
 
             var httpContext = _httpContextAccessor.HttpContext;
             var tempData = httpContext?.RequestServices?.GetService<ITempDataDictionaryFactory>()?.GetTempData(httpContext);

@@ -342,8 +342,6 @@ namespace Nop.Web.Framework.Infrastructure.Extensions
             services.AddScoped<IPriceFormatter, PriceFormatter>();
             services.AddScoped<ITaxService, TaxService>();
             services.AddScoped<IShippingService, ShippingService>();
-            services.AddScoped<IDiscountService, DiscountService>();
-            services.AddScoped<IDateTimeHelper, DateTimeHelper>();
             services.AddScoped<ILogger, DefaultLogger>();
             services.AddScoped<INotificationService, NotificationService>();
             services.AddScoped<IShoppingCartService, ShoppingCartService>();
