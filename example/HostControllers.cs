@@ -6,6 +6,7 @@ using MelveVo.Plugin.Payments.WorldlinePayment;
 using Microsoft.AspNetCore.Mvc;
 using Newtonsoft.Json;
 using Nop.Core;
+using Nop.Core.Domain.Catalog;
 using Nop.Core.Domain.Customers;
 using Nop.Core.Domain.Orders;
 using Nop.Core.Domain.Payments;
@@ -13,6 +14,7 @@ using Nop.Data;
 using Nop.Services.Cms;
 using Nop.Services.Common;
 using Nop.Services.Events;
+using Nop.Services.Messages;
 using Nop.Services.Orders;
 using Nop.Services.Payments;
 using Nop.Web;
@@ -35,7 +37,12 @@ public abstract class HostController(WorldlinePaymentProcessor processor, IWorkC
     protected static string Encode(object value) => WebUtility.HtmlEncode(value?.ToString() ?? "");
 
     protected ContentResult Page(string title, string body) =>
-        Content($"<!DOCTYPE html><html><head><title>{Encode(title)}</title></head><body><h1>{Encode(title)}</h1>{body}<p><a href=\"/\">Home</a></p></body></html>", "text/html");
+        Content($"<!DOCTYPE html><html><head><title>{Encode(title)}</title></head><body><h1>{Encode(title)}</h1>{Notifications()}{body}<p><a href=\"/\">Home</a></p></body></html>", "text/html");
+
+    /// <summary>The host's notifications, once each: the notification service keeps a message encoded unless it was asked to leave it unencoded.</summary>
+    private string Notifications() => TempData[NopNotificationDefaults.TempDataKey] is string json
+        ? "<ul class=\"notifications\">" + string.Concat(JsonConvert.DeserializeObject<List<NotifyData>>(json).Select(n => $"<li class=\"{n.Type}\">{n.Message}</li>")) + "</ul>"
+        : "";
 
     protected ContentResult Messages(string title, IEnumerable<string> messages, string backUrl) =>
         Page(title, "<ul class=\"messages\">" + string.Concat(messages.Select(m => $"<li>{Encode(m)}</li>")) + $"</ul><a href=\"{backUrl}\">Back</a>");
@@ -67,9 +74,32 @@ public class ShoppingCartController(WorldlinePaymentProcessor processor, IWorkCo
     public async Task<IActionResult> Cart()
     {
         var cart = await GetCartAsync(shoppingCartService);
-        var lines = cart.Select(item => $"<li>{item.Quantity} x {Encode(db.GetById<Nop.Core.Domain.Catalog.Product>(item.ProductId)?.Name)}</li>");
+        var lines = cart.Select(item => $"<li>{item.Quantity} x {Encode(db.GetById<Product>(item.ProductId)?.Name)}</li>");
         var (total, _, _, _, _, _) = await orderTotalCalculationService.GetShoppingCartTotalAsync(cart);
-        return Page("Cart", $"<ul id=\"cart\">{string.Concat(lines)}</ul><p id=\"total\">Total: {total}</p><a href=\"{Url.RouteUrl(NopRouteNames.Standard.CheckoutPaymentMethod)}\">Checkout</a>");
+        var products = db.GetAll<Product>().Select(product => $"""
+            <li>{Encode(product.Name)} ({product.Price})<form method="post" action="/ShoppingCart/AddProductToCart"><input type="hidden" name="productId" value="{product.Id}" /><input name="quantity" value="1" /><button>Add to cart</button></form></li>
+            """);
+        return Page("Cart", $"<ul id=\"cart\">{string.Concat(lines)}</ul><p id=\"total\">Total: {total}</p><a href=\"{Url.RouteUrl(NopRouteNames.Standard.CheckoutPaymentMethod)}\">Checkout</a><ul id=\"products\">{string.Concat(products)}</ul>");
+    }
+
+    /// <summary>Adds the product to the current customer's cart in the current store, or adds to its line there.</summary>
+    [HttpPost]
+    public async Task<IActionResult> AddProductToCart(int productId, int quantity)
+    {
+        if (db.GetById<Product>(productId) == null)
+            return NotFound();
+
+        var customer = await WorkContext.GetCurrentCustomerAsync();
+        var storeId = (await StoreContext.GetCurrentStoreAsync()).Id;
+        var line = (await shoppingCartService.GetShoppingCartAsync(customer, ShoppingCartType.ShoppingCart, storeId, productId)).FirstOrDefault();
+        if (line == null)
+            db.Insert(new ShoppingCartItem { StoreId = storeId, CustomerId = customer.Id, ProductId = productId, Quantity = quantity });
+        else
+        {
+            line.Quantity += quantity;
+            db.Update(line);
+        }
+        return RedirectToRoute(NopRouteNames.Standard.CheckoutCart);
     }
 }
 

@@ -15,6 +15,7 @@ using Nop.Core.Infrastructure;
 using Nop.Data;
 using Nop.Services.Cms;
 using Nop.Services.Configuration;
+using Nop.Services;
 using Nop.Services.Events;
 using Nop.Services.Payments;
 using Nop.Services.Plugins;
@@ -74,14 +75,15 @@ public static class Program
         return app;
     }
 
-    /// <summary>One store at the host's address, EUR and USD, a language, a few countries, a customer with a billing address, two products and a cart.</summary>
+    /// <summary>One store at the host's address, EUR and USD, a language with the host's text the plugin shows, a few countries, a customer with a billing address, two products and a cart.</summary>
     private static void Seed(IServiceProvider services, string url)
     {
         var db = services.GetRequiredService<NopDataStore>();
         var store = db.Insert(new Store { Name = "Example store", Url = url.TrimEnd('/') + "/" });
         var eur = db.Insert(new Currency { Name = "Euro", CurrencyCode = "EUR", Rate = 1m, RoundingType = RoundingType.Rounding001 });
         db.Insert(new Currency { Name = "US Dollar", CurrencyCode = "USD", Rate = 1.1m, RoundingType = RoundingType.Rounding001 });
-        db.Insert(new Language { Name = "English", LanguageCulture = "en-US", UniqueSeoCode = "en" });
+        var english = db.Insert(new Language { Name = "English", LanguageCulture = "en-US", UniqueSeoCode = "en" });
+        db.Insert(new LocaleStringResource { LanguageId = english.Id, ResourceName = NopLocaleResourceNames.Payments.Configuration.Updated, ResourceValue = "The configuration has been updated successfully." });
         var nl = db.Insert(new Country { Name = "Netherlands", TwoLetterIsoCode = "NL", ThreeLetterIsoCode = "NLD" });
         db.Insert(new Country { Name = "Germany", TwoLetterIsoCode = "DE", ThreeLetterIsoCode = "DEU" });
         db.Insert(new Country { Name = "United States", TwoLetterIsoCode = "US", ThreeLetterIsoCode = "USA" });

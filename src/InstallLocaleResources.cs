@@ -117,7 +117,7 @@ public static class InstallLocaleResources
         [ResourceKeys.ReturnToCheckoutMessage] = "Return to the checkout",
         [ResourceKeys.BillingAddressNotSetMessage] = "Please enter a billing address before paying.",
         [ResourceKeys.NoPaymentMethodUserMessage] = "Please select a payment method.",
-        [ResourceKeys.FatalErrorMessage] = "An unexpected error occurred with the payment: {0}",
+        [ResourceKeys.FatalErrorMessage] = "An unexpected error occurred with the payment.",
         [ResourceKeys.CustomerNotFoundMessage] = "The customer {0} was not found.",
         [ResourceKeys.BackToDetailsMessage] = "Back to the order",
         [ResourceKeys.BackToCartMessage] = "Back to the shopping cart",

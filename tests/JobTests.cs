@@ -49,15 +49,15 @@ public class JobTests(HostFixture host)
         return await FollowAsync(browser, back);
     }
 
-    /// <summary>Enters a card in the stand-in's hosted tokenization page (what its iframe does) and gives the tokenization id.</summary>
-    private async Task<string> TokenizeCardAsync(string paymentPage, string cardNumber = "4111111111111111")
+    /// <summary>Enters a card in the stand-in's hosted tokenization page (what its iframe does), expecting it accepted or refused, and gives the tokenization id.</summary>
+    private async Task<string> TokenizeCardAsync(string paymentPage, string cardNumber = "4111111111111111", HttpStatusCode expected = HttpStatusCode.OK)
     {
         var url = Regex.Match(paymentPage, "var hostedTokenizationUrl = '([^']+)'").Groups[1].Value;
         Assert.NotEmpty(url);
         var id = new Uri(url).Segments.Last();
         var result = await Outside.PostAsync(new Uri(new Uri(url), $"/hostedtokenization/{id}/card"),
             new StringContent($"{{\"cardNumber\":\"{cardNumber}\",\"expiryDate\":\"12/30\",\"cvv\":\"123\",\"cardholderName\":\"Anna\"}}", Encoding.UTF8, "application/json"));
-        Assert.Equal(HttpStatusCode.OK, result.StatusCode);
+        Assert.Equal(expected, result.StatusCode);
         return id;
     }
 
@@ -99,7 +99,8 @@ public class JobTests(HostFixture host)
     /// <summary>Places an order in the direct checkout flow (order before payment) paid with a card entered in the card fields.</summary>
     private async Task<HttpResponseMessage> PayByCardAsync(HttpClient browser, params (string sku, int quantity)[] cart)
     {
-        host.FillCart(cart);
+        if (cart.Length > 0)
+            host.FillCart(cart);
         var page = await browser.GetStringAsync("/checkout/paymentmethod");
         var token = await TokenizeCardAsync(page);
         var paid = await FollowAsync(browser, await browser.PostAsync("/Checkout/Confirm",
@@ -178,6 +179,12 @@ public class JobTests(HostFixture host)
         Assert.Equal("Pay safely (en)", await host.InScopeAsync(s => s.GetRequiredService<ILocalizationService>().GetLocalizedSettingAsync(settings, x => x.RedirectionTip, 1, 0)));
         Assert.Contains(await host.InScopeAsync(s => s.GetRequiredService<ILocalizationService>().GetResourceAsync(WorldlineLocaleResourceNames.WebhookSecretRequired)), WebUtility.HtmlDecode(page));
         Assert.Contains($"id=\"licence-status\">{LicenseStatus.BadSerialNumber}<", page);
+        Assert.Contains("The configuration has been updated successfully.", page);
+
+        //a fee that is no number is refused with a message, nothing saved
+        var refused = await browser.PostAsync("/Admin/WorldlinePaymentSettings/Configure", Form(FormOf(page, ("AdditionalFee", "abc"), ("MerchantId", "Other"), ("save", "save")).ToArray()));
+        Assert.Contains("validation-summary-errors", await refused.Content.ReadAsStringAsync());
+        Assert.Equal("StandInMerchant", (await Settings<WorldlinePaymentSettings>()).MerchantId);
 
         //a second store, chosen as the admin's scope: the overridden setting is stored for it alone
         var store = host.Db.Insert(new Nop.Core.Domain.Stores.Store { Name = "Second", Url = host.HostUrl + "/" });
@@ -267,6 +274,13 @@ public class JobTests(HostFixture host)
         var page = await browser.GetStringAsync("/checkout/paymentmethod");
         Assert.Contains($"name=\"Worldline_MethodId\" value=\"{WorldlineDefaults.CardsMethodId}\"", page);
         Assert.Contains("alt=\"MasterCard\"", page);
+
+        //only the card products the admin enabled are offered, in the list and in the card fields
+        await host.ConfigureAsync(s => { s.PaymentFlow = PaymentFlow.DirectCheckout; s.EnabledMethods = "1,809"; });
+        var enabled = await browser.GetStringAsync("/checkout/paymentmethod");
+        Assert.Contains("alt=\"VISA\"", enabled);
+        Assert.DoesNotContain("alt=\"MasterCard\"", enabled);
+        await TokenizeCardAsync(enabled, "5555555555554444", HttpStatusCode.BadRequest);
         Assert.Contains("id=\"worldline-card-fields\"", page);
         Assert.Contains(WorldlineDefaults.TokenizerScriptPath, page);
         Assert.DoesNotContain("id=\"worldline-pay\"", page);
@@ -343,6 +357,14 @@ public class JobTests(HostFixture host)
         host.FillCart(("MUG-1", 1));
         var cancelled = await HostedCheckoutAsync(browser, await browser.GetAsync("/Worldline-start?method="), "cancel");
         Assert.EndsWith("/cart", cancelled.RequestMessage!.RequestUri!.AbsolutePath);
+        var message = await host.InScopeAsync(s => s.GetRequiredService<ILocalizationService>().GetResourceAsync(ResourceKeys.CancelledPaymentMessage));
+        Assert.Contains(message, await cancelled.Content.ReadAsStringAsync());
+        Assert.DoesNotContain(message, await browser.GetStringAsync("/cart"));
+
+        //a return about an order no payment was started for shows the generic error, no placeholder
+        var customerGuid = host.Db.GetById<Nop.Core.Domain.Customers.Customer>(1).CustomerGuid;
+        var unknown = WebUtility.HtmlDecode(await browser.GetStringAsync($"/{WorldlineDefaults.ReturnHandlerUrl}?customerGuid={customerGuid}&orderGuid={Guid.NewGuid()}"));
+        Assert.Contains("An unexpected error occurred with the payment.", unknown);
     }
 
     [Fact]
@@ -428,7 +450,11 @@ public class JobTests(HostFixture host)
     {
         await host.ConfigureAsync(s => { s.PaymentFlow = PaymentFlow.DirectCheckout; s.TransactMode = TransactMode.AuthorizeAndCapture; });
         var browser = host.Browser();
-        var initialId = OrderId(await PayByCardAsync(browser, ("SUB-1", 1)));
+        host.FillCart();
+        var subscription = host.Db.GetAll<Nop.Core.Domain.Catalog.Product>(p => p.Sku == "SUB-1").Single();
+        var cart = await FollowAsync(browser, await browser.PostAsync("/ShoppingCart/AddProductToCart", Form(("productId", subscription.Id.ToString()), ("quantity", "1"))));
+        Assert.Contains("1 x Coffee subscription", await cart.Content.ReadAsStringAsync());
+        var initialId = OrderId(await PayByCardAsync(browser));
         var initial = await host.OrderAsync(initialId);
         Assert.False(string.IsNullOrEmpty(initial.SubscriptionTransactionId), string.Join("|", (await host.NotesAsync(initialId)).Select(n => n.Note)) + initial.PaymentStatus);
 

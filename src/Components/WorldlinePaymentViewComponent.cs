@@ -176,7 +176,7 @@ public class WorldlinePaymentViewComponent : NopViewComponent
         }
 
         if (directCheckout)
-            await FillCardDataAsync(model, settings, availability.Products);
+            await FillCardDataAsync(model, settings, availability.Products.Where(product => _manager.IsMethodEnabled(settings, product.Id ?? 0)).ToList());
 
         model.RedirectionTip = await GetRedirectionTipAsync(settings, store.Id, model.IsDirect);
 

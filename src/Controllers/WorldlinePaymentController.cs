@@ -553,7 +553,7 @@ public class WorldlinePaymentController : BasePaymentController
 
             await _worldlinePaymentManager.SaveOrderNoteAsync(order, $"Error creating the payment: {ex.Message}");
 
-            var warning = await _localizationService.GetResourceAsync(ResourceKeys.ErrorWhileProcessingReasonMessage);
+            var warning = await _localizationService.GetResourceAsync(ResourceKeys.FatalErrorMessage);
             var detail = await GetFailureDetailAsync(ex);
 
             return await ShowWarningsAsync(BuildFailureWarnings(warning, detail),
