@@ -133,7 +133,7 @@ public class WorldlinePaymentProcessor(IHttpContextAccessor httpContextAccessor,
 
             if (!worldlinePaymentManager.IsConfigured(settings))
             {
-                return false;
+                return true;
             }
 
             var customer = await workContext.GetCurrentCustomerAsync();

@@ -243,6 +243,10 @@ public class JobTests(HostFixture host)
         var page = await browser.GetStringAsync("/checkout/paymentmethod");
         Assert.Contains("Fee: 2.50", page);
         Assert.DoesNotContain("method-hidden", page);
+        Task<bool> Supported(string currency, string country) =>
+            host.InScopeAsync(s => ((WorldlinePaymentManager)s.GetRequiredService<IWorldlinePaymentManager>()).ValidatePaymentSupportedAsync(currency, country));
+        Assert.True(await Supported("EUR", "NL"));
+        Assert.False(await Supported("EUR", "AQ"));
 
         var address = host.Db.GetById<Address>(1);
         var country = host.Db.Insert(new Nop.Core.Domain.Directory.Country { Name = "Antarctica", TwoLetterIsoCode = "AQ" });
@@ -264,7 +268,8 @@ public class JobTests(HostFixture host)
     {
         var browser = host.Browser();
         await host.ConfigureAsync(s => s.MerchantId = "");
-        Assert.Contains("worldline-warnings", await browser.GetStringAsync("/checkout/paymentmethod"));
+        host.FillCart(("MUG-1", 1));
+        Assert.Contains("method-hidden", await browser.GetStringAsync("/checkout/paymentmethod"));
 
         await host.ConfigureAsync(s => s.PaymentFlow = PaymentFlow.DirectCheckout);
         host.FillCart();

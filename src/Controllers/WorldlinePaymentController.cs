@@ -447,7 +447,7 @@ public class WorldlinePaymentController : BasePaymentController
                 $"Redirect handler: order: {order.Id}, payment status {order.PaymentStatus}, authorization transaction '{order.AuthorizationTransactionId}'");
 
         var title = await _localizationService.GetResourceAsync(ResourceKeys.AuthorizationFailedErrorMessage);
-        var backToOrder = title;
+        var backToOrder = await _localizationService.GetResourceAsync(ResourceKeys.BackToDetailsMessage);
 
         if (order.PaymentStatus != PaymentStatus.Pending)
         {

@@ -1,5 +1,3 @@
-using System.Collections.Concurrent;
-
 namespace MelveVo.Plugin.Payments.WorldlinePayment.Helpers;
 
 /// <summary>
@@ -8,11 +6,17 @@ namespace MelveVo.Plugin.Payments.WorldlinePayment.Helpers;
 /// </summary>
 public static class WorldlineOrderLock
 {
-    private static readonly ConcurrentDictionary<Guid, SemaphoreSlim> Semaphores = new();
+    private static readonly Dictionary<Guid, (SemaphoreSlim Semaphore, int Users)> Semaphores = new();
 
     public static async Task<IDisposable> LockAsync(Guid orderGuid, int timeoutMs = 30000)
     {
-        var semaphore = Semaphores.GetOrAdd(orderGuid, _ => new SemaphoreSlim(1, 1));
+        SemaphoreSlim semaphore;
+        lock (Semaphores)
+        {
+            semaphore = Semaphores.TryGetValue(orderGuid, out var gate) ? gate.Semaphore : new SemaphoreSlim(1, 1);
+            Semaphores[orderGuid] = (semaphore, gate.Users + 1);
+        }
+
         var entered = await semaphore.WaitAsync(timeoutMs);
         return new Releaser(orderGuid, semaphore, entered);
     }
@@ -44,11 +48,15 @@ public static class WorldlineOrderLock
                 semaphore.Release();
             }
 
-            // Drop the gate once nobody is holding it, otherwise every order guid that
+            // Drop the gate once nobody is holding or waiting for it, otherwise every order guid that
             // ever touched the plugin would leak a semaphore for the lifetime of the app domain.
-            if (semaphore.CurrentCount == 1)
+            lock (Semaphores)
             {
-                Semaphores.TryRemove(orderGuid, out _);
+                var users = Semaphores[orderGuid].Users - 1;
+                if (users == 0)
+                    Semaphores.Remove(orderGuid);
+                else
+                    Semaphores[orderGuid] = (semaphore, users);
             }
         }
     }

@@ -71,7 +71,7 @@ public partial class WorldlinePaymentManager : IWorldlinePaymentManager
                     await _logger.ErrorAsync(
                         string.Format(await _localizationService.GetResourceAsync("MelveVo.Plugins.Payments.WorldlinePayment.Error.Initialization"), exception.Message),
                         exception);
-                    return null;
+                    throw;
                 }
             });
         }

@@ -192,7 +192,8 @@ public partial class WorldlinePaymentManager : IWorldlinePaymentManager
 
             result.CaptureTransactionId = capture.Id;
             result.CaptureTransactionResult = capture.Status;
-            result.NewPaymentStatus = PaymentStatus.Paid;
+            result.NewPaymentStatus = WorldlinePaymentStatus.GetState(capture.Status, capture.StatusOutput?.StatusCategory) == WorldlinePaymentState.CaptureRequested
+                && !settings.MarkCaptureRequestedAsPaid ? PaymentStatus.Authorized : PaymentStatus.Paid;
             await SaveOrderNoteAsync(order, $"Worldline capture requested. Capture id: {capture.Id}. Authorization id: {paymentId}. Amount: {capture.Amount}. Status: {capture.Status}.", false, false);
         }
         catch (WorldlineException exception)

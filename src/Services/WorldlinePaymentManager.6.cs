@@ -33,10 +33,10 @@ public partial class WorldlinePaymentManager : IWorldlinePaymentManager
                 : $"Worldline payment methods weren't shown because currency '{currencyCode}' or country '{countryCode}' is supported by Worldline.";
 
             await _logger.WarningAsync(message);
-            return true;
+            return false;
         }
 
-        return false;
+        return true;
     }
 
     /// <summary>
