@@ -119,7 +119,7 @@ public class JobTests(HostFixture host)
         host.InScopeAsync(services => services.GetRequiredService<ISettingService>().LoadSettingAsync<T>());
 
     [Fact]
-    public async Task J1_Install_update_and_uninstall_keep_settings_resources_and_activations()
+    public async Task Install_update_and_uninstall_keep_settings_resources_and_activations()
     {
         var browser = host.Browser();
         await browser.PostAsync("/HostAdmin/UninstallPlugin", Form());
@@ -139,7 +139,7 @@ public class JobTests(HostFixture host)
     }
 
     [Fact]
-    public async Task J2_Configuration_page_shows_settings_connection_methods_and_licence()
+    public async Task Configuration_page_shows_settings_connection_methods_and_licence()
     {
         await host.ConfigureAsync();
         var page = await host.Browser().GetStringAsync("/Admin/WorldlinePaymentSettings/Configure");
@@ -157,7 +157,7 @@ public class JobTests(HostFixture host)
     }
 
     [Fact]
-    public async Task J3_Saving_the_configuration_stores_settings_globally_and_per_store()
+    public async Task Saving_the_configuration_stores_settings_globally_and_per_store()
     {
         await host.ConfigureAsync();
         var browser = host.Browser();
@@ -205,7 +205,7 @@ public class JobTests(HostFixture host)
     }
 
     [Fact]
-    public async Task J4_Debug_log_appends_downloads_and_clears()
+    public async Task Debug_log_appends_downloads_and_clears()
     {
         await host.ConfigureAsync(s => s.showDebugInfo = true);
         var browser = host.Browser();
@@ -222,7 +222,7 @@ public class JobTests(HostFixture host)
     }
 
     [Fact]
-    public async Task J5_Licence_server_refuses_the_trial_and_the_message_reaches_the_warnings()
+    public async Task Licence_server_refuses_the_trial_and_the_message_reaches_the_warnings()
     {
         await host.ConfigureAsync();
         var browser = host.Browser();
@@ -235,7 +235,7 @@ public class JobTests(HostFixture host)
     }
 
     [Fact]
-    public async Task J6_Method_is_hidden_when_Worldline_offers_nothing_and_carries_its_fee()
+    public async Task Method_is_hidden_when_Worldline_offers_nothing_and_carries_its_fee()
     {
         await host.ConfigureAsync(s => { s.AdditionalFee = 10; s.AdditionalFeePercentage = true; });
         host.FillCart(("MUG-1", 2));
@@ -264,7 +264,7 @@ public class JobTests(HostFixture host)
     }
 
     [Fact]
-    public async Task J7_Payment_info_form_shows_warnings_methods_card_fields_and_script()
+    public async Task Payment_info_form_shows_warnings_methods_card_fields_and_script()
     {
         var browser = host.Browser();
         await host.ConfigureAsync(s => s.MerchantId = "");
@@ -295,7 +295,7 @@ public class JobTests(HostFixture host)
     }
 
     [Fact]
-    public async Task J8_Payment_form_is_validated_and_read_into_the_order()
+    public async Task Payment_form_is_validated_and_read_into_the_order()
     {
         await host.ConfigureAsync(s => s.PaymentFlow = PaymentFlow.DirectCheckout);
         host.FillCart(("MUG-1", 1));
@@ -309,7 +309,7 @@ public class JobTests(HostFixture host)
     }
 
     [Fact]
-    public async Task J9_Placed_order_is_paid_on_the_hosted_checkout_and_can_be_paid_again()
+    public async Task Placed_order_is_paid_on_the_hosted_checkout_and_can_be_paid_again()
     {
         await host.ConfigureAsync();
         var browser = host.Browser();
@@ -335,7 +335,7 @@ public class JobTests(HostFixture host)
     }
 
     [Fact]
-    public async Task J10_Order_is_placed_only_after_the_payment_started()
+    public async Task Order_is_placed_only_after_the_payment_started()
     {
         await host.ConfigureAsync(s => { s.PaymentFlow = PaymentFlow.DirectCheckout; s.CreateOrderMode = CreateOrderMode.AfterPayment; });
         host.FillCart(("MUG-1", 1));
@@ -373,7 +373,7 @@ public class JobTests(HostFixture host)
     }
 
     [Fact]
-    public async Task J11_Signed_webhooks_synchronise_the_order_and_bad_ones_are_refused()
+    public async Task Signed_webhooks_synchronise_the_order_and_bad_ones_are_refused()
     {
         await host.ConfigureAsync();
         var browser = host.Browser();
@@ -399,7 +399,7 @@ public class JobTests(HostFixture host)
     }
 
     [Fact]
-    public async Task J12_Capture_pays_an_authorized_payment_once()
+    public async Task Capture_pays_an_authorized_payment_once()
     {
         await host.ConfigureAsync();
         var browser = host.Browser();
@@ -415,7 +415,7 @@ public class JobTests(HostFixture host)
     }
 
     [Fact]
-    public async Task J13_Refunds_full_partial_and_refused()
+    public async Task Refunds_full_partial_and_refused()
     {
         await host.ConfigureAsync(s => s.TransactMode = TransactMode.AuthorizeAndCapture);
         var browser = host.Browser();
@@ -434,7 +434,7 @@ public class JobTests(HostFixture host)
     }
 
     [Fact]
-    public async Task J14_Void_cancels_a_cancellable_payment_only()
+    public async Task Void_cancels_a_cancellable_payment_only()
     {
         await host.ConfigureAsync();
         var browser = host.Browser();
@@ -451,7 +451,7 @@ public class JobTests(HostFixture host)
     }
 
     [Fact]
-    public async Task J15_Recurring_payment_is_charged_with_the_stored_token_and_cancelled()
+    public async Task Recurring_payment_is_charged_with_the_stored_token_and_cancelled()
     {
         await host.ConfigureAsync(s => { s.PaymentFlow = PaymentFlow.DirectCheckout; s.TransactMode = TransactMode.AuthorizeAndCapture; });
         var browser = host.Browser();
