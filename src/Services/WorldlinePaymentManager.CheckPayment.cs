@@ -9,9 +9,6 @@ using Nop.Core.Domain.Payments;
 
 namespace MelveVo.Plugin.Payments.WorldlinePayment.Services;
 
-/// <summary>
-/// Implements WorldlinePaymentManager.
-/// </summary>
 public partial class WorldlinePaymentManager : IWorldlinePaymentManager
 {
     #region Methods

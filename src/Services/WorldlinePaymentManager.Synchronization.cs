@@ -13,8 +13,8 @@ namespace MelveVo.Plugin.Payments.WorldlinePayment.Services
         public async Task ProcessCsrAsync(WorldlinePaymentResponse payment, Order order, WorldlinePaymentSettings settings)
         {
             var amountOfMoney = payment.Amount;
-            var orderTotal = amountOfMoney?.ToDecimal() ?? decimal.Zero;
-            if (orderTotal <= decimal.Zero)
+            var paymentAmount = amountOfMoney?.ToDecimal() ?? decimal.Zero;
+            if (paymentAmount <= decimal.Zero)
                 return;
 
             var isRefundInProgress = await _staticCacheManager.GetAsync(new CacheKey(string.Format(WorldlineDefaults.RefundInProgressCacheKey, order.Id)), () => false);
@@ -23,13 +23,13 @@ namespace MelveVo.Plugin.Payments.WorldlinePayment.Services
 
             order = await _orderService.GetOrderByIdAsync(order.Id);
 
-            var refundAmount = orderTotal;
+            var refundAmount = paymentAmount;
             if (settings.SupportMultiCurrency && order.CurrencyRate > decimal.Zero && string.Equals(order.CustomerCurrencyCode, amountOfMoney.CurrencyCode, StringComparison.OrdinalIgnoreCase))
-                refundAmount = orderTotal / order.CurrencyRate;
+                refundAmount = paymentAmount / order.CurrencyRate;
             refundAmount = Math.Round(refundAmount, 2, MidpointRounding.AwayFromZero);
 
-            var refundedAmount = refundAmount - order.RefundedAmount;
-            if (refundedAmount < 0.01m)
+            var amountToRefund = refundAmount - order.RefundedAmount;
+            if (amountToRefund < 0.01m)
                 return;
 
             if (Math.Abs(order.OrderTotal - refundAmount) < 0.01m && _orderProcessingService.CanRefundOffline(order))
@@ -41,11 +41,11 @@ namespace MelveVo.Plugin.Payments.WorldlinePayment.Services
                 return;
             }
 
-            if (_orderProcessingService.CanPartiallyRefundOffline(order, refundedAmount))
+            if (_orderProcessingService.CanPartiallyRefundOffline(order, amountToRefund))
             {
-                await _orderProcessingService.PartiallyRefundOfflineAsync(order, refundedAmount);
+                await _orderProcessingService.PartiallyRefundOfflineAsync(order, amountToRefund);
 
-                await SaveOrderNoteAsync(order, $"Worldline(CSR) : Payment Id : {payment.Id} - Refunded Amount : {amountOfMoney} - Partial refunded amount ({FormatAmount(refundedAmount)})", false, false);
+                await SaveOrderNoteAsync(order, $"Worldline(CSR) : Payment Id : {payment.Id} - Refunded Amount : {amountOfMoney} - Partial refunded amount ({FormatAmount(amountToRefund)})", false, false);
 
                 return;
             }
@@ -80,9 +80,7 @@ namespace MelveVo.Plugin.Payments.WorldlinePayment.Services
 
             if (isSameCurrency && difference < 0.01m)
             {
-                var message = $"IPN user amount ({paymentAmount}) rounded from ({orderTotal}) for order id: {order.Id}";
-
-                await SaveOrderNoteAsync(order, message, true, false);
+                await SaveOrderNoteAsync(order, $"IPN user amount ({paymentAmount}) rounded from ({orderTotal}) for order id: {order.Id}", true, false);
                 return;
             }
 

@@ -28,24 +28,24 @@ public partial class WorldlinePaymentManager : IWorldlinePaymentManager
 		var order = voidPaymentRequest.Order;
 		var settings = await this.LoadSettingsAsync(order.StoreId);
 		var credentials = this.GetCredentials(settings);
-		var merchantOrderId = TryGetAuthorizedPaymentId(order);
+		var paymentId = TryGetAuthorizedPaymentId(order);
 
-		if (merchantOrderId is null) {
+		if (paymentId is null) {
 			result.AddError("Order note not found");
 			return result;
 		}
 
 		try {
-			var payment = await this._apiClient.GetPaymentDetailsAsync(merchantOrderId, credentials);
+			var payment = await this._apiClient.GetPaymentDetailsAsync(paymentId, credentials);
 			var paymentStatus = WorldlinePaymentStatus.Normalize(payment?.Status);
 
 			if (payment is { StatusOutput.IsCancellable: true }) {
-				var cancelPayment = await this._apiClient.CancelPaymentAsync(merchantOrderId, new WorldlineCancelPaymentRequest { IsFinal = true }, credentials);
-				await this.SaveOrderNoteAsync(order, $"Payment for order {merchantOrderId} voided. Status: {cancelPayment?.Payment?.Status}");
+				var cancelPayment = await this._apiClient.CancelPaymentAsync(paymentId, new WorldlineCancelPaymentRequest { IsFinal = true }, credentials);
+				await this.SaveOrderNoteAsync(order, $"Payment for order {paymentId} voided. Status: {cancelPayment?.Payment?.Status}");
 			} else if (WorldlinePaymentStatus.IsFailure(payment)) {
-				await this.SaveOrderNoteAsync(order, $"Payment for order {merchantOrderId} void failed. Status: {paymentStatus}");
+				await this.SaveOrderNoteAsync(order, $"Payment for order {paymentId} void failed. Status: {paymentStatus}");
 			} else {
-				result.AddError($"Payment for order {merchantOrderId} is not cancellable in Worldline. Status: {paymentStatus}");
+				result.AddError($"Payment for order {paymentId} is not cancellable in Worldline. Status: {paymentStatus}");
 				return result;
 			}
 

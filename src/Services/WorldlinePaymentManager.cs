@@ -418,9 +418,9 @@ namespace MelveVo.Plugin.Payments.WorldlinePayment.Services
         /// <summary>
         /// Builds Worldline device and browser information from request headers and optional browser-provided metadata.
         /// </summary>
-        /// <param name="browserDataHeader">Optional JSON or form-style browser data supplied by the checkout view.</param>
+        /// <param name="browserDataJson">Optional JSON or form-style browser data supplied by the checkout view.</param>
         /// <returns>Worldline device payload.</returns>
-        private WorldlineCustomerDevice BuildCustomerDevice(string browserDataHeader)
+        private WorldlineCustomerDevice BuildCustomerDevice(string browserDataJson)
         {
             HttpRequest request = _httpContextAccessor.HttpContext?.Request;
             WorldlineCustomerDevice device = new()
@@ -435,11 +435,11 @@ namespace MelveVo.Plugin.Payments.WorldlinePayment.Services
                 JavaScriptEnabled = true
             };
 
-            if (!string.IsNullOrWhiteSpace(browserDataHeader))
+            if (!string.IsNullOrWhiteSpace(browserDataJson))
             {
                 try
                 {
-                    JObject parsed = JObject.Parse(browserDataHeader);
+                    JObject parsed = JObject.Parse(browserDataJson);
                     string browserColorDepth = parsed["ColorDepth"]?.ToString();
                     if (int.TryParse(browserColorDepth, out int browserColorDepthInt) && browserColorDepthInt > 0)
                     {
@@ -557,13 +557,13 @@ namespace MelveVo.Plugin.Payments.WorldlinePayment.Services
         /// <returns>Absolute callback URL for this store.</returns>
         public virtual string GetWebhookUrl(WorldlinePaymentSettings settings)
         {
-            string value = _webHelper.GetStoreLocation();
-            if (!value.EndsWith("/", StringComparison.Ordinal))
+            string storeLocation = _webHelper.GetStoreLocation();
+            if (!storeLocation.EndsWith("/", StringComparison.Ordinal))
             {
-                value += "/";
+                storeLocation += "/";
             }
 
-            return value + WorldlineDefaults.WebhookUrl;
+            return storeLocation + WorldlineDefaults.WebhookUrl;
         }
 
         /// <summary>
@@ -637,7 +637,7 @@ namespace MelveVo.Plugin.Payments.WorldlinePayment.Services
                 settings = _worldlinePaymentSettings;
             }
 
-            List<int> productIds = string.IsNullOrWhiteSpace(settings.EnabledMethods)
+            return string.IsNullOrWhiteSpace(settings.EnabledMethods)
                 ? []
                 : settings.EnabledMethods
                     .Split([',', ';'], StringSplitOptions.RemoveEmptyEntries)
@@ -645,8 +645,6 @@ namespace MelveVo.Plugin.Payments.WorldlinePayment.Services
                     .Where(productId => productId > 0)
                     .Distinct()
                     .ToList();
-
-            return productIds;
         }
 
         /// <summary>
