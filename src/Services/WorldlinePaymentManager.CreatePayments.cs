@@ -70,8 +70,8 @@ namespace MelveVo.Plugin.Payments.WorldlinePayment.Services
             //cart
             if (settings.SendOrderLines)
             {
-                var cart = await GetOrderLineItemsAsync(order, amount, currency, settings.SupportMultiCurrency);
-                BuildShoppingCart(worldlineOrder, cart);
+                var lineItems = await GetOrderLineItemsAsync(order, amount, currency, settings.SupportMultiCurrency);
+                BuildShoppingCart(worldlineOrder, lineItems);
             }
 
             //selection
@@ -79,16 +79,16 @@ namespace MelveVo.Plugin.Payments.WorldlinePayment.Services
                 selection = GetSelectionFromOrder(order);
 
             //products
-            var productsRecurring = await IsRecurringOrderAsync(order);
-            var products = await GetAvailableProductsAsync(settings, amount, currency.CurrencyCode, locale, worldlineOrder.Customer?.BillingAddress?.CountryCode, productsRecurring);
+            var recurring = await IsRecurringOrderAsync(order);
+            var products = await GetAvailableProductsAsync(settings, amount, currency.CurrencyCode, locale, worldlineOrder.Customer?.BillingAddress?.CountryCode, recurring);
 
             //log
             if (_showDebugInfo)
             {
-                await LogMessageAsync($"Create payment: CreateOrderMode.BeforePayment (orderId={order.Id}, amount={worldlineOrder.AmountOfMoney}, merchantReference={worldlineOrder.References.MerchantReference}, paymentFlow={settings.PaymentFlow}, method={selection.Method ?? "none"}, cardTokenizationAvailable={(selection.HasCardToken ? "yes" : "no")}, recurring={productsRecurring}, checkoutCartItems={worldlineOrder.ShoppingCart?.Items?.Count ?? 0})");
+                await LogMessageAsync($"Create payment: CreateOrderMode.BeforePayment (orderId={order.Id}, amount={worldlineOrder.AmountOfMoney}, merchantReference={worldlineOrder.References.MerchantReference}, paymentFlow={settings.PaymentFlow}, method={selection.Method ?? "none"}, cardTokenizationAvailable={(selection.HasCardToken ? "yes" : "no")}, recurring={recurring}, checkoutCartItems={worldlineOrder.ShoppingCart?.Items?.Count ?? 0})");
             }
 
-            return await CreateStartAsync(settings, worldlineOrder, returnUrl, locale, selection, productsRecurring, products);
+            return await CreateStartAsync(settings, worldlineOrder, returnUrl, locale, selection, recurring, products);
         }
 
         public virtual async Task<WorldlinePaymentStart> CreatePaymentForCartAsync(IList<ShoppingCartItem> cart, Customer customer, Store store, Guid orderGuid, string returnUrl, WorldlineMethodSelection selection = null)
@@ -132,8 +132,8 @@ namespace MelveVo.Plugin.Payments.WorldlinePayment.Services
             //cart
             if (settings.SendOrderLines)
             {
-                var cartInfo = await BuildOrderCartAsync(cart, amount, currency, customer);
-                BuildShoppingCart(worldlineOrder, cartInfo);
+                var lineItems = await BuildOrderCartAsync(cart, amount, currency, customer);
+                BuildShoppingCart(worldlineOrder, lineItems);
             }
 
             //selection
@@ -177,8 +177,8 @@ namespace MelveVo.Plugin.Payments.WorldlinePayment.Services
             var firstPaymentId = EmptyToNull(initialOrder.AuthorizationTransactionId);
             if (token == null && firstPaymentId != null)
             {
-                var first = await _apiClient.GetPaymentDetailsAsync(firstPaymentId, credentials);
-                token = EmptyToNull(first?.Token);
+                var firstPayment = await _apiClient.GetPaymentDetailsAsync(firstPaymentId, credentials);
+                token = EmptyToNull(firstPayment?.Token);
             }
 
             if (token == null && firstPaymentId == null)
@@ -209,7 +209,7 @@ namespace MelveVo.Plugin.Payments.WorldlinePayment.Services
                 await LogMessageAsync($"Create recurring payment (orderId={initialOrder.Id}, orderGuid={processPaymentRequest.OrderGuid}, amount={worldlineOrder.AmountOfMoney}, merchantReference={worldlineOrder.References.MerchantReference}, hasToken={(token != null ? "yes" : "no")}, firstPaymentId={firstPaymentId})");
             }
 
-            var mosString = processPaymentRequest.OrderGuid.ToString();
+            var idempotenceKey = processPaymentRequest.OrderGuid.ToString();
 
             try
             {
@@ -229,7 +229,7 @@ namespace MelveVo.Plugin.Payments.WorldlinePayment.Services
                         }
                     };
 
-                    return (await _apiClient.CreatePaymentAsync(request, credentials, mosString))?.Payment;
+                    return (await _apiClient.CreatePaymentAsync(request, credentials, idempotenceKey))?.Payment;
                 }
 
                 var subsequent = new WorldlineSubsequentPaymentRequest
@@ -246,7 +246,7 @@ namespace MelveVo.Plugin.Payments.WorldlinePayment.Services
                     }
                 };
 
-                return (await _apiClient.CreateSubsequentPaymentAsync(firstPaymentId, subsequent, credentials, mosString))?.Payment;
+                return (await _apiClient.CreateSubsequentPaymentAsync(firstPaymentId, subsequent, credentials, idempotenceKey))?.Payment;
             }
             catch (WorldlineException ex) when (ex.DeclinedPayment != null)
             {
@@ -263,7 +263,7 @@ namespace MelveVo.Plugin.Payments.WorldlinePayment.Services
             if (string.IsNullOrWhiteSpace(operationId))
                 return null;
 
-            var match = OpaqueOperationRegex.Match(operationId.Trim());
+            var match = OperationIdRegex.Match(operationId.Trim());
             return match.Success ? match.Groups["pid"].Value + "00" : operationId.Trim();
         }
 

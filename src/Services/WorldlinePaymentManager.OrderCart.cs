@@ -27,13 +27,13 @@ public partial class WorldlinePaymentManager : IWorldlinePaymentManager
             Currency currency,
             Customer customer)
     {
-        async Task<decimal> MoneyScalingAsync(decimal value) =>
+        async Task<decimal> ConvertAmountAsync(decimal value) =>
             await _currencyService.ConvertFromPrimaryStoreCurrencyAsync(value, currency);
 
-        var orderCart = new LineItemTotals();
+        var lineItems = new LineItemTotals();
         string currencyCode = currency.CurrencyCode;
         Language? language = await _workContext.GetWorkingLanguageAsync();
-        decimal totalProducts = 0;
+        decimal itemsTotal = 0;
 
         // Carrito — ítems de producto
         foreach (var item in cart)
@@ -49,22 +49,22 @@ public partial class WorldlinePaymentManager : IWorldlinePaymentManager
                 p => p.Name,
                 language?.Id ?? 0);
 
-            AddItem(orderCart, productName, item.Quantity, await MoneyScalingAsync(price), currencyCode, product.Sku, true);
+            AddItem(lineItems, productName, item.Quantity, await ConvertAmountAsync(price), currencyCode, product.Sku, true);
 
-            totalProducts += price;
+            itemsTotal += price;
         }
 
         var (subTotalDiscount, _, _, subTotalWithoutDiscount, _, _, _, _) =
             await _orderTotalCalculationService.GetShoppingCartSubTotalsAsync(cart);
-        var difference = subTotalWithoutDiscount - totalProducts;
-        if (difference > 0.005m)
+        var subtotalDifference = subTotalWithoutDiscount - itemsTotal;
+        if (subtotalDifference > 0.005m)
         {
-            AddItem(orderCart, "Adjustment", 1, await MoneyScalingAsync(difference), currencyCode, null, false);
+            AddItem(lineItems, "Adjustment", 1, await ConvertAmountAsync(subtotalDifference), currencyCode, null, false);
         }
 
         if (subTotalDiscount > decimal.Zero)
         {
-            AddItem(orderCart, "Subtotal discount", 1, -await MoneyScalingAsync(subTotalDiscount), currencyCode, null, false);
+            AddItem(lineItems, "Subtotal discount", 1, -await ConvertAmountAsync(subTotalDiscount), currencyCode, null, false);
         }
 
         // Envío
@@ -72,7 +72,7 @@ public partial class WorldlinePaymentManager : IWorldlinePaymentManager
             GetShoppingCartShippingTotalsAsync(cart);
         if (shippingTotal is > decimal.Zero)
         {
-            orderCart.Surcharge = WorldlineAmountOfMoney.ToMinorUnits(await MoneyScalingAsync(shippingTotal.Value), currencyCode);
+            lineItems.Surcharge = WorldlineAmountOfMoney.ToMinorUnits(await ConvertAmountAsync(shippingTotal.Value), currencyCode);
         }
 
         // Additional Gateway Fee
@@ -81,30 +81,30 @@ public partial class WorldlinePaymentManager : IWorldlinePaymentManager
         {
             var (feeAmount, _) = await _taxService.GetPaymentMethodAdditionalFeeAsync(
                 fee, true, customer);
-            AddItem(orderCart, "Payment fee", 1, await MoneyScalingAsync(feeAmount), currencyCode, null, false);
+            AddItem(lineItems, "Payment fee", 1, await ConvertAmountAsync(feeAmount), currencyCode, null, false);
         }
 
         var (_, orderDiscount, _, appliedGiftCards, _, redeemedRewardPointsAmount) =
             await _orderTotalCalculationService.GetShoppingCartTotalAsync(cart, null, true);
         if (orderDiscount > decimal.Zero)
         {
-            AddItem(orderCart, "Order discount", 1, -await MoneyScalingAsync(orderDiscount), currencyCode, null, false);
+            AddItem(lineItems, "Order discount", 1, -await ConvertAmountAsync(orderDiscount), currencyCode, null, false);
         }
 
         // Gift Cards (usados en la orden)
-        foreach (var gc in appliedGiftCards ?? new List<AppliedGiftCard>())
+        foreach (var giftCard in appliedGiftCards ?? new List<AppliedGiftCard>())
         {
-            if (gc.AmountCanBeUsed <= 0)
+            if (giftCard.AmountCanBeUsed <= 0)
                 continue;
-            AddItem(orderCart, "Gift Card", 1, -await MoneyScalingAsync(gc.AmountCanBeUsed), currencyCode, null, false);
+            AddItem(lineItems, "Gift Card", 1, -await ConvertAmountAsync(giftCard.AmountCanBeUsed), currencyCode, null, false);
         }
 
         if (redeemedRewardPointsAmount > decimal.Zero)
         {
-            AddItem(orderCart, "Reward points", 1, -await MoneyScalingAsync(redeemedRewardPointsAmount), currencyCode, null, false);
+            AddItem(lineItems, "Reward points", 1, -await ConvertAmountAsync(redeemedRewardPointsAmount), currencyCode, null, false);
         }
 
-        ReconcileTotal(orderCart, amount, currencyCode);
-        return orderCart;
+        ReconcileTotal(lineItems, amount, currencyCode);
+        return lineItems;
     }
 }

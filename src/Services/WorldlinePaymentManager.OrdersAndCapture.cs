@@ -50,15 +50,15 @@ public partial class WorldlinePaymentManager : IWorldlinePaymentManager
         return match.Success && Guid.TryParseExact(match.Value, "N", out parsedGuid) ? parsedGuid : null;
     }
 
-    public virtual async Task<Order> GetNopCommerceOrderAsync(string orderGuidstr)
+    public virtual async Task<Order> GetNopCommerceOrderAsync(string orderGuidStr)
     {
-        if (string.IsNullOrWhiteSpace(orderGuidstr))
+        if (string.IsNullOrWhiteSpace(orderGuidStr))
         {
             return null;
         }
 
         Guid orderGuid;
-        if (!Guid.TryParse(orderGuidstr, out orderGuid))
+        if (!Guid.TryParse(orderGuidStr, out orderGuid))
         {
             return null;
         }
@@ -172,10 +172,10 @@ public partial class WorldlinePaymentManager : IWorldlinePaymentManager
                 return result;
             }
 
-            var (amountTotal, currency) = await GetCurrencyAmountFromOrderAsync(order.OrderTotal, order, settings.SupportMultiCurrency);
+            var (amount, currency) = await GetCurrencyAmountFromOrderAsync(order.OrderTotal, order, settings.SupportMultiCurrency);
             var capture = await _apiClient.CapturePaymentAsync(paymentId, new WorldlineCapturePaymentRequest
             {
-                Amount = WorldlineAmountOfMoney.ToMinorUnits(amountTotal, currency.CurrencyCode),
+                Amount = WorldlineAmountOfMoney.ToMinorUnits(amount, currency.CurrencyCode),
                 IsFinal = true
             }, credentials);
 

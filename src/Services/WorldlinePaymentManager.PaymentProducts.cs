@@ -26,9 +26,9 @@ public partial class WorldlinePaymentManager : IWorldlinePaymentManager
         if (!SupportedWorldlinePaymentProductCurrencies.Currencies.Contains(currencyCode) ||
             !SupportedWorldlinePaymentProductCountries.Countries.Contains(countryCode))
         {
-            var filtered = !SupportedWorldlinePaymentProductCurrencies.Currencies.Contains(currencyCode) ||
+            var unsupported = !SupportedWorldlinePaymentProductCurrencies.Currencies.Contains(currencyCode) ||
                 !SupportedWorldlinePaymentProductCountries.Countries.Contains(countryCode);
-            var message = filtered
+            var message = unsupported
                 ? $"Worldline payment methods weren't shown because currency '{currencyCode}' or country '{countryCode}' is not supported by Worldline."
                 : $"Worldline payment methods weren't shown because currency '{currencyCode}' or country '{countryCode}' is supported by Worldline.";
 
@@ -69,13 +69,11 @@ public partial class WorldlinePaymentManager : IWorldlinePaymentManager
 
         IList<WorldlinePaymentProduct> preFilter(IList<WorldlinePaymentProduct> rawProducts)
         {
-            var filtered = rawProducts.Where(product =>
+            return rawProducts.Where(product =>
                 product != null &&
                 product.Id.HasValue && IsMethodEnabled(settings, product.Id.Value) &&
                 product.Label != null &&
                 (!recurring || product.AllowsRecurring != false)).ToList();
-
-            return filtered;
         }
 
         var filteredPaymentProducts = preFilter(paymentProductsDto);
@@ -123,7 +121,7 @@ public partial class WorldlinePaymentManager : IWorldlinePaymentManager
     {
         var productsById = new Dictionary<int, WorldlinePaymentProduct>();
         var retrieved = false;
-        WorldlineException? lastFailure = null;
+        WorldlineException? firstFailure = null;
         foreach (var parts in markets.Select(m => m.Split('|')))
         {
             try
@@ -140,12 +138,12 @@ public partial class WorldlinePaymentManager : IWorldlinePaymentManager
                 if (ex.IsUnauthorized || ex.Status == WorldlineTransportStatus.Unavailable) //stored/typed credentials rejected, or the API is unreachable
                     throw;
 
-                lastFailure ??= ex; //keep the first failure
+                firstFailure ??= ex; //keep the first failure
             }
         }
 
-        if (!retrieved && lastFailure is not null)
-            throw lastFailure;
+        if (!retrieved && firstFailure is not null)
+            throw firstFailure;
 
         return productsById.Values.OrderBy(product => !product.IsCard).ThenBy(product => product.DisplayOrder).ThenBy(product => product.Id).ToList(); //keep all card brands together
     }

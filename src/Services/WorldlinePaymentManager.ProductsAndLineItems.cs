@@ -7,9 +7,6 @@ using MelveVo.Plugin.Payments.WorldlinePayment.Services.Api;
 
 namespace MelveVo.Plugin.Payments.WorldlinePayment.Services;
 
-/// <summary>
-/// Implements coordinated payment logic for managing Worldline financial transactions and related orders.
-/// </summary>
 public partial class WorldlinePaymentManager : IWorldlinePaymentManager
 {
     /// <summary>The payment methods enabled on the Worldline account of the configured environment.</summary>
@@ -51,9 +48,8 @@ public partial class WorldlinePaymentManager : IWorldlinePaymentManager
     }
 
     /// <summary>The country of a currency: taken from the sample markets, otherwise the first two letters of the code.</summary>
-    private static string GetCountryFromMarket(string market)
+    private static string GetCountryFromCurrency(string currencyCode)
     {
-        var currencyCode = market;
         var sample = WorldlineDefaults.SampleMarkets
             .FirstOrDefault(m => m.EndsWith('|' + currencyCode, StringComparison.OrdinalIgnoreCase));
 
@@ -78,18 +74,18 @@ public partial class WorldlinePaymentManager : IWorldlinePaymentManager
 
             foreach (var currency in currencies.Where(c => c.Length == 3).Distinct())
             {
-                var country = GetCountryFromMarket(currency);
+                var country = GetCountryFromCurrency(currency);
                 var cacheKey = GetCacheKey(
                     WorldlineDefaults.CurrencyMethodsCacheKey, credentials.CacheKeyPart, currency, country);
 
                 try
                 {
-                    var showed = await _staticCacheManager.GetAsync(cacheKey, async () =>
+                    var productIds = await _staticCacheManager.GetAsync(cacheKey, async () =>
                     {
                         var response = await _apiClient.GetPaymentProductsAsync(country, currency, null, null, null, credentials);
                         return response.Where(p => p.Id != null).Select(p => p.Id.Value).ToList();
                     });
-                    if (!showed.Any(id => IsMethodEnabled(settings, id)))
+                    if (!productIds.Any(id => IsMethodEnabled(settings, id)))
                         result.Add(currency);
                 }
                 catch (Exception exc)
@@ -243,16 +239,16 @@ public partial class WorldlinePaymentManager : IWorldlinePaymentManager
         return amount * conversion.rate;
     }
 
-    private static void BuildShoppingCart(WorldlineOrder request, LineItemTotals cart)
+    private static void BuildShoppingCart(WorldlineOrder worldlineOrder, LineItemTotals cart)
     {
         if (cart == null || !cart.Items.Any())
             return;
 
-        request.ShoppingCart = new WorldlineShoppingCart { Items = cart.Items };
+        worldlineOrder.ShoppingCart = new WorldlineShoppingCart { Items = cart.Items };
         if (cart.Surcharge > 0)
-            (request.Shipping ??= new WorldlineShipping()).ShippingCost = cart.Surcharge;
+            (worldlineOrder.Shipping ??= new WorldlineShipping()).ShippingCost = cart.Surcharge;
         if (cart.Deduction > 0)
-            request.Discount = new WorldlineDiscount { Amount = cart.Deduction };
+            worldlineOrder.Discount = new WorldlineDiscount { Amount = cart.Deduction };
     }
 
     /// <summary>

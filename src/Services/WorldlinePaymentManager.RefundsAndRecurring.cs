@@ -26,7 +26,7 @@ public partial class WorldlinePaymentManager : IWorldlinePaymentManager
     private static readonly Regex _expressionAZ = new(@"[A-Z]", RegexOptions.Compiled | RegexOptions.CultureInvariant);
     private static readonly int[] _capturingStatus = [1, 4, 8, 15, 16, 24, 32, 48];
     private static readonly Regex _merchantReferenceAllowedCharacters = new(@"[^A-Za-z0-9\-_]+", RegexOptions.Compiled | RegexOptions.CultureInvariant);
-    private static readonly Regex OpaqueOperationRegex = new(@"^(?<pid>\d{8,})\d{2}$", RegexOptions.Compiled | RegexOptions.CultureInvariant);
+    private static readonly Regex OperationIdRegex = new(@"^(?<pid>\d{8,})\d{2}$", RegexOptions.Compiled | RegexOptions.CultureInvariant);
     private static readonly Regex NopCommerceOrderGuidRegex = new(@"(?<![0-9a-fA-F])[0-9a-fA-F]{32}(?![0-9a-fA-F])", RegexOptions.Compiled | RegexOptions.CultureInvariant);
 
     #endregion
@@ -70,8 +70,8 @@ public partial class WorldlinePaymentManager : IWorldlinePaymentManager
         }
 
         // Mark the refund as in progress.
-        var refundInProgressCache = new CacheKey(string.Format(WorldlineDefaults.RefundInProgressCacheKey, order.Id)) { CacheTime = 5 };
-        await _staticCacheManager.SetAsync(refundInProgressCache, true);
+        var refundInProgressCacheKey = new CacheKey(string.Format(WorldlineDefaults.RefundInProgressCacheKey, order.Id)) { CacheTime = 5 };
+        await _staticCacheManager.SetAsync(refundInProgressCacheKey, true);
 
         try
         {
