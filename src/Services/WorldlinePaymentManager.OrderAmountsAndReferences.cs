@@ -23,11 +23,11 @@ public partial class WorldlinePaymentManager : IWorldlinePaymentManager
 {
     public async Task<(decimal amount, Currency currency)> GetCurrencyAmountFromOrderAsync(decimal amount, Order order, bool supportMultiCurrency)
     {
-        var logMessage = new StringBuilder();
-        logMessage.AppendLine($"Amount: {amount}, CurrencyCode: {order.CustomerCurrencyCode}, CurrencyRate: {order.CurrencyRate}, SupportMultiCurrency: {supportMultiCurrency}");
+        var debugBuilder = new StringBuilder();
+        debugBuilder.AppendLine($"Amount: {amount}, CurrencyCode: {order.CustomerCurrencyCode}, CurrencyRate: {order.CurrencyRate}, SupportMultiCurrency: {supportMultiCurrency}");
         
         var currency = await _currencyService.GetCurrencyByIdAsync(_currencySettings.PrimaryStoreCurrencyId);
-        logMessage.AppendLine($"Converted to primary store currency: {currency.CurrencyCode}");
+        debugBuilder.AppendLine($"Converted to primary store currency: {currency.CurrencyCode}");
         
 
         if (supportMultiCurrency)
@@ -35,21 +35,21 @@ public partial class WorldlinePaymentManager : IWorldlinePaymentManager
             if (await _currencyService.GetCurrencyByCodeAsync(order.CustomerCurrencyCode) is { } customerCurrency)
             {
                 currency = customerCurrency;
-                logMessage.AppendLine($"Detected multi-currency support, updated currency to: {currency.CurrencyCode}");
+                debugBuilder.AppendLine($"Detected multi-currency support, updated currency to: {currency.CurrencyCode}");
                 amount *= order.CurrencyRate;
-                logMessage.AppendLine($"Hotfix: converted amount using order.CurrencyRate: {amount}");
+                debugBuilder.AppendLine($"Hotfix: converted amount using order.CurrencyRate: {amount}");
             }
         }
 
         if (_shoppingCartSettings.RoundPricesDuringCalculation)
         {
             amount = await _priceCalculationService.RoundPriceAsync(amount, currency);
-            logMessage.AppendLine($"Rounded amount: {amount}");
+            debugBuilder.AppendLine($"Rounded amount: {amount}");
         }
         
         if (_showDebugInfo)
         {
-            await LogMessageAsync(logMessage.ToString());
+            await LogMessageAsync(debugBuilder.ToString());
         }
 
         return (amount, currency);

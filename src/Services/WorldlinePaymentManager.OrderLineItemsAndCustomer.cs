@@ -23,7 +23,7 @@ public partial class WorldlinePaymentManager : IWorldlinePaymentManager
         var lineItems = new LineItemTotals();
         string currencyCode = currency.CurrencyCode;
         CurrencyConversion conversion = default;
-        conversion.rate = WorldlinePaymentManager.GetRateFromOrder(order, currency, supportMultiCurrency);
+        conversion.rate = GetRateFromOrder(order, currency, supportMultiCurrency);
         decimal itemsTotal = decimal.Zero;
 
         foreach (OrderItem orderItem in await _orderService.GetOrderItemsAsync(order.Id))
@@ -32,48 +32,48 @@ public partial class WorldlinePaymentManager : IWorldlinePaymentManager
             string name = product != null
                 ? await _localizationService.GetLocalizedAsync(product, p => p.Name, order.CustomerLanguageId)
                 : $"Product #{orderItem.ProductId}";
-            WorldlinePaymentManager.AddItem(lineItems, name, orderItem.Quantity, WorldlinePaymentManager.ConvertAmount(orderItem.PriceInclTax, ref conversion), currencyCode, product?.Sku, true);
+            AddItem(lineItems, name, orderItem.Quantity, ConvertAmount(orderItem.PriceInclTax, ref conversion), currencyCode, product?.Sku, true);
             itemsTotal += orderItem.PriceInclTax;
         }
 
         decimal subtotalDifference = order.OrderSubtotalInclTax - itemsTotal;
         if (subtotalDifference > 0.005m)
-            WorldlinePaymentManager.AddItem(lineItems, "Subtotal adjustment", 1, WorldlinePaymentManager.ConvertAmount(subtotalDifference, ref conversion), currencyCode, null, false);
+            AddItem(lineItems, "Subtotal adjustment", 1, ConvertAmount(subtotalDifference, ref conversion), currencyCode, null, false);
 
         if (order.OrderSubTotalDiscountInclTax > decimal.Zero)
-            WorldlinePaymentManager.AddItem(lineItems, "Subtotal discount", 1, -WorldlinePaymentManager.ConvertAmount(order.OrderSubTotalDiscountInclTax, ref conversion), currencyCode, null, false);
+            AddItem(lineItems, "Subtotal discount", 1, -ConvertAmount(order.OrderSubTotalDiscountInclTax, ref conversion), currencyCode, null, false);
 
         if (order.OrderShippingInclTax > decimal.Zero)
-            lineItems.Surcharge = WorldlineAmountOfMoney.ToMinorUnits(WorldlinePaymentManager.ConvertAmount(order.OrderShippingInclTax, ref conversion), currencyCode);
+            lineItems.Surcharge = WorldlineAmountOfMoney.ToMinorUnits(ConvertAmount(order.OrderShippingInclTax, ref conversion), currencyCode);
 
         if (order.PaymentMethodAdditionalFeeInclTax > decimal.Zero)
-            WorldlinePaymentManager.AddItem(lineItems, "Payment method fee", 1, WorldlinePaymentManager.ConvertAmount(order.PaymentMethodAdditionalFeeInclTax, ref conversion), currencyCode, null, false);
+            AddItem(lineItems, "Payment method fee", 1, ConvertAmount(order.PaymentMethodAdditionalFeeInclTax, ref conversion), currencyCode, null, false);
 
         if (order.OrderDiscount > decimal.Zero)
-            WorldlinePaymentManager.AddItem(lineItems, "Order discount", 1, -WorldlinePaymentManager.ConvertAmount(order.OrderDiscount, ref conversion), currencyCode, null, false);
+            AddItem(lineItems, "Order discount", 1, -ConvertAmount(order.OrderDiscount, ref conversion), currencyCode, null, false);
 
         foreach (GiftCardUsageHistory giftCardUsage in await _giftCardService.GetGiftCardUsageHistoryAsync(order))
         {
             if (giftCardUsage.UsedValue > decimal.Zero)
-                WorldlinePaymentManager.AddItem(lineItems, "Gift card", 1, -WorldlinePaymentManager.ConvertAmount(giftCardUsage.UsedValue, ref conversion), currencyCode, null, false);
+                AddItem(lineItems, "Gift card", 1, -ConvertAmount(giftCardUsage.UsedValue, ref conversion), currencyCode, null, false);
         }
 
         if (order.RedeemedRewardPointsEntryId.HasValue)
         {
             RewardPointsHistory? rewardPoints = await _rewardPointService.GetRewardPointsHistoryEntryByIdAsync(order.RedeemedRewardPointsEntryId.Value);
             if (rewardPoints != null && rewardPoints.UsedAmount > decimal.Zero)
-                WorldlinePaymentManager.AddItem(lineItems, "Reward points", 1, -WorldlinePaymentManager.ConvertAmount(rewardPoints.UsedAmount, ref conversion), currencyCode, null, false);
+                AddItem(lineItems, "Reward points", 1, -ConvertAmount(rewardPoints.UsedAmount, ref conversion), currencyCode, null, false);
         }
 
-        WorldlinePaymentManager.ReconcileTotal(lineItems, amount, currencyCode);
+        ReconcileTotal(lineItems, amount, currencyCode);
         return lineItems;
     }
 
     private async Task<WorldlineCustomer?> GetHostedCustomerAsync(Customer? customer, Address? billingAddress, string? locale)
     {
-        string? email = (Nop.Core.CommonHelper.IsValidEmail(billingAddress?.Email) ? billingAddress.Email : (Nop.Core.CommonHelper.IsValidEmail(customer?.Email) ? customer.Email : null));
-        string? phone = WorldlinePaymentManager.NormalizePhoneNumber(billingAddress?.PhoneNumber);
-        WorldlinePersonalName? personalName = WorldlinePaymentManager.BuildPersonalName(billingAddress);
+        string? email = (CommonHelper.IsValidEmail(billingAddress?.Email) ? billingAddress.Email : (CommonHelper.IsValidEmail(customer?.Email) ? customer.Email : null));
+        string? phone = NormalizePhoneNumber(billingAddress?.PhoneNumber);
+        WorldlinePersonalName? personalName = BuildPersonalName(billingAddress);
         return new WorldlineCustomer
         {
             MerchantCustomerId = customer?.Id.ToString(CultureInfo.InvariantCulture),
@@ -81,7 +81,7 @@ public partial class WorldlinePaymentManager : IWorldlinePaymentManager
             BillingAddress = await GetWorldlineAddressAsync(billingAddress),
             ContactDetails = ((email != null || phone != null) ? new WorldlineContactDetails
             {
-                EmailAddress = WorldlinePaymentManager.LimitBasicCharacterSet(email, 70),
+                EmailAddress = LimitBasicCharacterSet(email, 70),
                 PhoneNumber = phone
             } : null),
             PersonalInformation = ((personalName != null) ? new WorldlinePersonalInformation

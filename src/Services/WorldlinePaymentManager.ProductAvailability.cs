@@ -157,8 +157,8 @@ public partial class WorldlinePaymentManager : IWorldlinePaymentManager
         if (address == null)
             return null;
 
-        (string? countryIso, string? stateIso) = await GetAddressIsoCodeAsync(address);
-        if (countryIso == null)
+        (string? countryCode, string? stateName) = await GetAddressIsoCodeAsync(address);
+        if (countryCode == null)
             return null;
 
         return new WorldlineAddress
@@ -167,8 +167,8 @@ public partial class WorldlinePaymentManager : IWorldlinePaymentManager
             AdditionalInfo = LimitBasicCharacterSet(EmptyToNull(address.Address2), 50),
             Zip = LimitBasicCharacterSet(EmptyToNull(address.ZipPostalCode), 10),
             City = LimitBasicCharacterSet(EmptyToNull(address.City), 40),
-            State = LimitBasicCharacterSet(stateIso, 35),
-            CountryCode = countryIso
+            State = LimitBasicCharacterSet(stateName, 35),
+            CountryCode = countryCode
         };
     }
 

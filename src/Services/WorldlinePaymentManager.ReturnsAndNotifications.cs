@@ -24,7 +24,7 @@ public partial class WorldlinePaymentManager : IWorldlinePaymentManager
         if (address is null)
             return null;
 
-        var (countryCode, stateAbbreviation) = await GetAddressIsoCodeAsync(address);
+        var (countryCode, stateName) = await GetAddressIsoCodeAsync(address);
         if (countryCode is null)
             return null;
 
@@ -36,7 +36,7 @@ public partial class WorldlinePaymentManager : IWorldlinePaymentManager
             AdditionalInfo = LimitBasicCharacterSet(EmptyToNull(address.Address2), 50),
             Zip = LimitBasicCharacterSet(EmptyToNull(address.ZipPostalCode), 10),
             City = LimitBasicCharacterSet(EmptyToNull(address.City), 40),
-            State = LimitBasicCharacterSet(stateAbbreviation, 35),
+            State = LimitBasicCharacterSet(stateName, 35),
             CountryCode = countryCode
         };
     }

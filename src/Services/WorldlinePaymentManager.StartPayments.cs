@@ -47,7 +47,7 @@ public partial class WorldlinePaymentManager : IWorldlinePaymentManager
             {
                 AuthorizationMode = GetAuthorizationMode(settings),
                 Recurring = recurring
-                    ? new WorldlineCardRecurrenceDetails { RecurringPaymentSequenceIndicator = "first" }
+                    ? new WorldlineCardRecurrenceDetails { RecurringPaymentSequenceIndicator = WorldlineCardRecurrenceDetails.First }
                     : null
             },
             MobilePaymentMethodSpecificInput = new WorldlineMobilePaymentMethodSpecificInput
@@ -77,7 +77,7 @@ public partial class WorldlinePaymentManager : IWorldlinePaymentManager
             {
                 hostedCheckout.MobilePaymentMethodSpecificInput.PaymentProductId = productId;
             }
-            else if (string.Equals(product.PaymentMethod, "redirect", StringComparison.OrdinalIgnoreCase))
+            else if (string.Equals(product.PaymentMethod, WorldlinePaymentMethodType.Redirect, StringComparison.OrdinalIgnoreCase))
             {
                 hostedCheckout.RedirectPaymentMethodSpecificInput.PaymentProductId = productId;
             }
@@ -130,7 +130,7 @@ public partial class WorldlinePaymentManager : IWorldlinePaymentManager
             request.CardPaymentMethodSpecificInput.Tokenize = true;
             request.CardPaymentMethodSpecificInput.Recurring = new WorldlineCardRecurrenceDetails
             {
-                RecurringPaymentSequenceIndicator = "first"
+                RecurringPaymentSequenceIndicator = WorldlineCardRecurrenceDetails.First
             };
         }
 
@@ -161,8 +161,7 @@ public partial class WorldlinePaymentManager : IWorldlinePaymentManager
 
         var customValues = new CustomValues();
         customValues.FillByXml(order.CustomValuesXml, false);
-        var keyLocaleResource = await _localizationService.GetResourceAsync("Nop.Plugin.Payments.Worldline.Order.PaymentMethod.Description");
-        var customname = keyLocaleResource;
+        var customname = await _localizationService.GetResourceAsync("Nop.Plugin.Payments.Worldline.Order.PaymentMethod.Description");
         if (string.IsNullOrWhiteSpace(customname))
         {
             customname = "Worldline Description";
