@@ -253,12 +253,12 @@ public class WorldlinePaymentProcessor(IHttpContextAccessor httpContextAccessor,
             await worldlinePaymentManager.SaveOrderNoteAsync(initialOrder,
                 $"Worldline recurring payment. paymentId={payment?.Id} guid={processPaymentRequest.OrderGuid} amount={payment?.Amount} status={status}", false, false);
         }
-        catch (Exception exc)
+        catch (Exception ex)
         {
             result.RecurringPaymentFailed = true;
-            result.AddError(exc.InnerException?.Message ?? exc.Message);
-            await logger.ErrorAsync($"Worldline payment provider: recurring payment failed for initial order {initialOrder.Id}. {exc.Message}", exc);
-            await worldlinePaymentManager.SaveOrderNoteAsync(initialOrder, $"Worldline recurring payment error: {exc.Message}", false, false);
+            result.AddError(ex.InnerException?.Message ?? ex.Message);
+            await logger.ErrorAsync($"Worldline payment provider: recurring payment failed for initial order {initialOrder.Id}. {ex.Message}", ex);
+            await worldlinePaymentManager.SaveOrderNoteAsync(initialOrder, $"Worldline recurring payment error: {ex.Message}", false, false);
         }
 
         return result;
@@ -594,14 +594,14 @@ public class WorldlinePaymentProcessor(IHttpContextAccessor httpContextAccessor,
 
     private async Task AddHandlerWidgetAsync()
     {
-        var settingsItem = EngineContext.Current.Resolve<WidgetSettings>();
-        if (settingsItem.ActiveWidgetSystemNames.Contains(PluginDescriptor.SystemName))
+        var widgetSettings = EngineContext.Current.Resolve<WidgetSettings>();
+        if (widgetSettings.ActiveWidgetSystemNames.Contains(PluginDescriptor.SystemName))
         {
             return;
         }
 
-        settingsItem.ActiveWidgetSystemNames.Add(PluginDescriptor.SystemName);
-        await settingService.SaveSettingAsync(settingsItem);
+        widgetSettings.ActiveWidgetSystemNames.Add(PluginDescriptor.SystemName);
+        await settingService.SaveSettingAsync(widgetSettings);
     }
 
     #endregion

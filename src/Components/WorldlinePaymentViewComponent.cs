@@ -23,7 +23,7 @@ namespace MelveVo.Plugin.Payments.WorldlinePayment.Components;
 [ViewComponent(Name = "WorldlinePayment")]
 public class WorldlinePaymentViewComponent : NopViewComponent
 {
-    private readonly IWorldlinePaymentManager _manager;
+    private readonly IWorldlinePaymentManager _worldlinePaymentManager;
     private readonly IOrderTotalCalculationService _orderTotalCalculationService;
     private readonly IShoppingCartService _shoppingCartService;
     private readonly ICurrencyService _currencyService;
@@ -39,7 +39,7 @@ public class WorldlinePaymentViewComponent : NopViewComponent
     private readonly WorldlinePaymentSettings _worldlinePaymentSettings;
     private readonly MelveVo.Plugin.Payments.WorldlinePayment.TestDataPlugin _vsn;
     private readonly bool _showDebugInfo;
-    private readonly ZENDATRALogger _fnsLogger;
+    private readonly ZENDATRALogger _zendatraLogger;
 
     public WorldlinePaymentViewComponent(IWorldlinePaymentManager worldlinePaymentManager,
         IOrderTotalCalculationService orderTotalCalculationService,
@@ -56,9 +56,9 @@ public class WorldlinePaymentViewComponent : NopViewComponent
         Nop.Core.Domain.Orders.OrderSettings orderSettings,
         WorldlinePaymentSettings worldlinePaymentSettings,
         MelveVo.Plugin.Payments.WorldlinePayment.TestDataPlugin vsn,
-        ZENDATRALogger fnsLogger)
+        ZENDATRALogger zendatraLogger)
     {
-        _manager = worldlinePaymentManager;
+        _worldlinePaymentManager = worldlinePaymentManager;
         _orderTotalCalculationService = orderTotalCalculationService;
         _shoppingCartService = shoppingCartService;
         _currencyService = currencyService;
@@ -74,19 +74,19 @@ public class WorldlinePaymentViewComponent : NopViewComponent
         _worldlinePaymentSettings = worldlinePaymentSettings;
         _vsn = vsn;
         _showDebugInfo = worldlinePaymentSettings.showDebugInfo;
-        _fnsLogger = fnsLogger;
+        _zendatraLogger = zendatraLogger;
 
     }
     private async Task LogDebugAsync(string message)
     {
-        if (_showDebugInfo && _fnsLogger != null)
-            await _fnsLogger.LogMessageAsync(message);
+        if (_showDebugInfo && _zendatraLogger != null)
+            await _zendatraLogger.LogMessageAsync(message);
     }
 
     public async Task<IViewComponentResult> InvokeAsync()
     {
                 var store = await _storeContext.GetCurrentStoreAsync();
-        var settings = await _manager.LoadSettingsAsync(store.Id);
+        var settings = await _worldlinePaymentManager.LoadSettingsAsync(store.Id);
         var model = new PaymentInfoModel
         {
             CreateOrderMode = settings.CreateOrderMode,
@@ -109,7 +109,7 @@ public class WorldlinePaymentViewComponent : NopViewComponent
             return View(viewPath, model);
         }
 
-        if (!_manager.IsConfigured(settings))
+        if (!_worldlinePaymentManager.IsConfigured(settings))
         {
             model.Warnings.Add(await _localizationService.GetResourceAsync("Plugins.Worldline.Settings.NotConfigured"));
             return View(viewPath, model);
@@ -142,14 +142,14 @@ public class WorldlinePaymentViewComponent : NopViewComponent
 
         if (!await _orderProcessingService.ValidateMinOrderSubtotalAmountAsync(cart))
         {
-            var store_minOrderSubtotalAmount = await _currencyService.ConvertFromPrimaryStoreCurrencyAsync(_orderSettings.MinOrderSubtotalAmount, workingCurrency);
-            model.Warnings.Add(string.Format(await _localizationService.GetResourceAsync("Checkout.MinOrderSubtotalAmount"), await _priceFormatter.FormatPriceAsync(store_minOrderSubtotalAmount, true, false)));
+            var minOrderSubtotalAmount = await _currencyService.ConvertFromPrimaryStoreCurrencyAsync(_orderSettings.MinOrderSubtotalAmount, workingCurrency);
+            model.Warnings.Add(string.Format(await _localizationService.GetResourceAsync("Checkout.MinOrderSubtotalAmount"), await _priceFormatter.FormatPriceAsync(minOrderSubtotalAmount, true, false)));
         }
 
         if (!await _orderProcessingService.ValidateMinOrderTotalAmountAsync(cart))
         {
-            var store_minOrderTotalAmount = await _currencyService.ConvertFromPrimaryStoreCurrencyAsync(_orderSettings.MinOrderTotalAmount, workingCurrency);
-            model.Warnings.Add(string.Format(await _localizationService.GetResourceAsync("Checkout.MinOrderTotalAmount"), await _priceFormatter.FormatPriceAsync(store_minOrderTotalAmount, true, false)));
+            var minOrderTotalAmount = await _currencyService.ConvertFromPrimaryStoreCurrencyAsync(_orderSettings.MinOrderTotalAmount, workingCurrency);
+            model.Warnings.Add(string.Format(await _localizationService.GetResourceAsync("Checkout.MinOrderTotalAmount"), await _priceFormatter.FormatPriceAsync(minOrderTotalAmount, true, false)));
         }
 
         if (await _customerService.GetCustomerBillingAddressAsync(customer) is null)
@@ -161,7 +161,7 @@ public class WorldlinePaymentViewComponent : NopViewComponent
         WorldlineProductAvailability availability;
         try
         {
-            availability = await _manager.GetProductAvailabilityForCartAsync(settings, cart, customer);
+            availability = await _worldlinePaymentManager.GetProductAvailabilityForCartAsync(settings, cart, customer);
         }
         catch (Exception ex)
         {
@@ -176,7 +176,7 @@ public class WorldlinePaymentViewComponent : NopViewComponent
         }
 
         if (directCheckout)
-            await FillCardDataAsync(model, settings, availability.Products.Where(product => _manager.IsMethodEnabled(settings, product.Id ?? 0)).ToList());
+            await FillCardDataAsync(model, settings, availability.Products.Where(product => _worldlinePaymentManager.IsMethodEnabled(settings, product.Id ?? 0)).ToList());
 
         model.RedirectionTip = await GetRedirectionTipAsync(settings, store.Id, model.IsDirect);
 
@@ -237,7 +237,7 @@ model.Methods.Count::= {model.Methods.Count}");
 
     private async Task FillCardDataAsync(PaymentInfoModel model, WorldlinePaymentSettings settings, IList<WorldlinePaymentProduct> products)
     {
-        model.TestMode = _manager.IsTestMode(settings);
+        model.TestMode = _worldlinePaymentManager.IsTestMode(settings);
         model.TokenizerScriptUrl = WorldlineDefaults.GetTokenizerScriptUrl(settings.UseSandbox);
 
         var language = await _workContext.GetWorkingLanguageAsync();
@@ -274,7 +274,7 @@ model.Methods.Count::= {model.Methods.Count}");
         {
             try
             {
-                var hostedTokenization = await _manager.CreateHostedTokenizationAsync(
+                var hostedTokenization = await _worldlinePaymentManager.CreateHostedTokenizationAsync(
                     settings,
                     orderLocale,
                     cards.Select(card => card.Id.Value).ToList());

@@ -22,10 +22,10 @@ public class ResolveViewPathHelper
     {
         var themeContext = EngineContext.Current.Resolve<IThemeContext>();
         var currentThemeName = await themeContext.GetWorkingThemeNameAsync();
-        var _staticCacheManager = EngineContext.Current.Resolve<IStaticCacheManager>();
-        var key = _staticCacheManager.PrepareKeyForDefaultCache(Infrastructure.Cache.ModelCacheEventConsumer.THEMES_PATH_CacheKey, currentThemeName, file);
+        var staticCacheManager = EngineContext.Current.Resolve<IStaticCacheManager>();
+        var key = staticCacheManager.PrepareKeyForDefaultCache(Infrastructure.Cache.ModelCacheEventConsumer.THEMES_PATH_CacheKey, currentThemeName, file);
 
-        return await _staticCacheManager.GetAsync(key, () =>
+        return await staticCacheManager.GetAsync(key, () =>
         {
             var fileProvider = EngineContext.Current.Resolve<Nop.Core.Infrastructure.INopFileProvider>();
             var filepath = "~/Plugins/MelveVo.Payments.WorldlinePayment/Themes/" + currentThemeName + "/Views/Payment/" + file;
