@@ -31,7 +31,7 @@ namespace MelveVo.Plugin.Payments.WorldlinePayment.Services
         private readonly IHttpClientFactory _httpClientFactory;
         private readonly ILogger _logger;
         private readonly bool _showDebugInfo;
-        private readonly ZENDATRALogger zendatraLogger;
+        private readonly ZENDATRALogger _zendatraLogger;
 
         private static readonly JsonSerializerSettings _jsonSettings = new()
         {
@@ -53,21 +53,21 @@ namespace MelveVo.Plugin.Payments.WorldlinePayment.Services
             _httpClientFactory = httpClientFactory;
             _logger = logger;
             _showDebugInfo = worldlinePaymentSettings.showDebugInfo;
-            this.zendatraLogger = zendatraLogger;
+            _zendatraLogger = zendatraLogger;
         }
 
         #endregion
 
         #region Utilities
 
-        private async Task EmitMessage(string message)
+        private async Task LogDebugAsync(string message)
         {
-            if (!_showDebugInfo || zendatraLogger is null)
+            if (!_showDebugInfo || _zendatraLogger is null)
                 return;
-            await zendatraLogger.LogMessageAsync(message);
+            await _zendatraLogger.LogMessageAsync(message);
         }
 
-        private static string MaskIdempotencyKey(string apiKey)
+        private static string MaskApiKey(string apiKey)
         {
             if (string.IsNullOrEmpty(apiKey))
                 return "null";
@@ -163,7 +163,7 @@ namespace MelveVo.Plugin.Payments.WorldlinePayment.Services
             var json = body != null ? JsonConvert.SerializeObject(body, _jsonSettings) : null;
 
             if (_showDebugInfo)
-                await EmitMessage($"Worldline API Request --> {method} {url}{Environment.NewLine}API Key: {MaskIdempotencyKey(credentials.ApiKey)}{Environment.NewLine}Idempotence Key: {idempotenceKey}{Environment.NewLine}{SanitizeForLog(json)}");
+                await LogDebugAsync($"Worldline API Request --> {method} {url}{Environment.NewLine}API Key: {MaskApiKey(credentials.ApiKey)}{Environment.NewLine}Idempotence Key: {idempotenceKey}{Environment.NewLine}{SanitizeForLog(json)}");
 
             HttpResponseMessage response;
             string content;
@@ -211,7 +211,7 @@ namespace MelveVo.Plugin.Payments.WorldlinePayment.Services
             catch (Exception exception)
             {
                 if (_showDebugInfo)
-                    await EmitMessage($"Worldline API Request --> {method} {url}{Environment.NewLine}Error: {exception.Message}");
+                    await LogDebugAsync($"Worldline API Request --> {method} {url}{Environment.NewLine}Error: {exception.Message}");
 
                 throw new WorldlineException("Error occurred while sending the request: " + exception.Message, exception);
             }
@@ -219,7 +219,7 @@ namespace MelveVo.Plugin.Payments.WorldlinePayment.Services
             var statusCode = (int)response.StatusCode;
 
             if (_showDebugInfo)
-                await EmitMessage($"Worldline API Response <-- {method} {url}{Environment.NewLine}HttpStatusCode: {statusCode}{Environment.NewLine}{SanitizeForLog(content)}");
+                await LogDebugAsync($"Worldline API Response <-- {method} {url}{Environment.NewLine}HttpStatusCode: {statusCode}{Environment.NewLine}{SanitizeForLog(content)}");
 
             if (statusCode == 429 && allowRetryOn429)
             {
