@@ -24,8 +24,8 @@ public partial class WorldlinePaymentManager : IWorldlinePaymentManager
     private static readonly Regex _expressionRemoveEscapeJsonChars = new(@"[^\p{L}|^\{|^\:|^\}|\-|^\s|^.\,|^\""|^\\|^\/|^\[|^\]]", RegexOptions.Compiled | RegexOptions.CultureInvariant);
     private static readonly Regex _expressionRemoveDoubleSpace = new(@"\s+", RegexOptions.Compiled | RegexOptions.CultureInvariant);
     private static readonly Regex _expressionAZ = new(@"[A-Z]", RegexOptions.Compiled | RegexOptions.CultureInvariant);
-    private static readonly int[] _capturingStatus = [1, 4, 8, 15, 16, 24, 32, 48];
-    private static readonly Regex _merchantReferenceAllowedCharacters = new(@"[^A-Za-z0-9\-_]+", RegexOptions.Compiled | RegexOptions.CultureInvariant);
+    private static readonly int[] _supportedColorDepths = [1, 4, 8, 15, 16, 24, 32, 48];
+    private static readonly Regex _merchantReferenceDisallowedCharacters = new(@"[^A-Za-z0-9\-_]+", RegexOptions.Compiled | RegexOptions.CultureInvariant);
     private static readonly Regex OperationIdRegex = new(@"^(?<pid>\d{8,})\d{2}$", RegexOptions.Compiled | RegexOptions.CultureInvariant);
     private static readonly Regex NopCommerceOrderGuidRegex = new(@"(?<![0-9a-fA-F])[0-9a-fA-F]{32}(?![0-9a-fA-F])", RegexOptions.Compiled | RegexOptions.CultureInvariant);
 

@@ -251,7 +251,7 @@ namespace MelveVo.Plugin.Payments.WorldlinePayment.Services
                 ? template.Replace(WorldlineDefaults.OrderPlaceholder, orderReference ?? string.Empty)
                 : $"{template}-{orderReference}";
 
-            candidate = _merchantReferenceAllowedCharacters.Replace(candidate, "-").Trim('-');
+            candidate = _merchantReferenceDisallowedCharacters.Replace(candidate, "-").Trim('-');
 
             string suffix = attempt > 1 ? $"-{attempt.ToString(CultureInfo.InvariantCulture)}" : string.Empty;
             int maximumBaseLength = WorldlineDefaults.MerchantReferenceMaxLength - suffix.Length;
@@ -445,9 +445,9 @@ namespace MelveVo.Plugin.Payments.WorldlinePayment.Services
                     {
                         // Worldline accepts a fixed ColorDepth list. Round browser-reported depths
                         // down to the nearest supported value and fall back to the first supported value.
-                        browserData.ColorDepth = _capturingStatus
+                        browserData.ColorDepth = _supportedColorDepths
                             .Where(colorDepth => colorDepth <= browserColorDepthInt)
-                            .DefaultIfEmpty(_capturingStatus[0])
+                            .DefaultIfEmpty(_supportedColorDepths[0])
                             .Max();
                     }
 
