@@ -7,7 +7,7 @@ namespace MelveVo.Plugin.Payments.WorldlinePayment.Domain;
 /// </summary>
 public class WorldlineMethodSelection
 {
-    /// <summary>"cards" for the hosted tokenization widget, otherwise a Worldline product id as a string.</summary>
+    /// <summary><see cref="WorldlineDefaults.CardsMethodId"/> for the hosted tokenization widget, otherwise a Worldline product id as a string.</summary>
     public string Method { get; set; }
 
     public string HostedTokenizationId { get; set; }

@@ -1,6 +1,6 @@
 using Microsoft.AspNetCore.Html;
 
-namespace MelveVo.Plugin.Payments.WorldlinePayment.Extentions;
+namespace MelveVo.Plugin.Payments.WorldlinePayment.Extensions;
 
 public static class StringExtensions
 {
