@@ -882,9 +882,9 @@ public class WorldlinePaymentController : BasePaymentController
             {
                 if (differentCustomer)
                 {
-                    var leftMessage = await _localizationService.GetResourceAsync(ResourceKeys.PaymentAlreadyFinishedMessage);
+                    var finishedMessage = await _localizationService.GetResourceAsync(ResourceKeys.PaymentAlreadyFinishedMessage);
 
-                    return await ShowWarningAsync(string.Format(leftMessage, order.CustomOrderNumber));
+                    return await ShowWarningAsync(string.Format(finishedMessage, order.CustomOrderNumber));
                 }
 
                 return RedirectToRoute(WorldlineDefaults.ProcessPaymentResult, new { orderId = order.Id });
@@ -930,9 +930,9 @@ public class WorldlinePaymentController : BasePaymentController
 
         if (differentCustomer)
         {
-            var leftMessage = await _localizationService.GetResourceAsync(ResourceKeys.PaymentAlreadyFinishedMessage);
+            var finishedMessage = await _localizationService.GetResourceAsync(ResourceKeys.PaymentAlreadyFinishedMessage);
 
-            return await ShowWarningAsync(string.Format(leftMessage, createdOrder.CustomOrderNumber));
+            return await ShowWarningAsync(string.Format(finishedMessage, createdOrder.CustomOrderNumber));
         }
 
         return RedirectToRoute(WorldlineDefaults.ProcessPaymentResult, new { orderId = createdOrder.Id });
@@ -948,7 +948,7 @@ public class WorldlinePaymentController : BasePaymentController
             //the verification request is answered by echoing the value of the verification header
             var challenge = Request.Headers[WorldlineDefaults.WebhookVerificationHeader].ToString();
 
-            return new ContentResult { Content = challenge ?? "", ContentType = "text/plain", StatusCode = StatusCodes.Status200OK };
+            return new ContentResult { Content = challenge ?? "", ContentType = MimeTypes.TextPlain, StatusCode = StatusCodes.Status200OK };
         }
 
         if (!HttpMethods.IsPost(Request.Method))

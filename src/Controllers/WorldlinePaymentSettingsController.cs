@@ -87,8 +87,8 @@ namespace MelveVo.Plugin.Payments.WorldlinePayment.Controllers
         {
             await InstallLocaleResources.UpdateAsync();
 
-            int            cfg                   = await _storeContext.GetActiveStoreScopeConfigurationAsync();
-            WorldlinePaymentSettings worldlinePaymentSettings      = await _settingService.LoadSettingAsync<WorldlinePaymentSettings>(cfg);
+            int            storeScope            = await _storeContext.GetActiveStoreScopeConfigurationAsync();
+            WorldlinePaymentSettings worldlinePaymentSettings      = await _settingService.LoadSettingAsync<WorldlinePaymentSettings>(storeScope);
 
             ConfigurationModel model = new()
             {
@@ -116,7 +116,7 @@ namespace MelveVo.Plugin.Payments.WorldlinePayment.Controllers
                 TransactModeValues              = await worldlinePaymentSettings.TransactMode.ToSelectListAsync(),
                 CreateOrderModeValues           = await worldlinePaymentSettings.CreateOrderMode.ToSelectListAsync(),
                 PaymentFlowValues               = await worldlinePaymentSettings.PaymentFlow.ToSelectListAsync(),
-                ActiveStoreScopeConfiguration   = cfg
+                ActiveStoreScopeConfiguration   = storeScope
             };
 
             await AddLocalesAsync(_languageService, model.Locales, async (locale, languageId) =>
@@ -132,27 +132,27 @@ namespace MelveVo.Plugin.Payments.WorldlinePayment.Controllers
             model.StoreUrl = await _testDataPlugin.GetStoreUrlAsync();
             model.TrialPeriodEnd        = _testDataPlugin.GetTrialPeriodEnd();
 
-            if (cfg > 0)
+            if (storeScope > 0)
             {
-                model.UseSandbox_OverrideForStore = await _settingService.SettingExistsAsync(worldlinePaymentSettings, s => s.UseSandbox, cfg);
-                model.MerchantId_OverrideForStore = await _settingService.SettingExistsAsync(worldlinePaymentSettings, s => s.MerchantId, cfg);
-                model.ApiKey_OverrideForStore     = await _settingService.SettingExistsAsync(worldlinePaymentSettings, s => s.ApiKey, cfg);
-                model.ApiSecret_OverrideForStore  = await _settingService.SettingExistsAsync(worldlinePaymentSettings, s => s.ApiSecret, cfg);
-                model.WebhookKey_OverrideForStore = await _settingService.SettingExistsAsync(worldlinePaymentSettings, s => s.WebhookKey, cfg);
-                model.WebhookSecret_OverrideForStore = await _settingService.SettingExistsAsync(worldlinePaymentSettings, s => s.WebhookSecret, cfg);
-                model.Variant_OverrideForStore = await _settingService.SettingExistsAsync(worldlinePaymentSettings, s => s.Variant, cfg);
-                model.TransactModeId_OverrideForStore = await _settingService.SettingExistsAsync(worldlinePaymentSettings, s => s.TransactMode, cfg);
-                model.MarkCaptureRequestedAsPaid_OverrideForStore = await _settingService.SettingExistsAsync(worldlinePaymentSettings, s => s.MarkCaptureRequestedAsPaid, cfg);
-                model.PaymentFlowId_OverrideForStore = await _settingService.SettingExistsAsync(worldlinePaymentSettings, s => s.PaymentFlow, cfg);
-                model.EnabledMethods_OverrideForStore = await _settingService.SettingExistsAsync(worldlinePaymentSettings, s => s.EnabledMethods, cfg);
-                model.CreateOrderModeId_OverrideForStore = await _settingService.SettingExistsAsync(worldlinePaymentSettings, s => s.CreateOrderMode, cfg);
-                model.SkipPaymentInfo_OverrideForStore = await _settingService.SettingExistsAsync(worldlinePaymentSettings, s => s.SkipPaymentInfo, cfg);
-                model.SupportMultiCurrency_OverrideForStore = await _settingService.SettingExistsAsync(worldlinePaymentSettings, s => s.SupportMultiCurrency, cfg);
-                model.SendOrderLines_OverrideForStore = await _settingService.SettingExistsAsync(worldlinePaymentSettings, s => s.SendOrderLines, cfg);
-                model.MerchantReference_OverrideForStore = await _settingService.SettingExistsAsync(worldlinePaymentSettings, s => s.MerchantReference, cfg);
-                model.RedirectionTip_OverrideForStore = await _settingService.SettingExistsAsync(worldlinePaymentSettings, s => s.RedirectionTip, cfg);
-                model.AdditionalFee_OverrideForStore = await _settingService.SettingExistsAsync(worldlinePaymentSettings, s => s.AdditionalFee, cfg);
-                model.AdditionalFeePercentage_OverrideForStore = await _settingService.SettingExistsAsync(worldlinePaymentSettings, s => s.AdditionalFeePercentage, cfg);
+                model.UseSandbox_OverrideForStore = await _settingService.SettingExistsAsync(worldlinePaymentSettings, s => s.UseSandbox, storeScope);
+                model.MerchantId_OverrideForStore = await _settingService.SettingExistsAsync(worldlinePaymentSettings, s => s.MerchantId, storeScope);
+                model.ApiKey_OverrideForStore     = await _settingService.SettingExistsAsync(worldlinePaymentSettings, s => s.ApiKey, storeScope);
+                model.ApiSecret_OverrideForStore  = await _settingService.SettingExistsAsync(worldlinePaymentSettings, s => s.ApiSecret, storeScope);
+                model.WebhookKey_OverrideForStore = await _settingService.SettingExistsAsync(worldlinePaymentSettings, s => s.WebhookKey, storeScope);
+                model.WebhookSecret_OverrideForStore = await _settingService.SettingExistsAsync(worldlinePaymentSettings, s => s.WebhookSecret, storeScope);
+                model.Variant_OverrideForStore = await _settingService.SettingExistsAsync(worldlinePaymentSettings, s => s.Variant, storeScope);
+                model.TransactModeId_OverrideForStore = await _settingService.SettingExistsAsync(worldlinePaymentSettings, s => s.TransactMode, storeScope);
+                model.MarkCaptureRequestedAsPaid_OverrideForStore = await _settingService.SettingExistsAsync(worldlinePaymentSettings, s => s.MarkCaptureRequestedAsPaid, storeScope);
+                model.PaymentFlowId_OverrideForStore = await _settingService.SettingExistsAsync(worldlinePaymentSettings, s => s.PaymentFlow, storeScope);
+                model.EnabledMethods_OverrideForStore = await _settingService.SettingExistsAsync(worldlinePaymentSettings, s => s.EnabledMethods, storeScope);
+                model.CreateOrderModeId_OverrideForStore = await _settingService.SettingExistsAsync(worldlinePaymentSettings, s => s.CreateOrderMode, storeScope);
+                model.SkipPaymentInfo_OverrideForStore = await _settingService.SettingExistsAsync(worldlinePaymentSettings, s => s.SkipPaymentInfo, storeScope);
+                model.SupportMultiCurrency_OverrideForStore = await _settingService.SettingExistsAsync(worldlinePaymentSettings, s => s.SupportMultiCurrency, storeScope);
+                model.SendOrderLines_OverrideForStore = await _settingService.SettingExistsAsync(worldlinePaymentSettings, s => s.SendOrderLines, storeScope);
+                model.MerchantReference_OverrideForStore = await _settingService.SettingExistsAsync(worldlinePaymentSettings, s => s.MerchantReference, storeScope);
+                model.RedirectionTip_OverrideForStore = await _settingService.SettingExistsAsync(worldlinePaymentSettings, s => s.RedirectionTip, storeScope);
+                model.AdditionalFee_OverrideForStore = await _settingService.SettingExistsAsync(worldlinePaymentSettings, s => s.AdditionalFee, storeScope);
+                model.AdditionalFeePercentage_OverrideForStore = await _settingService.SettingExistsAsync(worldlinePaymentSettings, s => s.AdditionalFeePercentage, storeScope);
             }
 
             if (_testDataPlugin.HasErrors())
@@ -168,8 +168,7 @@ namespace MelveVo.Plugin.Payments.WorldlinePayment.Controllers
             if (url.Contains(WorldlineDefaults.WebhookPathFragment, StringComparison.OrdinalIgnoreCase) ||
                 url.Contains(WorldlineDefaults.LegacyWebhookPathFragment, StringComparison.OrdinalIgnoreCase))
             {
-                string warn = await _localizationService.GetResourceAsync(WorldlineLocaleResourceNames.WebhookRouteDeprecated);
-                this.WarningNotification(warn);
+                this.WarningNotification(await _localizationService.GetResourceAsync(WorldlineLocaleResourceNames.WebhookRouteDeprecated));
             }
 
             return View(GetViewPath("Configure"), model);
@@ -189,8 +188,8 @@ namespace MelveVo.Plugin.Payments.WorldlinePayment.Controllers
             if (!ModelState.IsValid)
                 return await Configure();
 
-            int            cfg                   = await _storeContext.GetActiveStoreScopeConfigurationAsync();
-            WorldlinePaymentSettings worldlinePaymentSettings      = await _settingService.LoadSettingAsync<WorldlinePaymentSettings>(cfg);
+            int            storeScope            = await _storeContext.GetActiveStoreScopeConfigurationAsync();
+            WorldlinePaymentSettings worldlinePaymentSettings      = await _settingService.LoadSettingAsync<WorldlinePaymentSettings>(storeScope);
 
             worldlinePaymentSettings.UseSandbox                        = model.UseSandbox;
             worldlinePaymentSettings.MerchantId                        = (model.MerchantId ?? "").Trim();
@@ -236,25 +235,25 @@ namespace MelveVo.Plugin.Payments.WorldlinePayment.Controllers
             await _settingService.SaveSettingAsync(worldlinePaymentSettings, s => s.showDebugInfo);
             await _settingService.SaveSettingAsync(worldlinePaymentSettings, s => s.SerialNumber);
 
-            await _settingService.SaveSettingOverridablePerStoreAsync(worldlinePaymentSettings, s => s.UseSandbox,                    model.UseSandbox_OverrideForStore, cfg);
-            await _settingService.SaveSettingOverridablePerStoreAsync(worldlinePaymentSettings, s => s.MerchantId,                    model.MerchantId_OverrideForStore, cfg);
-            await _settingService.SaveSettingOverridablePerStoreAsync(worldlinePaymentSettings, s => s.ApiKey,                        model.ApiKey_OverrideForStore, cfg);
-            await _settingService.SaveSettingOverridablePerStoreAsync(worldlinePaymentSettings, s => s.ApiSecret,                     model.ApiSecret_OverrideForStore, cfg);
-            await _settingService.SaveSettingOverridablePerStoreAsync(worldlinePaymentSettings, s => s.WebhookKey,                    model.WebhookKey_OverrideForStore, cfg);
-            await _settingService.SaveSettingOverridablePerStoreAsync(worldlinePaymentSettings, s => s.WebhookSecret,                 model.WebhookSecret_OverrideForStore, cfg);
-            await _settingService.SaveSettingOverridablePerStoreAsync(worldlinePaymentSettings, s => s.Variant,                       model.Variant_OverrideForStore, cfg);
-            await _settingService.SaveSettingOverridablePerStoreAsync(worldlinePaymentSettings, s => s.TransactMode,                  model.TransactModeId_OverrideForStore, cfg);
-            await _settingService.SaveSettingOverridablePerStoreAsync(worldlinePaymentSettings, s => s.MarkCaptureRequestedAsPaid,    model.MarkCaptureRequestedAsPaid_OverrideForStore, cfg);
-            await _settingService.SaveSettingOverridablePerStoreAsync(worldlinePaymentSettings, s => s.PaymentFlow,                   model.PaymentFlowId_OverrideForStore, cfg);
-            await _settingService.SaveSettingOverridablePerStoreAsync(worldlinePaymentSettings, s => s.EnabledMethods,                model.EnabledMethods_OverrideForStore, cfg);
-            await _settingService.SaveSettingOverridablePerStoreAsync(worldlinePaymentSettings, s => s.CreateOrderMode,               model.CreateOrderModeId_OverrideForStore, cfg);
-            await _settingService.SaveSettingOverridablePerStoreAsync(worldlinePaymentSettings, s => s.SkipPaymentInfo,               model.SkipPaymentInfo_OverrideForStore, cfg);
-            await _settingService.SaveSettingOverridablePerStoreAsync(worldlinePaymentSettings, s => s.SupportMultiCurrency,          model.SupportMultiCurrency_OverrideForStore, cfg);
-            await _settingService.SaveSettingOverridablePerStoreAsync(worldlinePaymentSettings, s => s.SendOrderLines,                model.SendOrderLines_OverrideForStore, cfg);
-            await _settingService.SaveSettingOverridablePerStoreAsync(worldlinePaymentSettings, s => s.MerchantReference,             model.MerchantReference_OverrideForStore, cfg);
-            await _settingService.SaveSettingOverridablePerStoreAsync(worldlinePaymentSettings, s => s.RedirectionTip,                model.RedirectionTip_OverrideForStore, cfg);
-            await _settingService.SaveSettingOverridablePerStoreAsync(worldlinePaymentSettings, s => s.AdditionalFee,                 model.AdditionalFee_OverrideForStore, cfg);
-            await _settingService.SaveSettingOverridablePerStoreAsync(worldlinePaymentSettings, s => s.AdditionalFeePercentage,       model.AdditionalFeePercentage_OverrideForStore, cfg);
+            await _settingService.SaveSettingOverridablePerStoreAsync(worldlinePaymentSettings, s => s.UseSandbox,                    model.UseSandbox_OverrideForStore, storeScope);
+            await _settingService.SaveSettingOverridablePerStoreAsync(worldlinePaymentSettings, s => s.MerchantId,                    model.MerchantId_OverrideForStore, storeScope);
+            await _settingService.SaveSettingOverridablePerStoreAsync(worldlinePaymentSettings, s => s.ApiKey,                        model.ApiKey_OverrideForStore, storeScope);
+            await _settingService.SaveSettingOverridablePerStoreAsync(worldlinePaymentSettings, s => s.ApiSecret,                     model.ApiSecret_OverrideForStore, storeScope);
+            await _settingService.SaveSettingOverridablePerStoreAsync(worldlinePaymentSettings, s => s.WebhookKey,                    model.WebhookKey_OverrideForStore, storeScope);
+            await _settingService.SaveSettingOverridablePerStoreAsync(worldlinePaymentSettings, s => s.WebhookSecret,                 model.WebhookSecret_OverrideForStore, storeScope);
+            await _settingService.SaveSettingOverridablePerStoreAsync(worldlinePaymentSettings, s => s.Variant,                       model.Variant_OverrideForStore, storeScope);
+            await _settingService.SaveSettingOverridablePerStoreAsync(worldlinePaymentSettings, s => s.TransactMode,                  model.TransactModeId_OverrideForStore, storeScope);
+            await _settingService.SaveSettingOverridablePerStoreAsync(worldlinePaymentSettings, s => s.MarkCaptureRequestedAsPaid,    model.MarkCaptureRequestedAsPaid_OverrideForStore, storeScope);
+            await _settingService.SaveSettingOverridablePerStoreAsync(worldlinePaymentSettings, s => s.PaymentFlow,                   model.PaymentFlowId_OverrideForStore, storeScope);
+            await _settingService.SaveSettingOverridablePerStoreAsync(worldlinePaymentSettings, s => s.EnabledMethods,                model.EnabledMethods_OverrideForStore, storeScope);
+            await _settingService.SaveSettingOverridablePerStoreAsync(worldlinePaymentSettings, s => s.CreateOrderMode,               model.CreateOrderModeId_OverrideForStore, storeScope);
+            await _settingService.SaveSettingOverridablePerStoreAsync(worldlinePaymentSettings, s => s.SkipPaymentInfo,               model.SkipPaymentInfo_OverrideForStore, storeScope);
+            await _settingService.SaveSettingOverridablePerStoreAsync(worldlinePaymentSettings, s => s.SupportMultiCurrency,          model.SupportMultiCurrency_OverrideForStore, storeScope);
+            await _settingService.SaveSettingOverridablePerStoreAsync(worldlinePaymentSettings, s => s.SendOrderLines,                model.SendOrderLines_OverrideForStore, storeScope);
+            await _settingService.SaveSettingOverridablePerStoreAsync(worldlinePaymentSettings, s => s.MerchantReference,             model.MerchantReference_OverrideForStore, storeScope);
+            await _settingService.SaveSettingOverridablePerStoreAsync(worldlinePaymentSettings, s => s.RedirectionTip,                model.RedirectionTip_OverrideForStore, storeScope);
+            await _settingService.SaveSettingOverridablePerStoreAsync(worldlinePaymentSettings, s => s.AdditionalFee,                 model.AdditionalFee_OverrideForStore, storeScope);
+            await _settingService.SaveSettingOverridablePerStoreAsync(worldlinePaymentSettings, s => s.AdditionalFeePercentage,       model.AdditionalFeePercentage_OverrideForStore, storeScope);
 
             await _settingService.ClearCacheAsync();
 
@@ -276,7 +275,7 @@ namespace MelveVo.Plugin.Payments.WorldlinePayment.Controllers
                 this.WarningNotification(await _localizationService.GetResourceAsync(WorldlineLocaleResourceNames.WebhookSecretRequired));
 
             if (_showDebugInfo || model.showDebugInfo)
-                await _zendatraLogger.LogMessageAsync($"Save store={cfg} sandbox={worldlinePaymentSettings.UseSandbox} merchant={worldlinePaymentSettings.MerchantId} credentials={(connected ? "OK" : "Fail")} webhook_secret={(string.IsNullOrWhiteSpace(worldlinePaymentSettings.WebhookSecret) ? "Fail" : "OK")} flow={worldlinePaymentSettings.PaymentFlow} mode={worldlinePaymentSettings.TransactMode} plan={worldlinePaymentSettings.CreateOrderMode} methods={worldlinePaymentSettings.EnabledMethods}");
+                await _zendatraLogger.LogMessageAsync($"Save store={storeScope} sandbox={worldlinePaymentSettings.UseSandbox} merchant={worldlinePaymentSettings.MerchantId} credentials={(connected ? "OK" : "Fail")} webhook_secret={(string.IsNullOrWhiteSpace(worldlinePaymentSettings.WebhookSecret) ? "Fail" : "OK")} flow={worldlinePaymentSettings.PaymentFlow} mode={worldlinePaymentSettings.TransactMode} plan={worldlinePaymentSettings.CreateOrderMode} methods={worldlinePaymentSettings.EnabledMethods}");
 
             this.SuccessNotification(await _localizationService.GetResourceAsync(NopLocaleResourceNames.Payments.Configuration.Updated));
             return await Configure();
